@@ -1,0 +1,34 @@
+using SubwooferPhysics.Contracts;
+using UnityEditor;
+using UnityEngine;
+
+namespace SubwooferPhysics.UnityDemo
+{
+    public struct PortStation
+    {
+        public double X, Y, Z;
+
+        public double Tx, Ty, Tz;
+
+        public double Radius;
+
+        public double Distance;
+    }
+
+    public enum ZennoRoEdition
+    {
+        /// <summary>
+        /// Free is zero, so an unset edition defaults to Free.
+        /// </summary>
+        Free = 0,
+        Basic = 1,
+        Pro = 2,
+    }
+
+    public enum ViewportInteractionMode
+    {
+        Orbit = 0,
+        PlaceDriver = 1,
+        PlaceSecondary = 2,
+    }
+}
