@@ -33,9 +33,9 @@ public static class Dsp
             frequencyHz >= sampleRateHz / 2 || !Numeric.IsFinite(f.GainDb) || Math.Abs(f.GainDb) > 300)
             throw new ArgumentOutOfRangeException(nameof(f), "Invalid DSP values.");
 
-        // Identity ignores frequency, Q and order and returns the real linear gain: +6 dB gives
+        // Gain ignores frequency, Q and order and returns the real linear gain: +6 dB gives
         // about 1.995.
-        if (f.Kind == FilterKind.Identity)
+        if (f.Kind == FilterKind.Gain)
             return Complex.FromPolarCoordinates(Math.Pow(10, f.GainDb / 20), 0);
 
         if (!Numeric.IsFinite(f.FrequencyHz) || !Numeric.IsFinite(f.Q) || f.FrequencyHz <= 0 ||

@@ -7,4 +7,6 @@ public sealed record RectangularPort(double WidthMeter, double HeightMeter, doub
     /// Area of one port only, so Count is not applied; 0.1 × 0.05 gives 0.005 m².
     /// </summary>
     public override double CrossSectionAreaPerPortSquareMeter => WidthMeter * HeightMeter;
+
+    public override DuctPort Copy() => new RectangularPort(this);
 }

@@ -6,7 +6,6 @@ using UnityEngine;
 using UnityEngine.UIElements;
 using SubwooferPhysics.Contracts;
 using SubwooferPhysics.Core;
-using SubwooferPhysics.UnityAdapter.Audio;
 
 namespace SubwooferPhysics.UnityDemo
 {
