@@ -4,17 +4,6 @@ using UnityEngine;
 
 namespace SubwooferPhysics.UnityDemo
 {
-    public struct PortStation
-    {
-        public double X, Y, Z;
-
-        public double Tx, Ty, Tz;
-
-        public double Radius;
-
-        public double Distance;
-    }
-
     public enum ZennoRoEdition
     {
         /// <summary>
@@ -30,5 +19,6 @@ namespace SubwooferPhysics.UnityDemo
         Orbit = 0,
         PlaceDriver = 1,
         PlaceSecondary = 2,
+        SelectAndTransform = 3,
     }
 }

@@ -242,10 +242,10 @@ public static class CabinetEdges
     /// </summary>
     static SpatialPoint ClosestTriangle(SpatialPoint p, SpatialPoint a, SpatialPoint b, SpatialPoint c)
     {
-        var ab = b + a * -1; var ac = c + a * -1; var ap = p + a * -1; var d1 = SpatialPoint.Dot(ab, ap), d2 = SpatialPoint.Dot(ac, ap);
-        if (d1 <= 0 && d2 <= 0) return a; var bp = p + b * -1; var d3 = SpatialPoint.Dot(ab, bp), d4 = SpatialPoint.Dot(ac, bp);
+        var ab = b + a * -1; var ac = c + a * -1; var ap = p + a * -1; double d1 = SpatialPoint.Dot(ab, ap), d2 = SpatialPoint.Dot(ac, ap);
+        if (d1 <= 0 && d2 <= 0) return a; var bp = p + b * -1; double d3 = SpatialPoint.Dot(ab, bp), d4 = SpatialPoint.Dot(ac, bp);
         if (d3 >= 0 && d4 <= d3) return b; var vc = d1 * d4 - d3 * d2; if (vc <= 0 && d1 >= 0 && d3 <= 0) return a + ab * (d1 / (d1 - d3));
-        var cp = p + c * -1; var d5 = SpatialPoint.Dot(ab, cp), d6 = SpatialPoint.Dot(ac, cp);
+        var cp = p + c * -1; double d5 = SpatialPoint.Dot(ab, cp), d6 = SpatialPoint.Dot(ac, cp);
         if (d6 >= 0 && d5 <= d6) return c; var vb = d5 * d2 - d1 * d6; if (vb <= 0 && d2 >= 0 && d6 <= 0) return a + ac * (d2 / (d2 - d6));
         var va = d3 * d6 - d5 * d4; if (va <= 0 && (d4 - d3) >= 0 && (d5 - d6) >= 0) return b + (c + b * -1) * ((d4 - d3) / ((d4 - d3) + (d5 - d6)));
         var den = va + vb + vc; if (Math.Abs(den) < 1e-30) return a; return a + ab * (vb / den) + ac * (vc / den);

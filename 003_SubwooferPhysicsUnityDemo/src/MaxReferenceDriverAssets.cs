@@ -42,7 +42,7 @@ internal static class MaxReferenceDriverAssets {
      // A neighbour contributes only when it shares at least one smoothing bit.
      Vector3 normal=Vector3.zero;if(smoothing==0)normal=faceNormal[t];else foreach(int owner in owners[v]){if((smooth[owner]&smoothing)==0)continue;
       // Basket arms use angle-weighted face normals.
-      if(part.Name.EndsWith("Basket_Arms")){int local=0;while(tri[owner*3+local]!=v)local++;Vector3 a=pos[tri[owner*3+(local+1)%3]]-pos[v],b=pos[tri[owner*3+(local+2)%3]]-pos[v];normal+=faceNormal[owner].normalized*Mathf.Acos(Mathf.Clamp(Vector3.Dot(a.normalized,b.normalized),-1,1));}
+      if(part.Name.EndsWith("Basket_Arms")){int local=0;while(tri[owner*3+local]!=v)local++;Vector3 a=pos[tri[owner*3+(local+1)%3]]-pos[v],c=pos[tri[owner*3+(local+2)%3]]-pos[v];normal+=faceNormal[owner].normalized*Mathf.Acos(Mathf.Clamp(Vector3.Dot(a.normalized,c.normalized),-1,1));}
       else normal+=faceNormal[owner];}
      map.Add(key,outVertices.Count);outVertices.Add(pos[v]);outNormals.Add(normal.normalized);}
     // Must use the same key formula as above, or the lookup throws.

@@ -479,7 +479,7 @@ namespace SubwooferPhysics.UnityDemo
                     // no overlap, their solids are not compared.
                     if(part.Opening.Driver && o.Opening.Driver && part.Opening.Face==o.Opening.Face)
                     {
-                        if(!DesignLayout.Overlap(part.Opening,o.Opening)) continue;
+                        if(!DesignLayout.Overlap(part.Opening,o.Opening,0)) continue;
                         return false;
                     }
                     foreach(Bounds bo in o.World) if(b.Meets(bo) && BraceGeometry.Intersects(b.Shape(),bo.Shape(),Gap)) return false;

@@ -150,7 +150,7 @@ namespace SubwooferPhysics.UnityDemo
             VisualElement card = new VisualElement(); card.AddToClassList("metric-card"); Label captionLabel = new Label(caption); captionLabel.AddToClassList("metric-caption");
             Label valueLabel = new Label(value); valueLabel.AddToClassList("metric-value"); card.Add(captionLabel); card.Add(valueLabel); parent.Add(card); return valueLabel;
         }
-        private static Label AnalysisValue(VisualElement parent, string caption, string value, bool primary)
+        private static Label AnalysisValue(VisualElement parent, string caption, string value, bool primary = false)
         {
             VisualElement item = new VisualElement(); item.AddToClassList("analysis-value");
             if (primary) item.AddToClassList("analysis-primary");
