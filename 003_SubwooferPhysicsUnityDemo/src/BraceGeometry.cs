@@ -484,6 +484,40 @@ public static class BraceGeometry
         Prepare(e);
     }
 
+    /// <summary>
+    /// Remove one brace. The braces after it move down one index and keep their type,
+    /// orientation, backing, rod values and position.
+    /// </summary>
+    public static void Remove(EnclosureInputData e, int index)
+    {
+        if (index < 0 || index >= e.BraceCount)
+            throw new InvalidOperationException("No brace " + (index + 1) + " to remove.");
+        // Positions are read through BracePosition first: a brace without a stored fraction
+        // would otherwise move, because the default depends on the brace count.
+        var positions = new float[e.BraceCount];
+        for (int i = 0; i < positions.Length; i++)
+            positions[i] = DesignLayout.BracePosition(e, i);
+        // Enable sizes every per-brace array to BraceCount before the entry is taken out.
+        Enable(e);
+        e.BracePositions = Without(positions, index);
+        e.BraceTypes = Without(e.BraceTypes, index);
+        e.BraceOrientations = Without(e.BraceOrientations, index);
+        e.BraceBackings = Without(e.BraceBackings, index);
+        e.RodDiametersCentimeter = Without(e.RodDiametersCentimeter, index);
+        e.RodXCentimeter = Without(e.RodXCentimeter, index);
+        e.RodYCentimeter = Without(e.RodYCentimeter, index);
+        e.RodZCentimeter = Without(e.RodZCentimeter, index);
+        e.BraceCount--;
+    }
+
+    static T[] Without<T>(T[] a, int index)
+    {
+        var r = new T[a.Length - 1];
+        Array.Copy(a, r, index);
+        Array.Copy(a, index + 1, r, index, a.Length - index - 1);
+        return r;
+    }
+
     static bool RodSectionFits(EnclosureInputData e, int i)
     {
         var point = RodCenter(e, i);

@@ -138,6 +138,16 @@ namespace SubwooferPhysics.UnityDemo
             DecorativeBaffleHoleDiameterCentimeter > 0 ? DecorativeBaffleHoleDiameterCentimeter : driver.FrameDiameterCentimeter;
 
         /// <summary>
+        /// The foot model must be one of the two the interface offers. Any other name (for
+        /// example an empty one) becomes the default "Isolation feet", the model FootHeightMeter,
+        /// FootDiameterCentimeter and the viewport already assume for it.
+        /// </summary>
+        public void NormalizeFootRemovalForModel()
+        {
+            if (FootModel != "Isolation feet" && FootModel != "Rubber caps") FootModel = "Isolation feet";
+        }
+
+        /// <summary>
         /// Returns a copy sized to the mount frame of one face and re-expressed as a front mount,
         /// so the slot and port helpers only handle the front case. A length above 0 fixes the
         /// physical port length, so the copy never re-enters the volume solve. A length of 0 leaves

@@ -294,7 +294,7 @@ namespace SubwooferPhysics.UnityDemo
                             // A polygon lying entirely on one side, within 1e-10, is kept whole.
                             if(minD>=-1e-10||maxD<=1e-10){split.Add(poly);continue;}
                             // Both halves are kept, except slivers under 1e-14 in area.
-                            var high=CabinetEdges.Clip(poly,boundary,true),low=CabinetEdges.Clip(poly,boundary,false); if(CabinetEdges.Area(high)>1e-14)split.Add(high); if(CabinetEdges.Area(low)>1e-14)split.Add(low);
+                            var high=CabinetEdges.Clip(poly,boundary,true); var low=CabinetEdges.Clip(poly,boundary,false); if(CabinetEdges.Area(high)>1e-14)split.Add(high); if(CabinetEdges.Area(low)>1e-14)split.Add(low);
                         }
                         subdivided=split;
                     }

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 
 namespace SubwooferPhysics.UnityDemo
@@ -48,6 +50,17 @@ namespace SubwooferPhysics.UnityDemo
         }
 
         public static bool Exists(string path = null) => File.Exists(string.IsNullOrWhiteSpace(path) ? DefaultPath : path);
+
+        /// <summary>
+        /// The subfolders of a folder, as full paths sorted by name, for the project picker. A
+        /// file path lists the folder that holds the file. A missing folder throws, and the picker
+        /// shows the message.
+        /// </summary>
+        public static List<string> GetKnownDirectories(string directory)
+        {
+            if (File.Exists(directory)) directory = Path.GetDirectoryName(directory);
+            return Directory.GetDirectories(directory).OrderBy(path => Path.GetFileName(path), StringComparer.OrdinalIgnoreCase).ToList();
+        }
 
         /// <summary>Loads an unsaved edit session, falling back to the preceding verified backup.</summary>
         public static SubwooferProjectFile LoadRecovery(string path, out string recoveredFrom)

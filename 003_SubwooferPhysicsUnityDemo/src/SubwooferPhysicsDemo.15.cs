@@ -207,14 +207,15 @@ namespace SubwooferPhysics.UnityDemo
                 yield return new DriverDatabaseRecord {
                     driver_id = Cell("driver_id"), manufacturer = Cell("manufacturer"), model = Cell("model"), sku = Cell("sku"),
                     measurement_wiring = Cell("measurement_wiring"), source_url = Cell("source_url"), source_grade = Cell("source_grade"), source_application = Cell("source_application"), raw_notes = Cell("raw_notes"), license_note = Cell("license_note"), validation_flags = Cell("validation_flags"),
-                    pe_w = Num("pe_w"), aes_w = Num("aes_w"), continuous_w = Num("continuous_w"), confirmed_rms_w = Num("confirmed_rms_w"), power_source_url = Cell("power_source_url"),
-                    nominal_size_mm = Num("nominal_size_mm"), voice_coil_count = Num("voice_coil_count"), coil_impedance_ohm = Num("coil_impedance_ohm"), fs_hz = Num("fs_hz"), qms = Num("qms"), qes = Num("qes"), qts = Num("qts"), vas_l = Num("vas_l"), re_ohm = Num("re_ohm"), le_mh = Num("le_mh"), bl_tm = Num("bl_tm"), mms_g = Num("mms_g"), cms_mm_per_n = Num("cms_mm_per_n"), rms_ns_per_m = Num("rms_ns_per_m"), sd_cm2 = Num("sd_cm2"), xmax_mm_one_way = Num("xmax_mm_one_way"), overall_diameter_mm = Num("overall_diameter_mm"), cutout_diameter_mm = Num("cutout_diameter_mm"), mounting_depth_mm = Num("mounting_depth_mm"), driver_displacement_l = Num("driver_displacement_l")
+                    pe_w = Num("pe_w"), aes_w = Num("aes_w"), continuous_w = Num("continuous_w"), confirmed_rms_w = (float)(Num("confirmed_rms_w") ?? 0), power_source_url = Cell("power_source_url"),
+                    nominal_size_mm = Num("nominal_size_mm"), voice_coil_count = (float)(Num("voice_coil_count") ?? 0), coil_impedance_ohm = (float)(Num("coil_impedance_ohm") ?? 0), fs_hz = (float)(Num("fs_hz") ?? 0), qms = Num("qms"), qes = Num("qes"), qts = Num("qts"), vas_l = Num("vas_l"), re_ohm = Num("re_ohm"), le_mh = Num("le_mh"), bl_tm = Num("bl_tm"), mms_g = Num("mms_g"), cms_mm_per_n = Num("cms_mm_per_n"), rms_ns_per_m = Num("rms_ns_per_m"), sd_cm2 = Num("sd_cm2"), xmax_mm_one_way = Num("xmax_mm_one_way"), overall_diameter_mm = (float)(Num("overall_diameter_mm") ?? 0), cutout_diameter_mm = (float)(Num("cutout_diameter_mm") ?? 0), mounting_depth_mm = (float)(Num("mounting_depth_mm") ?? 0), driver_displacement_l = (float)(Num("driver_displacement_l") ?? 0)
                 };
                 // A missing column, or a row shorter than the header, yields an empty string
                 // rather than an exception.
                 string Cell(string name) => header.TryGetValue(name, out int index) && index < values.Count ? values[index].Trim() : "";
                 // Parsing uses the invariant culture so that decimal points in the file read the
-                // same on comma-decimal locales. Empty or unparsable cells become null, not zero.
+                // same on comma-decimal locales. Empty or unparsable cells become null, not zero;
+                // the float fields store them as zero.
                 double? Num(string name) => double.TryParse(Cell(name), NumberStyles.Float, CultureInfo.InvariantCulture, out double value) ? value : (double?)null;
             }
         }

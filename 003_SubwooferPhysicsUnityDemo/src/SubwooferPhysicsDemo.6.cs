@@ -88,8 +88,7 @@ namespace SubwooferPhysics.UnityDemo
             _dspBypass = new Toggle("Bypass all DSP");
             _dspBypass.RegisterValueChangedCallback(e =>
             {
-                _project.Dsp.Bypass = e.newValue;
-                _changePending = true;
+                Change(() => _project.Dsp.Bypass = e.newValue);
                 ScheduleDraw();
             });
             dspSections.Insert(0, _dspBypass);
@@ -131,32 +130,27 @@ namespace SubwooferPhysics.UnityDemo
                 foldout.Add(gain);
                 enabled.RegisterValueChangedCallback(e =>
                 {
-                    _project.Dsp.AdditionalEqBands[index].Enabled = e.newValue;
-                    _changePending = true;
+                    Change(() => _project.Dsp.AdditionalEqBands[index].Enabled = e.newValue);
                     ScheduleDraw();
                 });
                 type.RegisterValueChangedCallback(e =>
                 {
-                    _project.Dsp.AdditionalEqBands[index].Type = e.newValue;
-                    _changePending = true;
+                    Change(() => _project.Dsp.AdditionalEqBands[index].Type = e.newValue);
                     ScheduleDraw();
                 });
                 frequency.RegisterValueChangedCallback(e =>
                 {
-                    _project.Dsp.AdditionalEqBands[index].FrequencyHz = e.newValue;
-                    _changePending = true;
+                    Change(() => _project.Dsp.AdditionalEqBands[index].FrequencyHz = e.newValue);
                     ScheduleDraw();
                 });
                 q.RegisterValueChangedCallback(e =>
                 {
-                    _project.Dsp.AdditionalEqBands[index].Q = e.newValue;
-                    _changePending = true;
+                    Change(() => _project.Dsp.AdditionalEqBands[index].Q = e.newValue);
                     ScheduleDraw();
                 });
                 gain.RegisterValueChangedCallback(e =>
                 {
-                    _project.Dsp.AdditionalEqBands[index].GainDb = e.newValue;
-                    _changePending = true;
+                    Change(() => _project.Dsp.AdditionalEqBands[index].GainDb = e.newValue);
                     ScheduleDraw();
                 });
                 // Binders look the band up by index each time, because EnsureEqBands can swap in a
@@ -173,26 +167,26 @@ namespace SubwooferPhysics.UnityDemo
             }
 
             // If the chosen foot model gives no valid geometry for the current outer dimensions,
-            // it is reset to "None" before the dropdown opens. Mouse and keyboard submit take the
-            // same check.
+            // it is reset to the default model, "Isolation feet", before the dropdown opens. Mouse
+            // and keyboard submit take the same check.
             _footModel.RegisterCallback<PointerDownEvent>(evt =>
             {
                 if (SimulationResultDto.IsValid(EnclosureFoot.SuggestedGeometry(
-                    _project.Enclosure.Kind, _project.FootModel,
+                    _project.Enclosure.Kind, _project.Enclosure.FootModel,
                     _project.Enclosure.ExternalWidthCentimeter,
                     _project.Enclosure.ExternalHeightCentimeter,
                     _project.Enclosure.ExternalDepthCentimeter))) return;
-                _project.FootModel = "None";
+                _project.Enclosure.FootModel = "Isolation feet";
                 ManualChange();
             }, TrickleDown.NoTrickleDown);
             _footModel.RegisterCallback<NavigationSubmitEvent>(evt =>
             {
                 if (SimulationResultDto.IsValid(EnclosureFoot.SuggestedGeometry(
-                    _project.Enclosure.Kind, _project.FootModel,
+                    _project.Enclosure.Kind, _project.Enclosure.FootModel,
                     _project.Enclosure.ExternalWidthCentimeter,
                     _project.Enclosure.ExternalHeightCentimeter,
                     _project.Enclosure.ExternalDepthCentimeter))) return;
-                _project.FootModel = "None";
+                _project.Enclosure.FootModel = "Isolation feet";
                 ManualChange();
             }, TrickleDown.NoTrickleDown);
             BindDesignImprovements();
@@ -415,6 +409,8 @@ namespace SubwooferPhysics.UnityDemo
             float maximum, bool length, Action<float> setter)
         {
             _sliderBounds.Add(slider, Tuple.Create(minimum, maximum));
+            // Length sliders show inches in imperial units; the setter stores centimetres.
+            if (length) { var centimetres = setter; setter = value => centimetres(value / LengthScale); }
             // Length sliders and these placement sliders change the geometry.
             bool geometry = length || slider.label == "Tuning · Hz" ||
                 slider.label == "Open area · %" || slider.label ==
@@ -425,8 +421,10 @@ namespace SubwooferPhysics.UnityDemo
             _prepareSliderRange[slider] = () =>
             {
                 _project.Enclosure.NormalizeFootRemovalForModel();
-                if (!FootMaterialFloor)
-                    _project.Enclosure.RecenterLowerBlockCutouts();
+                // The boundary search tries candidates on this snapshot until the ranges are
+                // invalidated again.
+                _projectJson = _project.ToJson();
+                _preparedSliderRevision = _sliderRangeRevision;
             };
             slider.RegisterCallback<PointerDownEvent>(evt =>
             {
@@ -446,10 +444,15 @@ namespace SubwooferPhysics.UnityDemo
                     evt.StopPropagation();
             }, TrickleDown.TrickleDown);
             slider.RegisterCallback<PointerUpEvent>(evt =>
-                slider.UnregisterCallback<PointerMoveEvent>(ScheduleSliderMove),
-                TrickleDown.TrickleDown);
+            {
+                slider.UnregisterCallback<PointerMoveEvent>(ScheduleSliderMove);
+                schedule?.Release();
+            }, TrickleDown.TrickleDown);
             slider.RegisterCallback<PointerCaptureOutEvent>(_ =>
-                slider.UnregisterCallback<PointerMoveEvent>(ScheduleSliderMove));
+            {
+                slider.UnregisterCallback<PointerMoveEvent>(ScheduleSliderMove);
+                schedule?.Release();
+            });
             // Keyboard/scroll support: ownership begins at the edit boundary,
             // before the value-changed application resolves the final limit.
             slider.RegisterCallback<FocusInEvent>(_ => _sliderRangeOwner = slider);
@@ -470,13 +473,16 @@ namespace SubwooferPhysics.UnityDemo
                 updating = true;
                 _sliderRangeOwner = slider;
                 float current = evt.newValue;
-                // The new value is passed as current and the previous value as target. The result
-                // is written back without notification, so the correction raises no further change
-                // event.
-                float accepted =
-                    FindSliderBoundary(current, evt.previousValue,
+                // A new value that fits is taken with one check. Otherwise the previous, known-good
+                // value is passed as current and the new value as target. The result is written
+                // back without notification, so the correction raises no further change event. A
+                // drag stops at the boundary; any other edit is applied whole, and its commit
+                // refuses it when it does not fit.
+                float accepted = SliderCandidateFits(_projectJson, setter, current) ? current :
+                    FindSliderBoundary(evt.previousValue, current,
                         _projectJson, setter);
                 slider.SetValueWithoutNotify(accepted);
+                Change(() => setter(_sliderDragActive ? accepted : current));
                 updating = false;
             });
         }

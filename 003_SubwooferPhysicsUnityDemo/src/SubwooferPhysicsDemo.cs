@@ -323,6 +323,73 @@ namespace SubwooferPhysics.UnityDemo
             EffectiveEdition == ZennoRoEdition.Basic && _project.Enclosure.PortShape == "aero" ? 3 : 2;
 
         /// <summary>
+        /// Builds the interface on its panel: header and workspace, the 3D view with its callbacks,
+        /// the studio passes, the first calculation, then the project workflow and the accounts.
+        /// On mobile the desktop passes return at once and the mobile layout comes before the
+        /// project workflow.
+        /// </summary>
+        private void Start()
+        {
+            _panelSettings = ScriptableObject.CreateInstance<PanelSettings>();
+            _panelSettings.scaleMode = PanelScaleMode.ScaleWithScreenSize;
+            _panelSettings.referenceResolution = new Vector2Int(1440, 900);
+            var document = gameObject.AddComponent<UIDocument>();
+            document.panelSettings = _panelSettings;
+            _appRoot = document.rootVisualElement;
+            _appRoot.style.flexGrow = 1;
+
+            var header = new VisualElement();
+            header.AddToClassList("header");
+            header.Add(new Image { name = "zennoro-logo" });
+            _projectName = new TextField("Project") { value = _project.ProjectName, isDelayed = true };
+            _projectName.RegisterValueChangedCallback(evt => Change(() => _project.ProjectName = evt.newValue));
+            header.Add(_projectName);
+            var actions = new VisualElement();
+            actions.AddToClassList("header-actions");
+            actions.Add(ActionButton("New", ResetProject, "quiet-button"));
+            actions.Add(ActionButton("Open", LoadProject, "quiet-button"));
+            actions.Add(ActionButton("Save", SaveProject, "quiet-button"));
+            actions.Add(ActionButton("Export CSV", ExportResults, "quiet-button"));
+            actions.Add(ActionButton("Cut List", () => _appRoot.Q<ScrollView>(null, "insights-panel").ScrollTo(_cutList), "quiet-button"));
+            actions.Add(ActionButton("Editions", ShowUpgradeOptions, "quiet-button"));
+            header.Add(actions);
+            _appRoot.Add(header);
+            var workspace = new VisualElement();
+            workspace.AddToClassList("workspace");
+            workspace.Add(BuildInputPanel());
+            workspace.Add(BuildResultsPanel());
+            workspace.Add(BuildInsightsPanel());
+            _appRoot.Add(workspace);
+
+            _viewport = new GameObject("Enclosure viewport").AddComponent<EnclosureViewport3D>();
+            _viewport.Initialize(_viewportImage, OnPlacementChanged, (driver, index) =>
+            {
+                if (driver) _project.SelectedDriver = index; else _project.SelectedPort = index;
+                BindMountFace();
+            });
+            _viewport.BraceSelected = SelectEditableBrace;
+            _viewport.EdgeSelected = SelectEditableEdge;
+            _viewport.PlacementRejected = NotifyViewport;
+            // A drag writes into the project as it goes; its release ends the session and
+            // recalculates, which records the undo step.
+            _viewport.PlacementFinished = () => { _dragSession = null; Recalculate(false); };
+
+            ConfigureZennoRo();
+            ConfigureStudioInterface();
+            InitializeConceptInterface();
+            InitializeAutoDesignToolbar();
+            BindFromProject();
+            Recalculate(false);
+            if (MobileExperience.Enabled) InitializeMobile();
+            InitializeProjectWorkflow();
+            InitializeAccounts();
+            ConfigureStudioAccountBar();
+            ShowStartupBrand();
+            gameObject.AddComponent<DeepGridBackground>().Initialize(_appRoot);
+            _initialized = true;
+        }
+
+        /// <summary>
         /// Wraps the existing UI in a licensed workspace, adds the account bar, applies the edition
         /// gates, and starts a saved-credential login when possible.
         /// </summary>

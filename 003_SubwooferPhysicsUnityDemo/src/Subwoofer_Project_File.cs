@@ -151,6 +151,20 @@ namespace SubwooferPhysics.UnityDemo
         public float FrequencyHz = 35f;
         public float Q = 1f;
         public float GainDb;
+
+        private static readonly string[] Kinds = { "peaking-eq", "low-shelf", "high-shelf" };
+        private static readonly string[] Types = { "Peaking EQ", "Low shelf", "High shelf" };
+
+        /// <summary>
+        /// Kind as the EQ band dropdown names it: "Peaking EQ", "Low shelf" or "High shelf". A
+        /// property, so saved files keep only Kind. A name outside the list passes through
+        /// unchanged, and ToDto then rejects it as an unknown EQ filter type.
+        /// </summary>
+        public string Type
+        {
+            get { int index = Array.IndexOf(Kinds, Kind); return index < 0 ? Kind : Types[index]; }
+            set { int index = Array.IndexOf(Types, value); Kind = index < 0 ? value : Kinds[index]; }
+        }
     }
 
     /// <summary>
