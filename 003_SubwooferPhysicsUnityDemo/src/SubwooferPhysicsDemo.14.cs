@@ -18,7 +18,7 @@ namespace SubwooferPhysics.UnityDemo
     {
         /// <summary>
         /// Children are added top to bottom: toolbar, metric cards, viewport, frequency inspector,
-        /// then the three graphs.
+        /// the three graphs, then the design comparison.
         /// </summary>
         private VisualElement BuildResultsPanel()
         {
@@ -52,6 +52,7 @@ namespace SubwooferPhysics.UnityDemo
             _impedancePlot = GraphCard(graphs, "INPUT IMPEDANCE", "|Z|");
             _excursionPlot = GraphCard(graphs, "CONE EXCURSION", "peak");
             results.Add(graphs);
+            results.Add(BuildComparisonControls());
             return results;
         }
 
@@ -120,6 +121,8 @@ namespace SubwooferPhysics.UnityDemo
             }
             navigationCommands.Add(ActionButton("Camera reset",
                 () => _viewport.ResetCamera(), "tool-button"));
+            card.Add(viewCommands);
+            card.Add(navigationCommands);
             _viewportImage = new Image();
             _viewportImage.AddToClassList("viewport-image");
             card.Add(_viewportImage);

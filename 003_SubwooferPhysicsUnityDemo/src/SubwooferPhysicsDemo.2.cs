@@ -24,13 +24,13 @@ public sealed partial class SubwooferPhysicsDemo : MonoBehaviour {
         _invertedDriver.SetEnabled(pro);
         _flareRadius.SetEnabled(pro&&_project.Enclosure.PortShape=="aero");
         _flareRadius.label="Flare radius · PRO · "+(_project.DisplayUnits=="Imperial"?"in":"cm");
-        var modelFoldout=_modelDrawer.Query<Foldout>().ToList().FirstOrDefault(f=>f.text=="Finish color / tint");if(modelFoldout!=null)modelFoldout.SetEnabled(pro);var drivers=new List<string>(DriverPresets.DesignNames.Take(pro?DriverPresets.DesignNames.Length:3));_driverPreset.choices=drivers;_driverPreset.SetValueWithoutNotify(DriverPresets.DesignName(_project.Driver.VisualModel));
+        var modelFoldout=_modelDrawer?.Query<Foldout>().ToList().FirstOrDefault(f=>f.text=="Finish color / tint");if(modelFoldout!=null)modelFoldout.SetEnabled(pro);var drivers=new List<string>(DriverPresets.DesignNames.Take(pro?DriverPresets.DesignNames.Length:3));_driverPreset.choices=drivers;_driverPreset.SetValueWithoutNotify(DriverPresets.DesignName(_project.Driver.VisualModel));
         _newBraceType.choices=pro?new List<string>{"Window","Cross window","Open window","Rod"}:new List<string>{"Window"};
         _newBraceOrientation.choices=pro?new List<string>(BraceGeometry.Orientations):new List<string>{"Transverse"};
         // Each choice list shrinks to one entry below Pro, so the value is reset to stay inside
         // it.
         if(!pro){_newBraceType.SetValueWithoutNotify("Window");_newBraceOrientation.SetValueWithoutNotify("Transverse");}
-        foreach(var button in _modelDrawer.Query<Button>().ToList().Where(b=>b.text=="Rotate 90°"))button.SetEnabled(pro);_newBraceOrientation.SetEnabled(pro);if(_editingBrace>=0)BindBraceChoices();
+        if(_modelDrawer!=null)foreach(var button in _modelDrawer.Query<Button>().ToList().Where(b=>b.text=="Rotate 90°"))button.SetEnabled(pro);_newBraceOrientation.SetEnabled(pro);if(_editingBrace>=0)BindBraceChoices();
         _seriesDrivers.label=pro?"Drivers in series":"Drivers in series · max 2 total";_parallelBranches.label=pro?"Parallel branches":"Parallel branches · max 2 total";_portCount.label="Port count · max "+MaximumPortCount;
         // A pending Pro-only brace is cancelled rather than left placeable after a downgrade.
         if(!pro&&_braceCandidate!=null&&EditionPolicy.Required(_braceCandidate)==ZennoRoEdition.Pro)CancelNewBrace();

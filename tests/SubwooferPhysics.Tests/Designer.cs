@@ -1,0 +1,70 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using SubwooferPhysics.UnityDemo;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SubwooferPhysics.Tests;
+
+/// <summary>
+/// Starts the designer the way the player does (one GameObject carrying SubwooferPhysicsDemo, then
+/// the player loop) with its data folder in a fresh temporary directory, and reads its UI tree.
+/// </summary>
+public sealed class Designer : IDisposable
+{
+    public readonly string DataDirectory = Directory.CreateTempSubdirectory("designer-").FullName;
+    public SubwooferPhysicsDemo App { get; private set; }
+    /// <summary>Every error and exception the player logged.</summary>
+    public readonly System.Collections.Generic.List<string> Errors = new();
+
+    /// <param name="arguments">The player's command line after the program name, e.g. "-mobilePreview".</param>
+    public Designer(params string[] arguments)
+    {
+        // The app reads its flags from Environment.GetCommandLineArgs(), which a test host cannot
+        // pass; the runtime keeps them in one static field.
+        CommandLine.SetValue(null, new[] { "SubwooferPhysicsPlayer" }.Concat(arguments).ToArray());
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataDirectory);
+        Application.logMessageReceived += (message, stack, type) => { if (type is LogType.Error or LogType.Exception) Errors.Add(message + "\n" + stack); };
+        StandInPlayer.Boot(() => App = new GameObject("Subwoofer Physics").AddComponent<SubwooferPhysicsDemo>());
+        Frames(3);
+    }
+
+    static readonly FieldInfo CommandLine = typeof(Environment).GetField("s_commandLineArgs", BindingFlags.Static | BindingFlags.NonPublic);
+    static readonly string[] HostCommandLine = Environment.GetCommandLineArgs();
+
+    public VisualElement Root => Field<VisualElement>("_appRoot");
+
+    public T Field<T>(string name) => (T)typeof(SubwooferPhysicsDemo).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(App);
+
+    public void Frames(int count, float seconds = 1f / 60f)
+    {
+        for (int i = 0; i < count; i++) StandInPlayer.Frame(seconds);
+    }
+
+    /// <summary>Lets a pending edit pass its one-second settle time.</summary>
+    public void Settle() => Frames(3, 0.6f);
+
+    public Button Button(string text) => Root.Query<Button>().ToList().First(b => b.text == text);
+
+    public void Click(VisualElement element)
+    {
+        using var click = ClickEvent.GetPooled();
+        click.target = element;
+        element.SendEvent(click);
+        Frames(1);
+    }
+
+    public string Text(string className) => Root.Q<Label>(null, className).text;
+
+    public void Dispose()
+    {
+        StandInPlayer.Shutdown();
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+        CommandLine.SetValue(null, HostCommandLine);
+    }
+}
