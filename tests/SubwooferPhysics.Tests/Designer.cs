@@ -59,6 +59,21 @@ public sealed class Designer : IDisposable
         Frames(1);
     }
 
+    /// <summary>The user's way past the account dialog without an account: "Continue with Free".</summary>
+    public void ContinueWithFree()
+    {
+        Frames(3, 3f);
+        Click(Button("Continue with Free"));
+    }
+
+    /// <summary>A Free user's design: Continue with Free, then "New" in the header (the default design uses Pro DSP).</summary>
+    public void NewFreeDesign()
+    {
+        ContinueWithFree();
+        Click(Button("New"));
+        Settle();
+    }
+
     public string Text(string className) => Root.Q<Label>(null, className).text;
 
     public void Dispose()

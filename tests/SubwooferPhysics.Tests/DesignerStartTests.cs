@@ -36,4 +36,16 @@ public class DesignerStartTests
         Assert.NotNull(designer.Root.Q("mobile-nav"));
         Assert.Matches(@"^\d+\.\d dB$", designer.Root.Q(null, "metric-row").Q<Label>(null, "metric-value").text);
     }
+
+    [Fact]
+    public void AFreeUserGetsAnEditableDesignFromNew()
+    {
+        using var designer = new Designer();
+        Assert.False(designer.Field<VisualElement>("_licensedWorkspace").enabledSelf);
+
+        designer.NewFreeDesign();
+
+        Assert.True(designer.Field<VisualElement>("_licensedWorkspace").enabledSelf);
+        Assert.StartsWith("FREE", designer.Field<Label>("_accountStatus").text);
+    }
 }
