@@ -109,8 +109,8 @@ namespace SubwooferPhysics.UnityDemo
 
         /// <summary>
         /// Radius of the recess at depth z behind the face: a quarter circle of radius lip rounds
-        /// the mouth from radius + lip at the face (z = 0, where the profile meets the face at a
-        /// right angle) to radius at z = lip, and the bore stays at radius below that. Depths
+        /// the mouth from radius + lip at the face (z = 0, where the profile runs along the face)
+        /// to radius at z = lip, and the bore stays at radius below that. Depths
         /// outside the face keep the mouth radius. With radius 0.1 and lip 0.002, z = 0.001 gives
         /// 0.10027.
         /// </summary>

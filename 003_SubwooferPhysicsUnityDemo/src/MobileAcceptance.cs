@@ -49,6 +49,6 @@ public sealed class MobileAcceptance:MonoBehaviour{
 
 public static class MobileExperience{
  /// <summary>
- /// True on mobile platforms or when "-mobilePreview" is passed.
+ /// True on mobile platforms or when "-mobilePreview", "-mobilePhone" or "-mobileTablet" is passed.
  /// </summary>
- public static bool Enabled=>Application.isMobilePlatform||System.Linq.Enumerable.Contains(System.Environment.GetCommandLineArgs(),"-mobilePreview");}}
+ public static bool Enabled=>Application.isMobilePlatform||System.Linq.Enumerable.Any(System.Environment.GetCommandLineArgs(),a=>a is "-mobilePreview" or "-mobilePhone" or "-mobileTablet");}}

@@ -746,7 +746,8 @@ namespace SubwooferPhysics.UnityDemo
             // Positions are stored normalised to the half extents. For example, X=0.1 on a 0.5 m
             // face gives 0.4.
             PlacementData d=new PlacementData{Face=o.Face,Inverted=o.Inverted,X=(float)(o.X/(f.Width/2)),Y=(float)(o.Y/(f.Height/2))};
-            if(o.Driver) p.DriverPlacements[o.Index]=d; else p.PortPlacements[o.Index]=d;
+            // A slot has one placement, so a dual-side slot's second branch has none to write.
+            if(o.Driver) p.DriverPlacements[o.Index]=d; else if(o.Index<p.PortPlacements.Length) p.PortPlacements[o.Index]=d;
         }
         public static bool TryBrace(SubwooferProjectFile p,int index,double depthMeter,bool commit)
         { return new DragSession(p).TryBrace(index,depthMeter,commit); }

@@ -109,7 +109,7 @@ namespace SubwooferPhysics.UnityDemo
                     if (save)
                         SaveCurrentProject(fullPath);
                     else
-                        RequestProjectSwitch(() => LoadProjectAt(fullPath, true));
+                        RequestProjectSwitch(() => LoadProjectAt(fullPath, false));
                     dialog.RemoveFromHierarchy();
                     // SaveCurrentProject reports failure through _projectSaveError instead of
                     // throwing. The continuation runs only after a successful save.
@@ -136,9 +136,13 @@ namespace SubwooferPhysics.UnityDemo
                         string target = item;
                         list.Add(new Button(() => directory.value = target) { text = "Folder: " + Path.GetFileName(target) });
                     }
-                    // If the folder field holds a file path, offer that file's name.
+                    // The folder's project files, each button named as its file, fill in the file name.
+                    if (Directory.Exists(current))
+                        foreach (var file in Directory.GetFiles(current, "*.json").Select(Path.GetFileName).OrderBy(name => name, StringComparer.OrdinalIgnoreCase))
+                            list.Add(new Button(() => filename.value = file) { text = file });
+                    // If the folder field holds a file path, offer that file's name and its folder.
                     if (File.Exists(current))
-                        list.Add(new Button(() => filename.SetValueWithoutNotify(Path.GetFileName(current))) { text = "Use " + Path.GetFileName(current) });
+                        list.Add(new Button(() => { filename.SetValueWithoutNotify(Path.GetFileName(current)); directory.value = Path.GetDirectoryName(current); }) { text = "Use " + Path.GetFileName(current) });
                     message.text = found.Count == 0 ? "No other subdirectories." : "Choose a subfolder or navigate up.";
                 }
                 catch (Exception ex)

@@ -412,6 +412,8 @@ namespace SubwooferPhysics.UnityDemo
 
             Foldout driverFoldout = new Foldout { text = "Driver and T/S parameters", value = false };
             driverFoldout.AddToClassList("data-foldout");
+            driverFoldout.Add(_manufacturer);
+            driverFoldout.Add(_model);
             driverFoldout.Add(_databaseControls);
             driverFoldout.Add(new Label("Re, Le and BL: all coils in series. Geometry is an adjustable generic model.") { style = { whiteSpace = WhiteSpace.Normal } });
             AddDriverFields(driverFoldout);

@@ -177,6 +177,8 @@ namespace SubwooferPhysics.UnityDemo
             _diagnosticBadge = new Label("Not calculated yet");
             _diagnosticBadge.AddToClassList("diagnostic-badge");
             _diagnosticList = new VisualElement();
+            panel.Add(_diagnosticBadge);
+            panel.Add(_diagnosticList);
             panel.Add(SectionTitle("CUT LIST · CONCEPT"));
             _cutList = new VisualElement();
             _cutList.AddToClassList("cut-list");
@@ -279,7 +281,7 @@ namespace SubwooferPhysics.UnityDemo
                 CancelNewBrace();
             }
             // The flag stays set while every control below gets its value; it is cleared before
-            // BindConceptInterface and BindDesignImprovements run.
+            // BindConceptInterface, BindDesignImprovements and BindAutoDesignToolbar run.
             _binding = true;
             _sliderBindingFrame = Time.frameCount;
             // Every bind overwrites the corner selection with 15, so a selection stored in the
@@ -436,6 +438,7 @@ namespace SubwooferPhysics.UnityDemo
             _binding = false;
             BindConceptInterface();
             BindDesignImprovements();
+            BindAutoDesignToolbar();
         }
     }
 }

@@ -209,7 +209,6 @@ namespace SubwooferPhysics.UnityDemo
             }
             BindFromProject();
             Recalculate();
-            UpdateSaveState();
         }
 
         /// <summary>

@@ -445,12 +445,12 @@ namespace SubwooferPhysics.UnityDemo
             }, TrickleDown.TrickleDown);
             slider.RegisterCallback<PointerUpEvent>(evt =>
             {
-                slider.UnregisterCallback<PointerMoveEvent>(ScheduleSliderMove);
+                slider.UnregisterCallback<PointerMoveEvent>(ScheduleSliderMove, TrickleDown.TrickleDown);
                 schedule?.Release();
             }, TrickleDown.TrickleDown);
             slider.RegisterCallback<PointerCaptureOutEvent>(_ =>
             {
-                slider.UnregisterCallback<PointerMoveEvent>(ScheduleSliderMove);
+                slider.UnregisterCallback<PointerMoveEvent>(ScheduleSliderMove, TrickleDown.TrickleDown);
                 schedule?.Release();
             });
             // Keyboard/scroll support: ownership begins at the edit boundary,
@@ -473,12 +473,11 @@ namespace SubwooferPhysics.UnityDemo
                 updating = true;
                 _sliderRangeOwner = slider;
                 float current = evt.newValue;
-                // A new value that fits is taken with one check. Otherwise the previous, known-good
-                // value is passed as current and the new value as target. The result is written
-                // back without notification, so the correction raises no further change event. A
-                // drag stops at the boundary; any other edit is applied whole, and its commit
-                // refuses it when it does not fit.
-                float accepted = SliderCandidateFits(_projectJson, setter, current) ? current :
+                // The previous, known-good value is passed as current and the new value as target.
+                // The result is written back without notification, so the correction raises no
+                // further change event. A drag stops at the boundary; any other edit is applied
+                // whole, and its commit refuses it when it does not fit.
+                float accepted =
                     FindSliderBoundary(evt.previousValue, current,
                         _projectJson, setter);
                 slider.SetValueWithoutNotify(accepted);

@@ -191,6 +191,8 @@ static IEnumerable<DriverDatabaseRecord> ParseDatabaseCsv(string text)
     ?""
     :" Cabinet displacement is not supplied by this source; using "+_importDisplacement.value.ToString("0.###")+" L as an editable estimate.";
    candidate.Driver.ImportNotes+=imperfectionNotice;
+   // A driver the edition does not cover is refused here with the edition's message.
+   ValidateProjectAccess(candidate);
    // This runs the candidate through the physics model first. An exception here stops the apply
    // before the project is swapped.
    _physics.Simulate(candidate.ToDto(384));
