@@ -17,6 +17,9 @@ namespace SubwooferPhysics.UnityDemo
         {
             if (!UnityEngine.Debug.isDebugBuild) throw new InvalidOperationException("Development verification only.");
             Require(!SignedIn && !_licensedWorkspace.enabledSelf, "Startup must require sign-in.");
+            // The sign-in fields exist only while the account dialog is open; a development build
+            // starts without it.
+            ShowAccountDialog();
             // Two frames let the UI lay out before the first capture.
             var target = PrepareZennoRoCapture(); yield return null; yield return null;
             StudioAcceptance.Capture(target, directory, "01-sign-in");

@@ -276,6 +276,8 @@ AddBrace("Window");
 
         public IEnumerator SignInForBracingVerification27()
         {
+            // The sign-in fields exist only while the account dialog is open.
+            if (!SignedIn) ShowAccountDialog();
             _loginEmail.value = Environment.GetEnvironmentVariable("ZENNORO_STUDIO_TEST_EMAIL");
             _loginPassword.value = Environment.GetEnvironmentVariable("ZENNORO_STUDIO_TEST_PASSWORD");
             SubmitAccount(false);
