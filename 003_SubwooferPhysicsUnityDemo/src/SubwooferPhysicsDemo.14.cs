@@ -18,7 +18,8 @@ namespace SubwooferPhysics.UnityDemo
     {
         /// <summary>
         /// Children are added top to bottom: toolbar, metric cards, viewport, frequency inspector,
-        /// the three graphs, then the design comparison.
+        /// then the three graphs; the design comparison only on mobile, whose analysis page
+        /// shows it (on the desktop it stays hidden in this version).
         /// </summary>
         private VisualElement BuildResultsPanel()
         {
@@ -52,7 +53,7 @@ namespace SubwooferPhysics.UnityDemo
             _impedancePlot = GraphCard(graphs, "INPUT IMPEDANCE", "|Z|");
             _excursionPlot = GraphCard(graphs, "CONE EXCURSION", "peak");
             results.Add(graphs);
-            results.Add(BuildComparisonControls());
+            if (MobileExperience.Enabled) results.Add(BuildComparisonControls());
             return results;
         }
 

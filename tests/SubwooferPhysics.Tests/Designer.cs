@@ -23,14 +23,26 @@ public sealed class Designer : IDisposable
     public readonly System.Collections.Generic.List<string> Errors = new();
 
     /// <param name="arguments">The player's command line after the program name, e.g. "-mobilePreview".</param>
-    public Designer(params string[] arguments)
+    public Designer(params string[] arguments) : this(null, arguments) { }
+
+    /// <summary>
+    /// The test's own call marks the session signed in with <paramref name="edition"/> before the first frame,
+    /// as a signed-in session holds it (token, lease, edition, next refresh); nothing in the product grants one.
+    /// </summary>
+    public Designer(ZennoRoEdition edition, params string[] arguments) : this((ZennoRoEdition?)edition, arguments) { }
+
+    private Designer(ZennoRoEdition? edition, string[] arguments)
     {
         // The app reads its flags from Environment.GetCommandLineArgs(), which a test host cannot
         // pass; the runtime keeps them in one static field.
         CommandLine.SetValue(null, new[] { "SubwooferPhysicsPlayer" }.Concat(arguments).ToArray());
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataDirectory);
         Application.logMessageReceived += (message, stack, type) => { if (type is LogType.Error or LogType.Exception) Errors.Add(message + "\n" + stack); };
-        StandInPlayer.Boot(() => App = new GameObject("Subwoofer Physics").AddComponent<SubwooferPhysicsDemo>());
+        StandInPlayer.Boot(() =>
+        {
+            App = new GameObject("Subwoofer Physics").AddComponent<SubwooferPhysicsDemo>();
+            if (edition is ZennoRoEdition signedIn) SignIn(signedIn);
+        });
         Frames(3);
     }
 
@@ -38,6 +50,13 @@ public sealed class Designer : IDisposable
     static readonly string[] HostCommandLine = Environment.GetCommandLineArgs();
 
     public VisualElement Root => Field<VisualElement>("_appRoot");
+
+    private void SignIn(ZennoRoEdition edition)
+    {
+        double leaseUntil = Time.realtimeSinceStartupAsDouble + 3600;
+        foreach (var (name, value) in new (string, object)[] { ("_accountToken", "test session"), ("_leaseUntil", leaseUntil), ("_edition", edition), ("_nextAccountRefresh", leaseUntil) })
+            typeof(SubwooferPhysicsDemo).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(App, value);
+    }
 
     public T Field<T>(string name) => (T)typeof(SubwooferPhysicsDemo).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(App);
 

@@ -1,6 +1,6 @@
 using System.IO;
+using SubwooferPhysics.UnityDemo;
 using UnityEngine;
-using UnityEngine.UIElements;
 using Xunit;
 
 namespace SubwooferPhysics.Tests;
@@ -9,22 +9,19 @@ namespace SubwooferPhysics.Tests;
 public class SelfCheckTests
 {
     /// <summary>
-    /// -verifyWorkflow in a development build (Free without the account dialog) saves its project, but its
-    /// design is the default one with a Pro DSP filter: the edition gate refuses the pending edit, so the
-    /// run's own check stops it with exit code 1 and no PASS.txt.
+    /// -verifyWorkflow on a Pro session (the test's own call signs it in): the run saves its project, goes
+    /// through undo/redo, recovery, backup, the hidden comparison and the report, writes PASS.txt and quits 0.
     /// </summary>
     [Fact]
-    public void TheWorkflowRunStopsWhereTheEditionGateRefusesItsEdit()
+    public void TheWorkflowRunPassesAndQuitsWithZero()
     {
         string output = Path.Combine(Directory.CreateTempSubdirectory("verify-workflow-").FullName, "out");
-        using var designer = new Designer("-verifyWorkflow", output, "-development");
+        using var designer = new Designer(ZennoRoEdition.Pro, "-verifyWorkflow", output);
         for (int frame = 0; frame < 600 && !StandInPlayer.HasQuit; frame++) designer.Frames(1);
 
-        Assert.True(StandInPlayer.HasQuit);
-        Assert.Equal(1, StandInPlayer.ExitCode);
-        Assert.Contains(designer.Errors, e => e.StartsWith("InvalidOperationException: Save did not flush pending settings."));
-        Assert.StartsWith("Sign in to use Basic / Pro.", designer.Field<Label>("_viewportNotice").text);
+        Assert.True(StandInPlayer.HasQuit, string.Join("\n", designer.Errors));
+        Assert.True(StandInPlayer.ExitCode == 0, string.Join("\n", designer.Errors));
+        Assert.True(File.Exists(Path.Combine(output, "PASS.txt")));
         Assert.True(File.Exists(Path.Combine(output, "project.json")));
-        Assert.False(File.Exists(Path.Combine(output, "PASS.txt")));
     }
 }
