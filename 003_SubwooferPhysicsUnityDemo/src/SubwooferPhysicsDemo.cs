@@ -325,8 +325,8 @@ namespace SubwooferPhysics.UnityDemo
         /// <summary>
         /// Builds the interface on its panel: header and workspace, the 3D view with its callbacks,
         /// the studio passes, the first calculation, then the project workflow and the accounts.
-        /// On mobile the desktop passes return at once and the mobile layout comes before the
-        /// project workflow.
+        /// On mobile the desktop passes return at once and the mobile layout comes after the
+        /// accounts, so its page navigation stays outside the licensed workspace.
         /// </summary>
         private void Start()
         {
@@ -380,10 +380,10 @@ namespace SubwooferPhysics.UnityDemo
             InitializeAutoDesignToolbar();
             BindFromProject();
             Recalculate(false);
-            if (MobileExperience.Enabled) InitializeMobile();
             InitializeProjectWorkflow();
             InitializeAccounts();
             ConfigureStudioAccountBar();
+            if (MobileExperience.Enabled) InitializeMobile();
             ShowStartupBrand();
             gameObject.AddComponent<DeepGridBackground>().Initialize(_appRoot);
             _initialized = true;

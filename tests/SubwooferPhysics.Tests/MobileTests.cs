@@ -65,6 +65,23 @@ public class MobileTests
         Assert.DoesNotContain(designer.Root.Query<Button>().ToList(), b => b.text.StartsWith("Open · "));
     }
 
+    /// <summary>The default design needs Pro, so a Free user's workspace is view-only; the page navigation still works.</summary>
+    [Fact]
+    public void AViewOnlyDesignKeepsThePageNavigationUsable()
+    {
+        using var designer = new Designer("-mobilePhone");
+        designer.ContinueWithFree();
+        var root = designer.Root;
+        Assert.False(designer.Field<VisualElement>("_licensedWorkspace").enabledSelf);
+
+        designer.Click(designer.Button("Projects"));
+        Assert.Equal(DisplayStyle.Flex, root.Q(null, "mobile-files").style.display.value);
+        designer.Click(designer.Button("Results"));
+        Assert.Equal(DisplayStyle.Flex, root.Q(null, "mobile-analysis").style.display.value);
+        Assert.Equal(DisplayStyle.None, root.Q(null, "mobile-files").style.display.value);
+        Assert.True(designer.Errors.Count == 0, string.Join("\n", designer.Errors));
+    }
+
     /// <summary>
     /// A Free user's editable design on a phone: the default design needs Pro, so the whole workspace
     /// is view-only until "New sealed project" in the account bar (the header's "New" is hidden on mobile).
