@@ -307,11 +307,23 @@ namespace SubwooferPhysics.UnityDemo
             try
             {
                 if (_result == null) throw new InvalidOperationException("Calculate a valid design before exporting.");
-                var path = MobileExperience.Enabled ? _activeProjectPath : _filePath.value;
-                if (string.IsNullOrWhiteSpace(path)) path = ProjectStorage.DefaultPath;
                 // The report is titled from the saved project's file name, or gets null when the
                 // project has never been saved.
-                var output = WriteConstructionReport(_project, string.IsNullOrWhiteSpace(_activeProjectPath) ? null : Path.GetFileNameWithoutExtension(_activeProjectPath), path);
+                var report = ConstructionReport.Create(_project, string.IsNullOrWhiteSpace(_activeProjectPath) ? null : Path.GetFileNameWithoutExtension(_activeProjectPath));
+                var path = MobileExperience.Enabled ? _activeProjectPath : _filePath.value;
+                if (string.IsNullOrWhiteSpace(path)) path = ProjectStorage.DefaultPath;
+                // Only the last extension is replaced. For example, "car.sub" becomes
+                // "car.construction.html".
+                var output = Path.ChangeExtension(Path.GetFullPath(path), "construction.html");
+                // The folder is created in case the chosen or default path does not exist yet.
+                Directory.CreateDirectory(Path.GetDirectoryName(output));
+                // UTF8Encoding(false) writes the file without a byte-order mark.
+                File.WriteAllText(output, report, new System.Text.UTF8Encoding(false));
+                var plan = SheetCutPlan.Create(_project.Enclosure);
+                // ChangeExtension replaces ".html", so the sheets become
+                // "car.construction.sheet-1.svg", "car.construction.sheet-2.svg", and so on,
+                // numbered from 1.
+                for (var i = 0; i < plan.Sheets.Count; i++) File.WriteAllText(Path.ChangeExtension(output, "sheet-" + (i + 1) + ".svg"), SheetCutPlan.Svg(plan.Sheets[i], i + 1), new System.Text.UTF8Encoding(false));
                 // A browser is opened only on desktop. On mobile the file just stays in app
                 // storage.
                 if (!MobileExperience.Enabled) Application.OpenURL(new Uri(output).AbsoluteUri);
@@ -320,28 +332,6 @@ namespace SubwooferPhysics.UnityDemo
                 else NotifyViewport("Construction report saved: " + output + ". Open in a browser to print.");
             }
             catch (Exception exception) { RenderError("Report export failed: " + exception.Message); }
-        }
-
-        /// <summary>
-        /// The files behind ExportConstructionReport's edition check: the report beside the
-        /// project path and one SVG per sheet of the cut plan. Returns the report's path.
-        /// </summary>
-        private static string WriteConstructionReport(SubwooferProjectFile project, string projectName, string path)
-        {
-            var report = ConstructionReport.Create(project, projectName);
-            // Only the last extension is replaced. For example, "car.sub" becomes
-            // "car.construction.html".
-            var output = Path.ChangeExtension(Path.GetFullPath(path), "construction.html");
-            // The folder is created in case the chosen or default path does not exist yet.
-            Directory.CreateDirectory(Path.GetDirectoryName(output));
-            // UTF8Encoding(false) writes the file without a byte-order mark.
-            File.WriteAllText(output, report, new System.Text.UTF8Encoding(false));
-            var plan = SheetCutPlan.Create(project.Enclosure);
-            // ChangeExtension replaces ".html", so the sheets become
-            // "car.construction.sheet-1.svg", "car.construction.sheet-2.svg", and so on,
-            // numbered from 1.
-            for (var i = 0; i < plan.Sheets.Count; i++) File.WriteAllText(Path.ChangeExtension(output, "sheet-" + (i + 1) + ".svg"), SheetCutPlan.Svg(plan.Sheets[i], i + 1), new System.Text.UTF8Encoding(false));
-            return output;
         }
 
         private void RemoveDropdownHorizontalScroll()

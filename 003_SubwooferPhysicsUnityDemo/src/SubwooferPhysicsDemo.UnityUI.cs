@@ -96,20 +96,14 @@ public sealed partial class SubwooferPhysicsDemo:MonoBehaviour{
         try{
             // The CSV sits beside the project file with its extension replaced, for example
             // box.json → box.csv.
-            string path=Path.ChangeExtension(string.IsNullOrWhiteSpace(_filePath.value)?ProjectStorage.DefaultPath:_filePath.value,".csv");WriteResultsCsv(path,_result.Points);_projectPath.text="CSV: "+path;
+            string path=Path.ChangeExtension(string.IsNullOrWhiteSpace(_filePath.value)?ProjectStorage.DefaultPath:_filePath.value,".csv");var csv=new System.Text.StringBuilder("Frequency_Hz,SPL_dB,Phase_deg,Z_real_ohm,Z_imag_ohm,Cone_peak_m,Port_RMS_m_s,PR_peak_m,GroupDelay_s,Transfer_real_Pa_V,Transfer_imag_Pa_V\n");
+            // Values are written in the same order as the header columns. G17 with the invariant
+            // culture round-trips each double and always uses '.' as the decimal mark, so commas
+            // only ever separate columns. Port velocity is exported as RMS, not the peak shown on
+            // screen.
+            foreach(ResultPointDto point in _result.Points)csv.AppendLine(string.Join(",",new[]{point.FrequencyHz,point.SplDb,point.PhaseDegrees,point.ImpedanceRealOhm,point.ImpedanceImaginaryOhm,point.ConeExcursionPeakMeter,point.PortVelocityRmsMeterPerSecond,point.PassiveRadiatorExcursionPeakMeter,point.GroupDelaySecond,point.TransferRealPascalPerVolt,point.TransferImaginaryPascalPerVolt}.Select(v=>v.ToString("G17",System.Globalization.CultureInfo.InvariantCulture))));
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);File.WriteAllText(path,csv.ToString());_projectPath.text="CSV: "+path;
         }catch(Exception exception){RenderError(exception.Message);}
-    }
-    /// <summary>
-    /// The file behind ExportResults' edition check: a header row, then one row per response point.
-    /// </summary>
-    private static void WriteResultsCsv(string path,ResultPointDto[] points){
-        var csv=new System.Text.StringBuilder("Frequency_Hz,SPL_dB,Phase_deg,Z_real_ohm,Z_imag_ohm,Cone_peak_m,Port_RMS_m_s,PR_peak_m,GroupDelay_s,Transfer_real_Pa_V,Transfer_imag_Pa_V\n");
-        // Values are written in the same order as the header columns. G17 with the invariant
-        // culture round-trips each double and always uses '.' as the decimal mark, so commas
-        // only ever separate columns. Port velocity is exported as RMS, not the peak shown on
-        // screen.
-        foreach(ResultPointDto point in points)csv.AppendLine(string.Join(",",new[]{point.FrequencyHz,point.SplDb,point.PhaseDegrees,point.ImpedanceRealOhm,point.ImpedanceImaginaryOhm,point.ConeExcursionPeakMeter,point.PortVelocityRmsMeterPerSecond,point.PassiveRadiatorExcursionPeakMeter,point.GroupDelaySecond,point.TransferRealPascalPerVolt,point.TransferImaginaryPascalPerVolt}.Select(v=>v.ToString("G17",System.Globalization.CultureInfo.InvariantCulture))));
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);File.WriteAllText(path,csv.ToString());
     }
     private void Change(Action change){
         // _binding is set while fields are pushed from the project, so those writes are not taken

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using SubwooferPhysics.UnityAdapter;
+using SubwooferPhysics.Contracts;
 using SubwooferPhysics.UnityDemo;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -12,14 +12,11 @@ namespace SubwooferPhysics.Tests;
 
 /// <summary>
 /// Jobs A16 (build outputs), A17 (help) and A18 (interface scale). The CSV, the sheet cutting
-/// overview and the construction report are Pro features: they are tried behind the gate, on the
-/// code their controls reach, and through the UI only the Free user's edition message.
+/// overview and the construction report are Pro features: they are tried through their buttons
+/// behind the gate, and for the Free user the edition message.
 /// </summary>
 public class BuildOutputTests
 {
-    private static object Call(string method, params object[] arguments) =>
-        typeof(SubwooferPhysicsDemo).GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, arguments);
-
     [Fact]
     public void TheCutListOfTheDefaultDesignListsItsPanelsWithSizes()
     {
@@ -34,28 +31,37 @@ public class BuildOutputTests
         Assert.True(designer.Errors.Count == 0, string.Join("\n", designer.Errors));
     }
 
-    /// <summary>Behind the gate: the report names each panel, one SVG per sheet, one CSV row per response point.</summary>
+    /// <summary>
+    /// Behind the gate (the test's own call signs the session in as Pro), through the Build page's buttons:
+    /// the CSV has one row per response point and its largest SPL is the one the SPL metric shows; the
+    /// report beside the project path names each cut-list panel, with one SVG per sheet of the cut plan.
+    /// </summary>
     [Fact]
-    public void TheReportSheetsAndCsvOfTheDefaultDesignAreWritten()
+    public void TheBuildPageExportsTheCsvAndTheConstructionReport()
     {
+        using var designer = new Designer(ZennoRoEdition.Pro);
         var directory = Directory.CreateTempSubdirectory("build-").FullName;
-        var project = SubwooferProjectFile.CreateDefault();
-        Assert.True(PlacementRules.Arrange(project, out var error), error);
-        var points = new SubwooferPhysicsApi().Simulate(project.ToDto(384)).Points;
+        designer.Field<TextField>("_filePath").value = Path.Combine(directory, "box.json");
+        designer.Click(designer.Button("Build"));
+        var page = designer.Field<VisualElement>("_manufacturing");
+        Assert.Equal(DisplayStyle.Flex, page.style.display.value);
 
-        var report = (string)Call("WriteConstructionReport", project, null, Path.Combine(directory, "box.json"));
-        Call("WriteResultsCsv", Path.Combine(directory, "box.csv"), points);
+        designer.Click(page.Query<Button>().ToList().First(b => b.text == "Export CSV"));
+        designer.Click(page.Query<Button>().ToList().First(b => b.text == "Export printable construction report"));
 
-        Assert.Equal(Path.Combine(directory, "box.construction.html"), report);
-        var html = File.ReadAllText(report);
+        var points = designer.Field<SimulationResultDto>("_result").Points;
+        var csv = File.ReadAllLines(Path.Combine(directory, "box.csv"));
+        Assert.Equal(points.Length + 1, csv.Length);
+        Assert.StartsWith("Frequency_Hz,SPL_dB,", csv[0]);
+        var maxSpl = csv.Skip(1).Max(line => double.Parse(line.Split(',')[1], System.Globalization.CultureInfo.InvariantCulture));
+        Assert.Equal(maxSpl.ToString("F1") + " dB", designer.Field<Label>("_maxSpl").text);
+        var project = designer.Field<SubwooferProjectFile>("_project");
+        var html = File.ReadAllText(Path.Combine(directory, "box.construction.html"));
         Assert.All(project.Enclosure.CalculateCutList(), item => Assert.Contains("<td>" + System.Security.SecurityElement.Escape(item.Name) + "</td>", html));
         var sheets = SheetCutPlan.Create(project.Enclosure).Sheets.Count;
         Assert.Equal(sheets, Directory.GetFiles(directory, "box.construction.sheet-*.svg").Length);
         Assert.StartsWith("<svg", File.ReadAllText(Path.Combine(directory, $"box.construction.sheet-{sheets}.svg")));
-        var csv = File.ReadAllLines(Path.Combine(directory, "box.csv"));
-        Assert.Equal(points.Length + 1, csv.Length);
-        Assert.StartsWith("Frequency_Hz,SPL_dB,", csv[0]);
-        Assert.Equal(points.Select(p => p.SplDb), csv.Skip(1).Select(line => double.Parse(line.Split(',')[1], System.Globalization.CultureInfo.InvariantCulture)));
+        Assert.True(designer.Errors.Count == 0, string.Join("\n", designer.Errors));
     }
 
     /// <summary>
