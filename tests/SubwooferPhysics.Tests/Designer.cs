@@ -55,10 +55,12 @@ public sealed class Designer : IDisposable
     {
         double leaseUntil = Time.realtimeSinceStartupAsDouble + 3600;
         foreach (var (name, value) in new (string, object)[] { ("_accountToken", "test session"), ("_leaseUntil", leaseUntil), ("_edition", edition), ("_nextAccountRefresh", leaseUntil) })
-            typeof(SubwooferPhysicsDemo).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(App, value);
+            AppField(name).SetValue(App, value);
     }
 
-    public T Field<T>(string name) => (T)typeof(SubwooferPhysicsDemo).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(App);
+    private static FieldInfo AppField(string name) => typeof(SubwooferPhysicsDemo).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
+
+    public T Field<T>(string name) => (T)AppField(name).GetValue(App);
 
     public void Frames(int count, float seconds = 1f / 60f)
     {
