@@ -58,6 +58,7 @@ namespace SubwooferPhysics.UnityDemo
             _toggle.style.position = Position.Absolute;
             _toggle.style.right = 16f;
             _toggle.style.bottom = 3f;
+            root.Add(_toggle);
 
             // Stored as 1 for paused and 0 for running, and the value persists between sessions.
             IsPaused = PlayerPrefs.GetInt(PreferenceKey, 0) == 1;

@@ -23,6 +23,9 @@ public class DesignerStartTests
         Assert.Matches(@"^\d+\.\d Ω$", metrics[1]);
         Assert.StartsWith("LIVE · CORE", designer.Field<Label>("_status").text);
         Assert.NotEmpty(designer.Field<VisualElement>("_cutList").Children());
+        var toggle = root.Q<Button>("deep-grid-toggle");
+        designer.Click(toggle);
+        Assert.Equal("Resume background", toggle.text);
         Assert.True(designer.Errors.Count == 0, string.Join("\n", designer.Errors));
     }
 
