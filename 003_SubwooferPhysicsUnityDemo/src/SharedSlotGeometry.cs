@@ -64,9 +64,10 @@ namespace SubwooferPhysics.UnityDemo { public static class SharedSlotGeometry { 
   foreach(int sign in new[]{1,-1}){double front=e.FrontThicknessCentimeter/100,bend=BendZ(e);double edgeOffset=half+wall/2;var path=new List<SlotPoint>{new SlotPoint(sign*edgeOffset,front)};
    if(length<=bend)path.Add(new SlotPoint(sign*edgeOffset,length));else{
     // The bend moves forward by a quarter slot plus half a wall, so the wall's rear face meets the
-    // rear channels' front edge. The radius is capped so the arc cannot pass the mouth.
+    // rear channels' front edge. The radius is capped so the arc cannot pass the mouth, and a
+    // mouth that does not reach past the wall's own line adds no rear leg.
     double mouth=length-bend+RoundedReachBonus(e,length);bend-=half/2+wall/2;double bendRadius=Math.Min(EffectiveRadiusMeter(e,length),Math.Max(0,mouth-edgeOffset));
-    if(bendRadius<=.000001){path.Add(new SlotPoint(sign*edgeOffset,bend));path.Add(new SlotPoint(sign*mouth,bend));}else{double straight=bend-bendRadius;if(straight>front+1e-8)path.Add(new SlotPoint(sign*edgeOffset,straight));
+    if(bendRadius<=.000001){path.Add(new SlotPoint(sign*edgeOffset,bend));if(mouth>edgeOffset+1e-8)path.Add(new SlotPoint(sign*mouth,bend));}else{double straight=bend-bendRadius;if(straight>front+1e-8)path.Add(new SlotPoint(sign*edgeOffset,straight));
      double arcX=sign*(edgeOffset+bendRadius),arcZ=bend-bendRadius;for(int i=1;i<=CurveSegments;i++){double angle=i*Math.PI/(2*CurveSegments);path.Add(new SlotPoint(arcX-sign*bendRadius*Math.Cos(angle),arcZ+bendRadius*Math.Sin(angle)));}
      if(mouth>edgeOffset+bendRadius+1e-8)path.Add(new SlotPoint(sign*mouth,bend));}}
    walls.Add(Strip(path,-wall/2,wall/2));}return walls;}

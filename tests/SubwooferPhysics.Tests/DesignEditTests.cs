@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using SubwooferPhysics.Contracts;
 using SubwooferPhysics.UnityAdapter;
@@ -90,6 +91,17 @@ public class DesignEditTests
         d.Settle();
         Assert.Equal(30f, Project(d).Enclosure.TuningHz);
         Assert.True(d.Errors.Count == 0, string.Join("\n", d.Errors));
+    }
+
+    [Fact]
+    public void ACenterSlotJustPastItsBendKeepsItsWallsOutOfTheFrontChannel()
+    {
+        var e = SubwooferProjectFile.CreateDefault().Enclosure;
+        e.SlotLayout = "center";
+        e.SlotInnerRadiusCentimeter = 0;
+        double half = e.SlotWidthCentimeter / 200;
+        foreach (var wall in SharedSlotGeometry.RawWalls(e, SharedSlotGeometry.BendZ(e) + half / 2))
+            Assert.All(wall, p => Assert.True(Math.Abs(p.X) >= half - 1e-9, p.X + ", " + p.Z));
     }
 
     [Fact]
