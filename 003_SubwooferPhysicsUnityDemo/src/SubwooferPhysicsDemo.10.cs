@@ -89,7 +89,8 @@ namespace SubwooferPhysics.UnityDemo
                     // The resolved file must sit directly in the chosen folder. Names such as
                     // "..\x", "a/b" or a rooted path resolve elsewhere and are rejected. Windows
                     // compares case-insensitively.
-                    string fullFolder = Path.GetFullPath(folder);
+                    // A folder typed with a trailing separator names the same folder.
+                    string fullFolder = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder));
                     string fullPath = Path.GetFullPath(path);
                     if (!string.Equals(Path.GetDirectoryName(fullPath), fullFolder, RuntimePlatform.WindowsPlayer == Application.platform || RuntimePlatform.WindowsEditor == Application.platform ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal))
                         throw new InvalidOperationException("Choose a file name only; navigate folders above.");

@@ -87,7 +87,7 @@ public class ProjectFileTests
 
         Key(d, d.Root, KeyCode.S);
         Assert.Equal("Default.json", PickerField(d, "File name").value);
-        d.Click(PickerButton(d, "Folder: Designs"));
+        PickerField(d, "Folder").value = Path.Combine(ProjectStorage.DataDirectory, "Designs") + Path.DirectorySeparatorChar;
         PickerField(d, "File name").value = "Deep box";
         d.Click(PickerButton(d, "Save"));
         string path = Path.Combine(ProjectStorage.DataDirectory, "Designs", "Deep box.json");
