@@ -198,9 +198,11 @@ namespace SubwooferPhysics.UnityDemo
                     float d = Mathf.Abs(p[a]) - half[a] + c;
                     if (d > 1e-6f) { blend[a] = Mathf.Sign(p[a]) * d; clipped++; }
                 }
-                // A normal changes only when the vertex is past the inset on at least two axes and
-                // the blend direction is within about 37° (cosine 0.8) of the existing normal.
-                if (clipped >= 2 && Vector3.Dot(blend.normalized, normals[i]) > 0.8f)
+                // A normal changes only when the vertex is past the inset on at least two axes, the
+                // blend direction is within about 37° (cosine 0.8) of the existing normal and that
+                // normal is not a planar face's axis normal.
+                if (clipped >= 2 && Vector3.Dot(blend.normalized, normals[i]) > 0.8f &&
+                    Mathf.Max(Mathf.Abs(normals[i].x), Mathf.Abs(normals[i].y), Mathf.Abs(normals[i].z)) < 1f - 1e-5f)
                     normals[i] = blend.normalized;
             }
             mesh.normals = normals;

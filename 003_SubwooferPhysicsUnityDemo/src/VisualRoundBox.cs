@@ -47,9 +47,10 @@ namespace SubwooferPhysics.UnityDemo {
                     foreach (var point in new[] { face.Points[0], face.Points[i], face.Points[i+1] }) {
                         var p = new Vector3((float)point.X,(float)point.Y,(float)point.Z);
                         vertices.Add(p); triangles.Add(triangles.Count);
-                        // Flat faces retain their hard normal; points lying in the
-                        // rounded band of two or more axes get the radial normal
-                        // measured from the inner box.
+                        // Flat faces (an axis normal) retain their hard normal, also at
+                        // their corners, which sit just inside the neighbouring bands;
+                        // other points lying in the rounded band of two or more axes get
+                        // the radial normal measured from the inner box.
                         Vector3 radialNormal = Vector3.zero; int outside = 0;
                         // A coordinate more than 1e-6 beyond the inner box lies in that axis's
                         // rounded band. For example, half-extent .1, radius .002 and x = .1 give
@@ -58,7 +59,8 @@ namespace SubwooferPhysics.UnityDemo {
                             float coordinateRadius = Mathf.Abs(p[axis]) - (e[axis] - actualRadius);
                             if (coordinateRadius > 1e-6f) { radialNormal[axis] = Mathf.Sign(p[axis]) * coordinateRadius; outside++; }
                         }
-                        normals.Add(outside >= 2 ? radialNormal.normalized : new Vector3((float)face.Boundary.N.X,(float)face.Boundary.N.Y,(float)face.Boundary.N.Z));
+                        Vector3 hard = new Vector3((float)face.Boundary.N.X,(float)face.Boundary.N.Y,(float)face.Boundary.N.Z);
+                        normals.Add(outside >= 2 && Mathf.Max(Mathf.Abs(hard.x), Mathf.Abs(hard.y), Mathf.Abs(hard.z)) < 1f ? radialNormal.normalized : hard);
                     }
             // 32-bit indices, so vertex counts above 65,535 need no split.
             var mesh=new Mesh { name="Default 2 mm rounded hard-edge model", indexFormat=IndexFormat.UInt32 };

@@ -55,6 +55,17 @@ public class ViewportTests
             Assert.All(meshes, m => Assert.True(m.vertexCount > 0 && m.triangles.Length > 0 && m.triangles.Length % 3 == 0, m.name));
         }
         AssertWindingsFollowNormals(cabinet);
+        // The rounded boxes' flat faces keep their axis normal up to their corners.
+        foreach (var mesh in cabinet.GetComponentsInChildren<MeshFilter>(true).Select(f => f.sharedMesh).Where(m => m.name == "Default 2 mm rounded hard-edge model"))
+        {
+            Vector3[] p = mesh.vertices, n = mesh.normals;
+            int[] t = mesh.triangles;
+            for (int i = 0; i < t.Length; i += 3)
+                for (int a = 0; a < 3; a++)
+                    foreach (float side in new[] { mesh.bounds.min[a], mesh.bounds.max[a] })
+                        if (Enumerable.Range(i, 3).All(k => Mathf.Abs(p[t[k]][a] - side) < 1e-6f))
+                            Assert.All(Enumerable.Range(i, 3), k => Assert.Equal(1f, Mathf.Abs(n[t[k]][a])));
+        }
         Assert.True(designer.Errors.Count == 0, string.Join("\n", designer.Errors));
     }
 
