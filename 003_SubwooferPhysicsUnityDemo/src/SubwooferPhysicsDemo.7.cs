@@ -4,6 +4,7 @@ using SubwooferPhysics.Contracts;
 using SubwooferPhysics.UnityAdapter;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 namespace SubwooferPhysics.UnityDemo {
@@ -93,9 +94,10 @@ static IEnumerable<DriverDatabaseRecord> ParseDatabaseCsv(string text)
  // if nothing matches.
  int Col(params string[] names){var ns=names.Select(Normalized).ToArray();for(int i=0;i<h.Length;i++){var x=Normalized(h[i]); if(ns.Any(m=>x==m||x.Contains(m)))return i;} return -1;}
  int id=Col("driver_id","ts_series_record_uid","series_record","ts_series snapshot","driver snapshot"),manufacturer=Col("manufacturer"),model=Col("model"),sku=Col("sku","voice coil","voice-coil","vc count","coil"),fs=Col("fs"),qms=Col("qms"),qes=Col("qes"),qts=Col("qts"),vas=Col("vas"),psd=Col("publishedsensitivity"),bl=Col("bl"),xmax=Col("xmax"),mms=Col("mms"),re=Col("re"),le=Col("le"),diameter=Col("frame","drivdia","driver diameter","driver_dia","diameter"),cut=Col("cutout"),depth=Col("depth"),measure=Col("measurement connection","tspreferred","wiring"),status=Col("sourcegrade","sourceconfidence","source grade","confidence"),application=Col("sourceapplication","sidecarapplication","applicationlibrary"),coils=Col("voice_coil_count"),impedance=Col("coil_impedance_ohm"),rating=Col("confirmed_rms_w"),power=Col("power_source_url"),displacement=Col("driver_displacement_l");
- // A missing column or short row reads as "". A value that is unparseable or not finite reads as
- // 0. Rows without both manufacturer and model are skipped.
- int count=0; for(int r=1;r<rows.Count;r++){var c=rows[r]; string get(int n)=>n<0||n>=c.Length?"":c[n].Trim(); float num(int n)=>float.TryParse(get(n),out var x)&&float.IsFinite(x)?x:0f; string m=get(manufacturer),md=get(model); if(string.IsNullOrWhiteSpace(m)||string.IsNullOrWhiteSpace(md))continue;
+ // A missing column or short row reads as "". Numbers are read with a dot decimal on any locale;
+ // a value that is unparseable or not finite reads as 0. Rows without both manufacturer and model
+ // are skipped.
+ int count=0; for(int r=1;r<rows.Count;r++){var c=rows[r]; string get(int n)=>n<0||n>=c.Length?"":c[n].Trim(); float num(int n)=>float.TryParse(get(n),NumberStyles.Float,CultureInfo.InvariantCulture,out var x)&&float.IsFinite(x)?x:0f; string m=get(manufacturer),md=get(model); if(string.IsNullOrWhiteSpace(m)||string.IsNullOrWhiteSpace(md))continue;
  // When there is no id, one is built from manufacturer, model and count. count only grows for rows
  // that are kept, so the third kept row without an id gets the suffix "-2". Any connection other
  // than "parallel", including blank, becomes "series".

@@ -186,7 +186,11 @@ public class DriverTests
         string text = Resources.Load<TextAsset>("DriverDatabase/database").text;
         var lines = text.Split('\n', StringSplitOptions.RemoveEmptyEntries);
         var header = lines[0].Trim().Split(',');
-        var records = Parse(text);
+        // Read on a comma-decimal locale: the catalogue's dot decimals keep their values.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        List<DriverDatabaseRecord> records;
+        try { records = Parse(text); } finally { CultureInfo.CurrentCulture = culture; }
         Assert.Equal(lines.Length - 1, records.Count);
         var numbers = new (string Column, Func<DriverDatabaseRecord, double?> Field)[]
         {
