@@ -13,7 +13,7 @@ public static class DriverValidation
     /// </summary>
     public static IReadOnlyList<Diagnostic> Validate(Driver driver, EnvironmentParameters environment = null, double relativeTolerance = 0.05)
     {
-        var env = environment ?? new EnvironmentParameters(1.2041, 343.2, 2e-5, 1, TwoPi);
+        var env = environment ?? new EnvironmentParameters();
         var ts = driver.Parameters;
         var result = new List<Diagnostic>();
 
