@@ -84,13 +84,13 @@ namespace SubwooferPhysics.UnityDemo
                 // The key uses round-trip formatting, so refinement points that land exactly on
                 // earlier ones are not simulated twice.
                 if (!visited.Add(key)) return;
-                // Despite its name, radius holds the area per port in square metres. The next line
-                // turns it into a real radius with sqrt(area/π).
-                var enclosure = source.Enclosure; double radius = area / 10000 / enclosure.EffectivePortCount;
+                // portArea holds the area per port in square metres. The next line turns it into a
+                // radius with sqrt(area/π).
+                var enclosure = source.Enclosure; double portArea = area / 10000 / enclosure.EffectivePortCount;
                 // Effective port length from the Helmholtz relation L = c²·A / ((2π·fb)²·V). For
                 // 50 L, 30 Hz and 100 cm² that gives 343.2²·0.01 / (188.5²·0.05) ≈ 0.66 m.
                 double tube = SoundSpeed * SoundSpeed * (area / 10000) / (Math.Pow(2 * Math.PI * tuning,2) * (volume / 1000));
-                baseDto.Enclosure = new EnclosureDto{Kind="bass-reflex",NetVolumeCubicMeter=volume/1000,Qa=enclosure.Qa,Ql=enclosure.Ql,Qp=enclosure.Qp,PortShape="circular",PortRadiusMeter=Math.Sqrt(radius/Math.PI),PortEffectiveLengthMeter=tube,RadiatorOrPortCount=enclosure.EffectivePortCount};
+                baseDto.Enclosure = new EnclosureDto{Kind="bass-reflex",NetVolumeCubicMeter=volume/1000,Qa=enclosure.Qa,Ql=enclosure.Ql,Qp=enclosure.Qp,PortShape="circular",PortRadiusMeter=Math.Sqrt(portArea/Math.PI),PortEffectiveLengthMeter=tube,RadiatorOrPortCount=enclosure.EffectivePortCount};
                 baseDto.Dsp = new DspDto { SampleRateHz = 48000, Filters = Array.Empty<DspFilterDto>() };
                 var result = api.Simulate(baseDto); var audible = result.Points.Where(x=>x.FrequencyHz>=40&&x.FrequencyHz<=80).ToArray();
                 // Unfiltered response between 40 and 80 Hz must stay within 6 dB.
@@ -102,13 +102,13 @@ namespace SubwooferPhysics.UnityDemo
                 // candidate.
                 for (int step=0; step <= 5; step++) {
                     cancel.ThrowIfCancellationRequested();
-                    // dto is the same object as baseDto, so this overwrites its DSP. The next
+                    // This overwrites baseDto's DSP. The next
                     // Evaluate clears it again before its own unfiltered run.
-                    double ratio = .5 + step * .1; var dto = baseDto; dto.Dsp = new DspDto{SampleRateHz=48000,Filters=locked.Concat(new[]{new DspFilterDto{Kind="high-pass",FrequencyHz=tuning*ratio,Q=.7071,Order=2}}).ToArray()};
-                    var dsp=api.Simulate(dto);
-                    if (!Limits(dsp,source.Driver.XmaxMillimeter)) continue;
+                    double ratio = .5 + step * .1; baseDto.Dsp = new DspDto{SampleRateHz=48000,Filters=locked.Concat(new[]{new DspFilterDto{Kind="high-pass",FrequencyHz=tuning*ratio,Q=.7071,Order=2}}).ToArray()};
+                    var filtered=api.Simulate(baseDto);
+                    if (!Limits(filtered,source.Driver.XmaxMillimeter)) continue;
                     double low=goal=="Deep Bass"?20:goal=="SPL"?40:30,high=goal=="Deep Bass"?40:80;
-                    var band=dsp.Points.Where(x=>x.FrequencyHz>=low&&x.FrequencyHz<=high).Average(x=>x.SplDb);
+                    var band=filtered.Points.Where(x=>x.FrequencyHz>=low&&x.FrequencyHz<=high).Average(x=>x.SplDb);
                     // Lower is better: F3 for Deep Bass, negated band SPL for SPL, and volume for
                     // Compact.
                     double score = goal=="Deep Bass"?f3:goal=="SPL"?-band:volume;
@@ -128,7 +128,7 @@ namespace SubwooferPhysics.UnityDemo
                 // Each candidate is re-checked at 384 points with its fitted geometry. F3 and
                 // flatness come from a run with all DSP removed, after which the DSP is restored.
                 // Fitting failures skip the candidate.
-                try{FitGeometry(p,c.Volume,c.Tuning,c.Area,cancel);var fine=p.ToDto(384);fine.FrequenciesHz=Frequencies(384);var response=api.Simulate(fine);bool limits=Limits(response,p.Driver.XmaxMillimeter);if(!limits)continue;var dsp=fine.Dsp;fine.Dsp=new DspDto{SampleRateHz=48000,Filters=Array.Empty<DspFilterDto>()};var cut=api.Simulate(fine);fine.Dsp=dsp;var band=cut.Points.Where(x=>x.FrequencyHz>=40&&x.FrequencyHz<=80).ToArray();double f3=FindF3(cut.Points,band.Max(x=>x.SplDb)-3);if(!Positive(f3)||band.Max(x=>x.SplDb)-band.Min(x=>x.SplDb)>6||goal=="Compact"&&f3>40)continue;
+                try{FitGeometry(p,c.Volume,c.Tuning,c.Area,cancel);var fine=p.ToDto(384);fine.FrequenciesHz=Frequencies(384);var response=api.Simulate(fine);if(!Limits(response,p.Driver.XmaxMillimeter))continue;var dsp=fine.Dsp;fine.Dsp=new DspDto{SampleRateHz=48000,Filters=Array.Empty<DspFilterDto>()};var cut=api.Simulate(fine);fine.Dsp=dsp;var band=cut.Points.Where(x=>x.FrequencyHz>=40&&x.FrequencyHz<=80).ToArray();double f3=FindF3(cut.Points,band.Max(x=>x.SplDb)-3);if(!Positive(f3)||band.Max(x=>x.SplDb)-band.Min(x=>x.SplDb)>6||goal=="Compact"&&f3>40)continue;
                     double lower=goal=="Deep Bass"?20:goal=="SPL"?40:30,upper=goal=="Deep Bass"?40:80;
                     var proposal=new AutoDesignProposal{Project=p,NetLiter=p.Enclosure.CalculateNetVolumeLiter(),GrossLiter=p.Enclosure.CalculateGrossInternalVolumeLiter(),TotalPortAreaCm2=p.Enclosure.CalculatePortAreaSquareMeter()*p.Enclosure.EffectivePortCount*10000d,PortLengthCm=p.Enclosure.CalculatePortPhysicalLengthMeter()*100,F3Hz=f3,BandSplDb=response.Points.Where(x=>x.FrequencyHz>=lower&&x.FrequencyHz<=upper).Average(x=>x.SplDb),ExcursionRatio=response.Points.Max(x=>x.ConeExcursionPeakMeter)*1000/p.Driver.XmaxMillimeter,PeakPortMach=response.Points.Max(x=>x.PortVelocityRmsMeterPerSecond)*Math.Sqrt(2)/SoundSpeed};
                     // Ties on F3 or SPL within 1e-6 fall back to higher SPL or smaller gross
@@ -140,7 +140,7 @@ namespace SubwooferPhysics.UnityDemo
         /// 17.16 m/s is MaximumPeakMach × SoundSpeed (0.05 × 343.2). RMS port velocity is converted
         /// to peak with √2 before the comparison.
         /// </summary>
-        public static bool Limits(SimulationResultDto r,double xmaxMm){return Positive(xmaxMm)&&r.Points.Length>0&&r.Points.All(x=>!double.IsNaN(x.SplDb)&&!double.IsInfinity(x.SplDb)&&x.ConeExcursionPeakMeter<=xmaxMm/1000&&x.PortVelocityRmsMeterPerSecond*Math.Sqrt(2)<=17.16);}
+        public static bool Limits(SimulationResultDto r,double xmaxMm){return Positive(xmaxMm)&&r.Points.Length>0&&r.Points.All(x=>!double.IsNaN(x.SplDb)&&!double.IsInfinity(x.SplDb)&&x.ConeExcursionPeakMeter<=xmaxMm/1000&&x.PortVelocityRmsMeterPerSecond*Math.Sqrt(2)<=MaximumPeakMach*SoundSpeed);}
         /// <summary>
         /// Log-spaced sweep from 5 Hz to 200 Hz (5 × 40). count must be at least 2.
         /// </summary>

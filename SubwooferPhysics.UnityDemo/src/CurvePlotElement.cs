@@ -100,7 +100,6 @@ namespace SubwooferPhysics.UnityDemo
         {
             // At least two points are needed for a non-zero log frequency span.
             if (_points == null || _points.Length < 2 || _selector == null) return;
-            var r = contentRect;
             Rect plot = PlotRect();
             double minValue = _minimum, maxValue = _maximum;
 

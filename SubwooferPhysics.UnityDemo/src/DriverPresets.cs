@@ -89,7 +89,7 @@ namespace SubwooferPhysics.UnityDemo
         /// </summary>
         public static double ReferenceBasketRadialScale(string style, float frameDiameterCentimeter, float cutoutDiameterCentimeter, float armWidth)
         {
-            double spoke = Math.Max(.5, Math.Min(2.5, (double)armWidth)), envelope = 0;
+            double spoke = Math.Max(.5, Math.Min(2.5, armWidth)), envelope = 0;
             for (int i = 0; i <= 8; i++)
             {
                 double q = i / 8.0;

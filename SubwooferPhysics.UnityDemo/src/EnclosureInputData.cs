@@ -397,8 +397,8 @@ namespace SubwooferPhysics.UnityDemo
             if (string.Equals(PortShape, "slot", StringComparison.OrdinalIgnoreCase))
                 return Math.Max(.000001, SlotWidthCentimeter * ActualSlotHeightCentimeter / 10000d);
             // This value is the diameter in metres, floored at 1 mm. Area is π·d²/4.
-            double r = Math.Max(.001, PortDiameterCentimeter / 100d);
-            return Math.PI * r * r / 4;
+            double diameter = Math.Max(.001, PortDiameterCentimeter / 100d);
+            return Math.PI * diameter * diameter / 4;
         }
         public double CalculateEquivalentPortDiameterMeter() { return 2 * Math.Sqrt(CalculatePortAreaSquareMeter() / Math.PI); }
         public float CalculatePortEffectiveLengthMeter()
@@ -470,16 +470,16 @@ namespace SubwooferPhysics.UnityDemo
         }
         public PanelCutItem[] CalculateCutList()
         {
-            float innerWidth = Math.Max(1, ExternalWidthCentimeter - 2 * WallThicknessCentimeter), innerHeight = Math.Max(1, ExternalHeightCentimeter - 2 * WallThicknessCentimeter), rearDepth = Math.Max(1, InternalDepthAtHeightCentimeter(1)), topDepth = Math.Max(1, InternalDepthAtHeightCentimeter(0));
+            float innerWidth = Math.Max(1, ExternalWidthCentimeter - 2 * WallThicknessCentimeter), innerHeight = Math.Max(1, ExternalHeightCentimeter - 2 * WallThicknessCentimeter), depthAtTop = Math.Max(1, InternalDepthAtHeightCentimeter(1)), depthAtBottom = Math.Max(1, InternalDepthAtHeightCentimeter(0));
             var c = new List<PanelCutItem>();
             bool topFace = BaffleMountFace == "Top";
             // A top baffle covers the vertical panels, so they are shortened by its thickness.
             float frontLength = topFace ? ExternalHeightCentimeter - TopThicknessCentimeter : ExternalHeightCentimeter;
             c.Add(new PanelCutItem("Front panel", 1, ExternalWidthCentimeter, frontLength, topFace ? "between bottom edge and top baffle" : "external dimensions"));
             c.Add(new PanelCutItem("Rear panel", 1, ExternalWidthCentimeter, HasRearSlant ? RearPanelLengthCentimeter : frontLength, HasRearSlant ? "sloped " + RearPanelAngleDegree.ToString("F1") + "°; verify saw angles" : "external dimensions"));
-            c.Add(new PanelCutItem("Side panels", 2, topDepth, frontLength, HasRearSlant ? "trapezoid; top depth " + rearDepth.ToString("F2") + " cm, bottom depth " + topDepth.ToString("F2") + " cm" : "between front/rear"));
-            c.Add(new PanelCutItem("Top panel", 1, topFace ? ExternalWidthCentimeter : innerWidth, topFace ? ExternalDepthCentimeter : rearDepth, topFace ? "structural driver baffle; covers vertical panels" : "between side panels"));
-            c.Add(new PanelCutItem("Bottom panel", 1, innerWidth, topDepth, "between side panels"));
+            c.Add(new PanelCutItem("Side panels", 2, depthAtBottom, frontLength, HasRearSlant ? "trapezoid; top depth " + depthAtTop.ToString("F2") + " cm, bottom depth " + depthAtBottom.ToString("F2") + " cm" : "between front/rear"));
+            c.Add(new PanelCutItem("Top panel", 1, topFace ? ExternalWidthCentimeter : innerWidth, topFace ? ExternalDepthCentimeter : depthAtTop, topFace ? "structural driver baffle; covers vertical panels" : "between side panels"));
+            c.Add(new PanelCutItem("Bottom panel", 1, innerWidth, depthAtBottom, "between side panels"));
             if (BraceGeometry.Enabled(this))
             {
                 for (int i = 0; i < BraceCount; ++i)
@@ -536,8 +536,8 @@ namespace SubwooferPhysics.UnityDemo
             // PortDiameterCentimeter / 200 is the radius in metres. The simulation receives the
             // effective acoustic length, not the physical cut length, and aero ports are sent as
             // circular.
-            double dia=PortDiameterCentimeter/200d,len=CalculatePortEffectiveLengthMeter();
-            return new EnclosureDto{Kind="bass-reflex",NetVolumeCubicMeter=net,Qa=Qa,Ql=Ql,Qp=Qp,RadiatorOrPortCount=EffectivePortCount,PortShape=string.Equals(PortShape,"slot",StringComparison.OrdinalIgnoreCase)?"slot":"circular",PortRadiusMeter=dia,PortWidthMeter=SlotWidthCentimeter/100d,PortHeightMeter=ActualSlotHeightCentimeter/100d,PortEffectiveLengthMeter=len};
+            double radius=PortDiameterCentimeter/200d,len=CalculatePortEffectiveLengthMeter();
+            return new EnclosureDto{Kind="bass-reflex",NetVolumeCubicMeter=net,Qa=Qa,Ql=Ql,Qp=Qp,RadiatorOrPortCount=EffectivePortCount,PortShape=string.Equals(PortShape,"slot",StringComparison.OrdinalIgnoreCase)?"slot":"circular",PortRadiusMeter=radius,PortWidthMeter=SlotWidthCentimeter/100d,PortHeightMeter=ActualSlotHeightCentimeter/100d,PortEffectiveLengthMeter=len};
         }
     }
 }

@@ -74,14 +74,14 @@ namespace SubwooferPhysics.UnityDemo
             float slotWidth = Math.Max(2.5f, driver * 0.14f);
             // This is the slot allowance: slot width plus one dividing wall, or two walls for a
             // centre slot. With a 4.2 cm slot that is 6.0 or 7.8 cm.
-            float center = slotOutput ? slotWidth + wall * (e.SlotLayout == "center" ? 2 : 1) : 0f;
-            float dualVerticalExtra = center * (dualSlot ? 2 : 1);
+            float slotAllowance = slotOutput ? slotWidth + wall * (e.SlotLayout == "center" ? 2 : 1) : 0f;
+            float dualVerticalExtra = slotAllowance * (dualSlot ? 2 : 1);
             // Two drivers are stacked vertically only when a horizontal slot runs across the
             // front. Otherwise they sit side by side.
-            bool side = p.DriverCount == 2 && slotOutput && horizontalLayout;
+            bool stacked = p.DriverCount == 2 && slotOutput && horizontalLayout;
             // One 30 cm driver gives 30 + 2 × 1.5 + 3.6 = 36.6 cm.
-            e.ExternalWidthCentimeter = driver * (p.DriverCount == 2 && !side ? 2 : 1) + driverGap * (p.DriverCount == 2 && !side ? 3 : 2) + 2 * wall;
-            e.ExternalHeightCentimeter = driver * (side ? 2 : 1) + driverGap * (side ? 3 : 2) + 2 * wall;
+            e.ExternalWidthCentimeter = driver * (p.DriverCount == 2 && !stacked ? 2 : 1) + driverGap * (p.DriverCount == 2 && !stacked ? 3 : 2) + 2 * wall;
+            e.ExternalHeightCentimeter = driver * (stacked ? 2 : 1) + driverGap * (stacked ? 3 : 2) + 2 * wall;
             if (slotOutput)
             {
                 if (horizontalLayout) e.ExternalHeightCentimeter += dualVerticalExtra;
@@ -92,9 +92,8 @@ namespace SubwooferPhysics.UnityDemo
                 // A single driver with a centre slot is sized like two stacked drivers plus the
                 // slot, and the front is then squared.
                 if (slotOutput && e.SlotLayout == "center") e.ExternalHeightCentimeter = driver * 2f + driverGap * 3f + 2 * wall + dualVerticalExtra;
-                float outer = Math.Max(e.ExternalWidthCentimeter, e.ExternalHeightCentimeter);
                 // Single-driver fronts are always square.
-                e.ExternalWidthCentimeter = e.ExternalHeightCentimeter = outer;
+                e.ExternalWidthCentimeter = e.ExternalHeightCentimeter = Math.Max(e.ExternalWidthCentimeter, e.ExternalHeightCentimeter);
             }
             if (e.Kind == "bass-reflex" && !slotOutput)
             {
@@ -112,7 +111,7 @@ namespace SubwooferPhysics.UnityDemo
             p.DriverPlacements = new PlacementData[p.DriverCount];
             float offset = 0f;
             float topOffset = 0f;
-            if (slotOutput && e.SlotMountFace == "Front" && e.SlotLayout == "center" && p.DriverCount == 1) topOffset = (driver + driverGap + center) / 2f;
+            if (slotOutput && e.SlotMountFace == "Front" && e.SlotLayout == "center" && p.DriverCount == 1) topOffset = (driver + driverGap + slotAllowance) / 2f;
             // Drivers move away from the slot only for these face/orientation pairs. Any other
             // pair leaves the driver centred.
             bool mountedSlot = e.SlotMountFace == "Front" ||
@@ -123,21 +122,21 @@ namespace SubwooferPhysics.UnityDemo
                 // A side-left slot pushes the drivers toward +X, and the other sides push them
                 // toward −X, each by half the slot allowance.
                 int sign = e.SlotLayout == "side-left" ? 1 : -1;
-                if (horizontalLayout) topOffset = sign * center / 2f;
-                else offset = sign * center / 2f;
+                if (horizontalLayout) topOffset = sign * slotAllowance / 2f;
+                else offset = sign * slotAllowance / 2f;
             }
             if (e.Kind == "bass-reflex" && !slotOutput)
                 topOffset = (e.PortDiameterCentimeter + 2f * e.FlareRadiusCentimeter + driverGap) / 2f;
             for (int i = 0; i < p.DriverCount; i++)
             {
-                float pitch = driver + driverGap + (slotOutput && e.SlotLayout == "center" ? center : 0f);
+                float pitch = driver + driverGap + (slotOutput && e.SlotLayout == "center" ? slotAllowance : 0f);
                 // Two drivers sit symmetrically at ±pitch/2 about the shifted centre.
                 float displacement = p.DriverCount == 1 ? 0f : (i == 0 ? 1 : -1) * pitch / 2f;
                 p.DriverPlacements[i] = new PlacementData
                 {
                     Face = "Front",
-                    X = 2f * (offset + (side ? 0f : displacement)) / e.ExternalWidthCentimeter,
-                    Y = 2f * (topOffset + (side ? displacement : 0f)) / e.ExternalHeightCentimeter
+                    X = 2f * (offset + (stacked ? 0f : displacement)) / e.ExternalWidthCentimeter,
+                    Y = 2f * (topOffset + (stacked ? displacement : 0f)) / e.ExternalHeightCentimeter
                 };
             }
             p.PortPlacements = new[]

@@ -84,14 +84,14 @@ namespace SubwooferPhysics.UnityDemo
             BraceGeometry.Prepare(Enclosure);
             // Existing placements are kept by index and only new entries get defaults. Drivers
             // default to Y 0.13, ports to Y −0.70.
-            DriverPlacements = ResizePlacmentsAt(DriverPlacements, DriverCount, 0.13f, -0.40f);
+            DriverPlacements = ResizePlacements(DriverPlacements, DriverCount, 0.13f, -0.40f);
             // A slot counts as one placement whatever PortCount says.
             int requestedRadiators = Enclosure.Kind == "passive-radiator"
                 ? Enclosure.RadiatorCount
                 : Enclosure.PortShape == "slot" ? 1 : Enclosure.PortCount;
             if (requestedRadiators < 1 || requestedRadiators > 8)
                 throw new InvalidOperationException("Choose 1–8 radiators.");
-            PortPlacements = ResizePlacmentsAt(PortPlacements, requestedRadiators, -0.70f, 0.40f);
+            PortPlacements = ResizePlacements(PortPlacements, requestedRadiators, -0.70f, 0.40f);
             // Dual-opposed overrides any user placement with centred front and back drivers.
             if (Enclosure.DualOpposed)
             {
@@ -153,7 +153,7 @@ namespace SubwooferPhysics.UnityDemo
         /// dual-opposed override land in the caller's array. Unmatched new entries spread X from
         /// −0.65 to 0.65; three entries give −0.65, 0, 0.65.
         /// </summary>
-        static PlacementData[] ResizePlacmentsAt(PlacementData[] values, int count, float y, float singleX)
+        static PlacementData[] ResizePlacements(PlacementData[] values, int count, float y, float singleX)
         {
             if (values != null && values.Length == count)
                 return values;
@@ -325,15 +325,15 @@ namespace SubwooferPhysics.UnityDemo
             float forcePerCoil = BlNewtonPerAmpere / n;
             // Totals are stored for series coils. Parallel divides resistance and inductance by n²
             // and Bl by n; with two coils, 4.2 Ω becomes 1.05 Ω and 15.05 N/A becomes 7.52 N/A.
-            double rmsScale = series ? 1.0 : 1.0 / (n * n);
-            var dto = new DriverDto
+            double parallelScale = series ? 1.0 : 1.0 / (n * n);
+            return new DriverDto
             {
                 Id = Id,
                 Manufacturer = Manufacturer,
                 Model = Model,
                 FsHz = FsHz,
-                ReOhm = ReOhm * rmsScale,
-                LeHenry = LeMilliHenry / 1000.0 * rmsScale,
+                ReOhm = ReOhm * parallelScale,
+                LeHenry = LeMilliHenry / 1000.0 * parallelScale,
                 Qms = Qms,
                 Qes = Qes,
                 Qts = Qts,
@@ -356,7 +356,6 @@ namespace SubwooferPhysics.UnityDemo
                     Method = "User-editable values; electrical inputs refer to series coils. Rms may be derived from Fs/Mms/Qms. Visual reconstruction is not certified manufacturer CAD. Default series-demo ID uses normalized reference T/S, not raw sheet values. " + ImportNotes
                 }
             };
-            return dto;
         }
 
         public void ValidateDimensions()

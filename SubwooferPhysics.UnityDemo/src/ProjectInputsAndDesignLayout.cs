@@ -192,13 +192,13 @@ namespace SubwooferPhysics.UnityDemo
             dto.Enclosure.NetVolumeCubicMeter = volumeLiter / 1000.0;
             if (bassReflex)
             {
-                double fb = 2.0 * Math.PI * tuningHz;
+                double omega = 2.0 * Math.PI * tuningHz;
                 // Helmholtz length L = c² · A · N / (ωb² · V) with c = 343.2 m/s. At 25.2 Hz, ωb²
                 // ≈ 25070; with A = 0.01 m², N = 1 and V = 0.0708 m³, L ≈ 117786 · 0.01 / (25070 ·
                 // 0.0708) ≈ 0.66 m.
                 dto.Enclosure.PortEffectiveLengthMeter = 343.2 * 343.2
                     * project.Enclosure.CalculatePortAreaSquareMeter() * project.Enclosure.EffectivePortCount
-                    / (fb * fb * dto.Enclosure.NetVolumeCubicMeter);
+                    / (omega * omega * dto.Enclosure.NetVolumeCubicMeter);
             }
             return dto;
         }
@@ -278,7 +278,7 @@ namespace SubwooferPhysics.UnityDemo
             // Radiator clearance is the diameter of a circle of the given area plus 12%: 500 cm²
             // gives 0.252 m, then 0.283 m. Port clearance is bore plus both walls, plus both
             // flares for aero: 10 + 1 + 4 cm gives 0.15 m.
-            double air = e.Kind == "passive-radiator" ? Math.Sqrt(4 * e.RadiatorAreaSquareCentimeter / 10000.0 / Math.PI) * 1.12 : (e.PortDiameterCentimeter + 2 * e.DuctWallCentimeter + (e.PortShape == "aero" ? 2 * e.FlareRadiusCentimeter : 0)) / 100;
+            double clearance = e.Kind == "passive-radiator" ? Math.Sqrt(4 * e.RadiatorAreaSquareCentimeter / 10000.0 / Math.PI) * 1.12 : (e.PortDiameterCentimeter + 2 * e.DuctWallCentimeter + (e.PortShape == "aero" ? 2 * e.FlareRadiusCentimeter : 0)) / 100;
             for (int i = 0; i < p.DriverCount; i++)
             {
                 list.Add(Create("Woofer " + (i + 1), true, i, p.DriverPlacements[i], p.Driver.FrameDiameterCentimeter / 100, p.Driver.FrameDiameterCentimeter / 100, p.Driver.MountingDepthCentimeter / 100, false, e));
@@ -321,10 +321,10 @@ namespace SubwooferPhysics.UnityDemo
                 return list;
             }
             bool radiator = e.Kind == "passive-radiator";
-            bool radiatorSlot = !radiator && e.PortShape == "slot";
+            bool slotPort = !radiator && e.PortShape == "slot";
             // Radiators use a fixed 0.07 m depth. Only slot ports are rectangular, and passive
             // radiators are never slot-shaped.
-            for (int i = 0; i < p.PortPlacements.Length; i++) list.Add(Create((radiator ? "Radiator " : "Port ") + (i + 1), false, i, p.PortPlacements[i], radiatorSlot ? e.SlotWidthCentimeter / 100 : air, radiatorSlot ? e.SlotHeightCentimeter / 100 : air, radiator ? .07 : physicalLength ?? e.CalculatePortPhysicalLengthMeter(), radiatorSlot, e));
+            for (int i = 0; i < p.PortPlacements.Length; i++) list.Add(Create((radiator ? "Radiator " : "Port ") + (i + 1), false, i, p.PortPlacements[i], slotPort ? e.SlotWidthCentimeter / 100 : clearance, slotPort ? e.SlotHeightCentimeter / 100 : clearance, radiator ? .07 : physicalLength ?? e.CalculatePortPhysicalLengthMeter(), slotPort, e));
             return list;
         }
         private static DesignOpening Create(string name, bool driver, int i, PlacementData pos, double w, double h, double d, bool rect, EnclosureInputData e)
@@ -419,9 +419,9 @@ namespace SubwooferPhysics.UnityDemo
             if (e.BraceCount > 0 && !BraceGeometry.Enabled(e))
                 for (int k = 0; k < e.BraceCount; k++)
                 {
-                    double grid = BracePosition(e, k) * dd;
+                    double braceDepth = BracePosition(e, k) * dd;
                     foreach (var o in openings)
-                        if (grid < o.Depth && (Math.Abs(o.X) + o.Width / 2 > wd * Math.Sqrt(e.BraceOpenAreaPercent / 100) / 2 || Math.Abs(o.Y) + o.Height / 2 > hd * Math.Sqrt(e.BraceOpenAreaPercent / 100) / 2))
+                        if (braceDepth < o.Depth && (Math.Abs(o.X) + o.Width / 2 > wd * Math.Sqrt(e.BraceOpenAreaPercent / 100) / 2 || Math.Abs(o.Y) + o.Height / 2 > hd * Math.Sqrt(e.BraceOpenAreaPercent / 100) / 2))
                             w.Add("Brace " + (k + 1) + " may " + o.Name + " interfere; adjust depth position.");
                 }
             // Only the horizontal distance to the side corners is tested.

@@ -133,7 +133,7 @@ public static class OpenBraceVisual
  /// closed outline.</summary>
  public static Mesh Clipped(EnclosureInputData e,int index,double anchor,List<BraceGeometry.Solid> solids)
  {
-  int axis=BraceGeometry.Axis(e,index);bool vert=axis==1,lat=axis==2;float w=(vert||lat?e.ExternalWidthCentimeter-2f*e.WallThicknessCentimeter:e.InternalHeightCentimeter)/100,tie=-e.ExternalDepthCentimeter/200+e.FrontThicknessCentimeter/100;
+  int axis=BraceGeometry.Axis(e,index);bool horizontal=axis==1,transverse=axis==2;float w=(horizontal||transverse?e.ExternalWidthCentimeter-2f*e.WallThicknessCentimeter:e.InternalHeightCentimeter)/100,innerFrontZ=-e.ExternalDepthCentimeter/200+e.FrontThicknessCentimeter/100;
   var faces=new List<(Vector2 a,Vector2 b)>();var verts=new List<Vector2>();
   const double EPS=1e-5,EPS2=1e-12;
   foreach(var s in solids)foreach(var f in s.Faces)
@@ -141,7 +141,7 @@ public static class OpenBraceVisual
    var n=f.Boundary.N;
    double along=axis==1?n.Y:axis==0?n.X:n.Z;if(along<.999)continue;
    var pts=new List<Vector2>();
-   foreach(var q in f.Points)pts.Add(new Vector2((float)(vert||lat?q.X:q.Y-e.InnerCenterYMeter)+w/2,lat?(float)(q.Y-e.InnerBottomMeter):(float)q.Z-tie));
+   foreach(var q in f.Points)pts.Add(new Vector2((float)(horizontal||transverse?q.X:q.Y-e.InnerCenterYMeter)+w/2,transverse?(float)(q.Y-e.InnerBottomMeter):(float)q.Z-innerFrontZ));
    // Shoelace sum. Every outline is made counter-clockwise, so an edge shared by touching solids
    // appears once in each direction.
    float ar=0;for(int m=0;m<pts.Count;m++)ar+=pts[m].x*pts[(m+1)%pts.Count].y-pts[(m+1)%pts.Count].x*pts[m].y;if(ar<0)pts.Reverse();
@@ -197,12 +197,12 @@ public static class OpenBraceVisual
   m2.CombineMeshes(ci,true,false);return m2;
   }finally{foreach(var m in polys)UnityEngine.Object.Destroy(m);}
  }
- static float tk(Vector2 a,Vector2 b)=>a.x*b.y-a.y*b.x;
+ static float Cross(Vector2 a,Vector2 b)=>a.x*b.y-a.y*b.x;
  ///Extrudes the open rail profile, or the given contour, to wall thickness
  ///with 2 mm rounded front and rear edges.
  public static Mesh Create(EnclosureInputData e,int index,double anchor,List<Vector2> contour=null)
  {
-  bool horizontal=BraceGeometry.Axis(e,index)==1,transverse=BraceGeometry.Axis(e,index)==2;float w=(horizontal||transverse?e.ExternalWidthCentimeter-2f*e.WallThicknessCentimeter:e.InternalHeightCentimeter)/100,d=e.InternalDepthCentimeter/100,tie=e.WallThicknessCentimeter/100;
+  bool horizontal=BraceGeometry.Axis(e,index)==1,transverse=BraceGeometry.Axis(e,index)==2;float w=(horizontal||transverse?e.ExternalWidthCentimeter-2f*e.WallThicknessCentimeter:e.InternalHeightCentimeter)/100,d=e.InternalDepthCentimeter/100,thickness=e.WallThicknessCentimeter/100;
   float web=(float)BraceGeometry.OpenRailWidthMeter(e,index),z0=d-web,rr=web/w;
   float rMajor=Mathf.Min(.055f,Mathf.Min(w*(1-2*rr),d*(1.2f-rr))*.16f);
   var p=new List<Vector2>{new Vector2(0,0),new Vector2(web,0),new Vector2(web,z0-rMajor)};
@@ -214,7 +214,7 @@ public static class OpenBraceVisual
   // A given contour replaces the rail profile, but R is still limited by web and the rail depth.
   if(contour!=null)p=contour;
   // Edge radius is at most 2 mm and at most 22% of the thickness.
-  int n=p.Count;float R=Mathf.Min(.002f,Mathf.Min(tie*.22f,Mathf.Min(web,d-z0)*.2f));
+  int n=p.Count;float R=Mathf.Min(.002f,Mathf.Min(thickness*.22f,Mathf.Min(web,d-z0)*.2f));
   var outN=new Vector2[n];var low=new Vector2[n];
   for(int i=0;i<n;i++)
   {
@@ -236,9 +236,9 @@ public static class OpenBraceVisual
   ///inset of every outline point.
   for(int s=0;s<2;s++)for(int k=0;k<=6;k++)
   {
-   // Seven rings per side, 15° apart. Ring 0 sits at ±tie/2 offset R along outN, and ring 6 sits
-   // on the outline at ±(tie/2-R). Ring k of side s starts at vertex (s*7+k)*n.
-   float t=k*Mathf.PI/12;float nx=R*(1-Mathf.Sin(t));float z=(s==0?-1:1)*(tie/2-R*(1-Mathf.Cos(t)));
+   // Seven rings per side, 15° apart. Ring 0 sits at ±thickness/2 offset R along outN, and ring 6 sits
+   // on the outline at ±(thickness/2-R). Ring k of side s starts at vertex (s*7+k)*n.
+   float t=k*Mathf.PI/12;float nx=R*(1-Mathf.Sin(t));float z=(s==0?-1:1)*(thickness/2-R*(1-Mathf.Cos(t)));
    for(int i=0;i<n;i++)
    {
     Vector2 q=p[i]+outN[i]*nx;
@@ -259,9 +259,9 @@ public static class OpenBraceVisual
    {
     int pr=rem[(t+rem.Count-1)%rem.Count];int cur=rem[t];int nx2=rem[(t+1)%rem.Count];
     // Only convex corners of the counter-clockwise outline can be ears.
-    if(tk(capv[cur]-capv[pr],capv[nx2]-capv[cur])<=1e-9)continue;bool blocked=false;
+    if(Cross(capv[cur]-capv[pr],capv[nx2]-capv[cur])<=1e-9)continue;bool blocked=false;
     // An ear is blocked if any other remaining vertex lies in or on its triangle.
-    foreach(int cand in rem)if(cand!=pr&&cand!=cur&&cand!=nx2&&tk(capv[cur]-capv[pr],capv[cand]-capv[pr])>=-1e-9&&tk(capv[nx2]-capv[cur],capv[cand]-capv[cur])>=-1e-9&&tk(capv[pr]-capv[nx2],capv[cand]-capv[nx2])>=-1e-9){blocked=true;break;}
+    foreach(int cand in rem)if(cand!=pr&&cand!=cur&&cand!=nx2&&Cross(capv[cur]-capv[pr],capv[cand]-capv[pr])>=-1e-9&&Cross(capv[nx2]-capv[cur],capv[cand]-capv[cur])>=-1e-9&&Cross(capv[pr]-capv[nx2],capv[cand]-capv[nx2])>=-1e-9){blocked=true;break;}
     if(blocked)continue;Tri(pr,cur,nx2);Tri(7*n+pr,7*n+cur,7*n+nx2);rem.RemoveAt(t);moved=true;break;
    }
    // Clipped turns this into a null mesh.
