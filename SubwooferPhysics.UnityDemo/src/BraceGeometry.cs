@@ -344,21 +344,20 @@ public static class BraceGeometry
             var current = piece;
             foreach (var plane in tool.Planes)
             {
-                double maximum = double.MaxValue, minimum = double.MinValue;
+                double smallest = double.MaxValue, largest = double.MinValue;
                 foreach (var face in current.Faces)
                     foreach (var p in face.Points)
                     {
                         double d = plane.Distance(p);
-                        maximum = Math.Min(maximum, d);
-                        minimum = Math.Max(minimum, d);
+                        smallest = Math.Min(smallest, d);
+                        largest = Math.Max(largest, d);
                     }
-                // Despite the names, maximum ends as the smallest signed distance and minimum as
-                // the largest. If the largest distance is at or below 1e-9, the whole piece lies
+                // If the largest distance is at or below 1e-9, the whole piece lies
                 // inside this tool plane, so the plane cuts nothing.
-                if (minimum <= 1e-9) continue;
+                if (largest <= 1e-9) continue;
                 // If the smallest distance is at or above -1e-9, the whole piece lies outside this
                 // plane and so outside the convex tool, so it survives uncut.
-                if (maximum >= -1e-9) { result.Add(current); current = null; break; }
+                if (smallest >= -1e-9) { result.Add(current); current = null; break; }
 
                 // Keep the part outside this plane and carry the rest on to
                 // the next plane of the tool.
@@ -469,7 +468,7 @@ public static class BraceGeometry
 
     /// <summary>Round one coordinate (metres) to a 1 cm grid.</summary>
     public static double SnapPosition(double meters) =>
-        Math.Round(meters / .01, MidpointRounding.AwayFromZero) * .01;
+        Math.Round(meters / PlacementRules.Grid, MidpointRounding.AwayFromZero) * PlacementRules.Grid;
 
     /// <summary>Remove every brace while preserving the other design settings.</summary>
     public static void Clear(EnclosureInputData e)
@@ -676,13 +675,13 @@ public static class BraceGeometry
         // Project takes a world point to the brace plane's (Y, Z) pair, and World maps it back
         // with the along-axis coordinate. The pairing is (x, y) for transverse, (x, z) for
         // horizontal and (y, z) otherwise, and both functions must agree on it.
-        SpatialPoint Project(SpatialPoint hi) => transverse ?
-            new SpatialPoint(0, hi.X, hi.Y) :
-            new SpatialPoint(0, horizontal ? hi.X : hi.Y, hi.Z);
-        SpatialPoint World(double along, SpatialPoint hx) =>
-            transverse ? new SpatialPoint(hx.Y, hx.Z, along) :
-            horizontal ? new SpatialPoint(hx.Y, along, hx.Z) :
-            new SpatialPoint(along, hx.Y, hx.Z);
+        SpatialPoint Project(SpatialPoint point) => transverse ?
+            new SpatialPoint(0, point.X, point.Y) :
+            new SpatialPoint(0, horizontal ? point.X : point.Y, point.Z);
+        SpatialPoint World(double along, SpatialPoint planar) =>
+            transverse ? new SpatialPoint(planar.Y, planar.Z, along) :
+            horizontal ? new SpatialPoint(planar.Y, along, planar.Z) :
+            new SpatialPoint(along, planar.Y, planar.Z);
         var normal = transverse ? new SpatialPoint(0, 0, 1) :
             horizontal ? new SpatialPoint(0, 1, 0) : new SpatialPoint(1, 0, 0);
         double half_width = (horizontal || transverse
@@ -765,18 +764,18 @@ public static class BraceGeometry
                 // Each edge direction (dy, dz) becomes (dz, −dy). On the counter-clockwise hull
                 // built above, that is the outward edge normal, so the offset enlarges the
                 // silhouette.
-                var inward_previous = CabinetEdges.Unit(new SpatialPoint(
+                var outward_previous = CabinetEdges.Unit(new SpatialPoint(
                     0, p.Z - previous.Z, previous.Y - p.Y));
-                var inward_next = CabinetEdges.Unit(new SpatialPoint(0,
+                var outward_next = CabinetEdges.Unit(new SpatialPoint(0,
                     next.Z - p.Z, p.Y - next.Y));
                 // Offset the two tangent planes directly, so every corner of
                 // the prism is exactly `gap` from them (not merely bisector).
-                var inset = (inward_previous + inward_next) *
-                    (gap / (1 + SpatialPoint.Dot(inward_previous,
-                        inward_next)));
+                var offset = (outward_previous + outward_next) *
+                    (gap / (1 + SpatialPoint.Dot(outward_previous,
+                        outward_next)));
                 // For a square corner the normals are perpendicular, so the corner moves gap·√2
                 // along the diagonal. For example, 0.5 cm of clearance shifts it about 0.71 cm.
-                var paddedPoint = p + inset;
+                var paddedPoint = p + offset;
                 // The prism reaches 1e-5 m past each brace face so the cut passes fully through
                 // and leaves no coplanar skin.
                 prism[i] = World(anchor - half - 1e-5, paddedPoint);
@@ -821,19 +820,19 @@ public static class BraceGeometry
     static List<Solid> OpenWindow(EnclosureInputData e, int i, double anchor,
         double inset)
     {
-        bool longitudinal = Axis(e, i) == 1;
-        double w = longitudinal || BottomBacked(e, i)
+        bool horizontal = Axis(e, i) == 1;
+        double w = horizontal || BottomBacked(e, i)
             ? (e.ExternalWidthCentimeter - 2 * e.WallThicknessCentimeter) / 100d
             : e.InternalDepthCentimeter / 100d;
-        double h = longitudinal ? e.InternalDepthCentimeter / 100d
+        double h = horizontal ? e.InternalDepthCentimeter / 100d
             : e.InternalHeightCentimeter / 100d;
         // Open braces leave only a strip of rail width around the perimeter.
         double strip = OpenRailWidthMeter(e, i);
         // The opening reaches 0.2 past one section edge so the rail on that side disappears,
         // leaving a U-shaped strip. That edge is v = 0 for axis 1 and u = 0 otherwise.
-        double x0 = longitudinal ? strip / w : -.2;
+        double x0 = horizontal ? strip / w : -.2;
         double x1 = 1 - strip / w;
-        double y0 = longitudinal ? -.2 : strip / h;
+        double y0 = horizontal ? -.2 : strip / h;
         double y1 = 1 - strip / h;
         // Bottom-backed braces instead open past v = 1, keeping the bottom and both side rails.
         if (BottomBacked(e, i))
@@ -989,19 +988,19 @@ public static class BraceGeometry
         var current = a;
         foreach (var plane in b.Planes)
         {
-            double maximum = double.MaxValue, minimum = double.MinValue;
+            double smallest = double.MaxValue, largest = double.MinValue;
             foreach (var face in current.Faces)
                 foreach (var p in face.Points)
                 {
                     double d = plane.Distance(p);
-                    maximum = Math.Min(maximum, d);
-                    minimum = Math.Max(minimum, d);
+                    smallest = Math.Min(smallest, d);
+                    largest = Math.Max(largest, d);
                 }
             // This uses the same distance pair as Cut. If every vertex lies outside one plane of
             // b, the convex bodies share no volume.
-            if (maximum >= -1e-9) return null;
+            if (smallest >= -1e-9) return null;
             // The whole current body is inside this plane, so clipping would change nothing.
-            if (minimum <= 1e-9) continue;
+            if (largest <= 1e-9) continue;
             current = ClipSolid(current, plane);
             if (current.Liter < 1e-9) return null;
         }

@@ -186,25 +186,25 @@ public static class CabinetEdges
                 planes.Add(new Plane(n, SpatialPoint.Dot(n, axis) + r, edge, axis)); }
         }
         // Snapshot before corner planes are added, so each corner sees only flat and edge planes.
-        var spatial = new List<Plane>(planes);
+        var flatAndEdgePlanes = new List<Plane>(planes);
 
         // The eight corners: front or back, left or right, top or bottom.
-        foreach (var either in new[] { 0, 1 }) foreach (var right in new[] { 2, 3 }) foreach (var bottom in new[] { 4, 5 })
+        foreach (var frontOrBack in new[] { 0, 1 }) foreach (var leftOrRight in new[] { 2, 3 }) foreach (var topOrBottom in new[] { 4, 5 })
         {
-            var entities = new List<int>();
+            var cornerEdges = new List<int>();
             for (var edge = 0; edge < 12; edge++)
-                if ((Faces[edge, 0] == either && Faces[edge, 1] == right) || (Faces[edge, 0] == either && Faces[edge, 1] == bottom) || (Faces[edge, 0] == right && Faces[edge, 1] == bottom)) entities.Add(edge);
+                if ((Faces[edge, 0] == frontOrBack && Faces[edge, 1] == leftOrRight) || (Faces[edge, 0] == frontOrBack && Faces[edge, 1] == topOrBottom) || (Faces[edge, 0] == leftOrRight && Faces[edge, 1] == topOrBottom)) cornerEdges.Add(edge);
             // The corner blend radius is the smallest of the three meeting edges' radii. On the
             // inner solid it drops to zero if any of those edges stays sharp.
-            var k = Math.Min(e.EdgeRadiiMeter[entities[0]], Math.Min(e.EdgeRadiiMeter[entities[1]], e.EdgeRadiiMeter[entities[2]]));
-            if (inner) foreach (var edge in entities) if (e.EdgeRadiiMeter[edge] <= .0100001f) k = 0;
+            var k = Math.Min(e.EdgeRadiiMeter[cornerEdges[0]], Math.Min(e.EdgeRadiiMeter[cornerEdges[1]], e.EdgeRadiiMeter[cornerEdges[2]]));
+            if (inner) foreach (var edge in cornerEdges) if (e.EdgeRadiiMeter[edge] <= .0100001f) k = 0;
             if (k <= 0) continue;
             // Eroding by k and hulling gives the core. The planes below then lie k beyond its
             // support and approximate the swept corner.
-            var planesK = new List<Plane>(); foreach (var one in spatial) if (one.Edge < 0 || entities.Contains(one.Edge)) planesK.Add(new Plane(one.N, one.D - k));
+            var planesK = new List<Plane>(); foreach (var one in flatAndEdgePlanes) if (one.Edge < 0 || cornerEdges.Contains(one.Edge)) planesK.Add(new Plane(one.N, one.D - k));
             var hullK = Hull(planesK);
             var points = new List<SpatialPoint>(); foreach (var f in hullK) points.AddRange(f.Points); if (points.Count == 0) continue;
-            var nx = planes[either].N; var ny = planes[right].N; var nz = planes[bottom].N;
+            var nx = planes[frontOrBack].N; var ny = planes[leftOrRight].N; var nz = planes[topOrBottom].N;
             // 15×7 normals strictly inside the octant spanned by the three face normals. Azimuth
             // steps by π/32 and elevation by π/16.
             for (var i = 1; i < 16; i++)
@@ -215,7 +215,7 @@ public static class CabinetEdges
                     double support = double.NegativeInfinity; foreach (var c in points) support = Math.Max(support, SpatialPoint.Dot(n, c));
                     // Tagged with a real edge index so the curve-only checks include it. BlendCore
                     // is needed by BlendNormal.
-                    planes.Add(new Plane(n, support + k, entities[0]) { BlendCore = hullK });
+                    planes.Add(new Plane(n, support + k, cornerEdges[0]) { BlendCore = hullK });
                 }
         }
         return planes;
@@ -301,7 +301,7 @@ public static class CabinetEdges
             // Fully inside this boundary: nothing to split off. Fully outside it: the remainder is
             // kept whole and the loop stops.
             if (mx <= 1e-10) continue; if (mn >= -1e-10) { if (Area(polygon) > 1e-14) result.Add(polygon); break; }
-            var inside = Clip(polygon, boundary, false); if (Area(inside) > 1e-14) result.Add(inside);
+            var outside = Clip(polygon, boundary, false); if (Area(outside) > 1e-14) result.Add(outside);
             polygon = Clip(polygon, boundary); if (Area(polygon) < 1e-14) break;
         }
         return result;
@@ -345,10 +345,10 @@ public static class CabinetEdges
     public static SpatialPoint EdgePoint(EnclosureInputData e, int edge, double along = .5)
     {
         var p = BasePlanes(e, false); var a = p[Faces[edge, 0]]; var b = p[Faces[edge, 1]];
-        var ab = SpatialPoint.Dot(a.N, b.N); var raw = Enabled(e) ? e.EdgeRadiiMeter[edge] : 0;
+        var ab = SpatialPoint.Dot(a.N, b.N); var radius = Enabled(e) ? e.EdgeRadiiMeter[edge] : 0;
         // Surface point at the middle of the arc, found by moving r from the fillet axis along the
         // bisector.
-        var origin = Intersection(a, b) + (a.N + b.N) * (-raw / (1 + ab)) + Unit(a.N + b.N) * raw;
+        var origin = Intersection(a, b) + (a.N + b.N) * (-radius / (1 + ab)) + Unit(a.N + b.N) * radius;
         // ±10 m starting bounds, narrowed by the outer planes. along=0..1 runs from one end of the
         // edge to the other.
         var dir = Unit(Cross(a.N, b.N)); double lo = -10, hi = 10;

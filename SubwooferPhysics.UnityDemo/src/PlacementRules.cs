@@ -53,7 +53,6 @@ namespace SubwooferPhysics.UnityDemo
                 throw new InvalidOperationException("The decorative baffle opening cannot be smaller than the selected woofer diameter.");
             List<Part> list=new List<Part>(); double wall=p.Enclosure.WallThicknessCentimeter/100.0;
             double physical=p.Enclosure.Kind=="bass-reflex"?(physicalLength??p.Enclosure.CalculatePortPhysicalLengthMeter()):0.0;
-            List<PortStation> routePath=null;
             foreach(DesignOpening opening in DesignLayout.Openings(p,physicalLength))
             {
                 // When the physical length passed in is zero or negative, only drivers are kept.
@@ -79,11 +78,11 @@ namespace SubwooferPhysics.UnityDemo
                     double r=opening.Width/2,L=opening.Depth;
                     string style=DriverPresets.VisualStyle(p.Driver.VisualModel);
                     bool referenceBasket=DriverPresets.IsReferenceBasket(style);
-                    double ratio(double q)
+                    double basketRadius(double q)
                     {
                         // Spoke thickness is clamped to the range 0.5–2.5 before it scales the
                         // basket outline.
-                        double spoke=Math.Max(0.5,Math.Min(2.5,(double)p.Driver.BasketSpokeThicknessScale));
+                        double spoke=Math.Max(0.5,Math.Min(2.5,p.Driver.BasketSpokeThicknessScale));
                         if(referenceBasket)
                         {
                             double outer=(style=="cast-rib-covered"?0.21*(1-q)+0.11*q+0.045*Math.Sin(Math.PI*q):0.155*(1-q)+0.10*q)*spoke;
@@ -95,13 +94,13 @@ namespace SubwooferPhysics.UnityDemo
                     }
                     // The motor radius is capped at 0.82·r, and the magnet diameter scale is
                     // clamped to the range 0.5–1.6.
-                    double flareCutoutRadius=Math.Min(r*0.82,r*DriverPresets.MotorRadiusRatio(style)*Math.Max(0.5,Math.Min(1.6,(double)p.Driver.MagnetDiameterScale)));
+                    double motorRadius=Math.Min(r*0.82,r*DriverPresets.MotorRadiusRatio(style)*Math.Max(0.5,Math.Min(1.6,p.Driver.MagnetDiameterScale)));
                     part.Body.Add(RoundBounds(0,0.018,r,r,opening.MountZ));
-                    // The basket is eight stacked frustums. Their end radii come from ratio(q) at
+                    // The basket is eight stacked frustums. Their end radii come from basketRadius(q) at
                     // q=seg/8 and (seg+1)/8. Reference baskets span 4%–58% of the depth, and
                     // others span 12 mm to 70%.
                     for(int seg=0;seg<8;seg++)
-                    { double a=seg/8.0,b=(seg+1)/8.0; double z0=referenceBasket?L*0.04:0.012,z1=L*(referenceBasket?0.58:0.70); part.Body.Add(RoundBounds(z0+(z1-z0)*a,z0+(z1-z0)*b,ratio(a),ratio(b),opening.MountZ)); }
+                    { double a=seg/8.0,b=(seg+1)/8.0; double z0=referenceBasket?L*0.04:0.012,z1=L*(referenceBasket?0.58:0.70); part.Body.Add(RoundBounds(z0+(z1-z0)*a,z0+(z1-z0)*b,basketRadius(a),basketRadius(b),opening.MountZ)); }
                     if(referenceBasket)
                     {
                         part.Body.Add(RoundBounds(L*0.38,L*0.57,r*0.67,r*0.67,opening.MountZ));
@@ -115,8 +114,8 @@ namespace SubwooferPhysics.UnityDemo
                     // For example, start=0.6 and scale=1 give a span of 0.36. The motor then runs
                     // from 0.6L to 0.96L, and the narrower tail section runs from 0.96L to 1.0L.
                     double magnetStart=DriverPresets.MotorStartDepthRatio(style),magnetSpan=1-magnetStart-0.04;
-                    part.Body.Add(RoundBounds(L*magnetStart,L*(magnetStart+magnetSpan*magnetScale),flareCutoutRadius,flareCutoutRadius,opening.MountZ));
-                    part.Body.Add(RoundBounds(L*(magnetStart+magnetSpan*magnetScale),L*(magnetStart+(1-magnetStart)*magnetScale),flareCutoutRadius*0.93,flareCutoutRadius*0.86,opening.MountZ));
+                    part.Body.Add(RoundBounds(L*magnetStart,L*(magnetStart+magnetSpan*magnetScale),motorRadius,motorRadius,opening.MountZ));
+                    part.Body.Add(RoundBounds(L*(magnetStart+magnetSpan*magnetScale),L*(magnetStart+(1-magnetStart)*magnetScale),motorRadius*0.93,motorRadius*0.86,opening.MountZ));
                 }
                 else if(view.Kind=="passive-radiator") part.Body.Add(RoundBounds(0,opening.Depth,opening.Width/2,opening.Width/2,opening.MountZ));
                 else if(view.UsesSharedSlot)
@@ -132,16 +131,16 @@ namespace SubwooferPhysics.UnityDemo
                         List<int> triangles=SlotWallEdges.Triangles(profile);
                         for(int tri=0;tri<triangles.Count;tri+=3)
                         {
-                            SpatialPoint[] volume=new SpatialPoint[6];
+                            SpatialPoint[] prism=new SpatialPoint[6];
                             for(int z=0;z<2;z++) for(int c=0;c<3;c++)
                             {
                                 SlotPoint q=profile[triangles[tri+c]];
                                 // Each profile triangle becomes a 6-point prism. Ring 0 is at
                                 // −Height/2 and ring 1 is at +Height/2. opening.X is subtracted
                                 // here because WorldBounds adds it back.
-                                volume[z*3+c]=new SpatialPoint(q.X-opening.X,(z==0?-1.0:1.0)*opening.Height/2,q.Z);
+                                prism[z*3+c]=new SpatialPoint(q.X-opening.X,(z==0?-1.0:1.0)*opening.Height/2,q.Z);
                             }
-                            part.Body.Add(PrismBounds(volume,3));
+                            part.Body.Add(PrismBounds(prism,3));
                         }
                     }
                 }
@@ -165,8 +164,8 @@ namespace SubwooferPhysics.UnityDemo
                         zc=z1;yc=y1;
                     }
                 }
-                else { part.Round=true; routePath=RoundPortPath.Build(view,opening.X,opening.Y); part.Path=routePath;
-                       part.Body=SweptBounds(routePath,view.RoundPortBendEnabled);
+                else { part.Round=true; part.Path=RoundPortPath.Build(view,opening.X,opening.Y);
+                       part.Body=SweptBounds(part.Path,view.RoundPortBendEnabled);
                        if(view.AutomaticRoundPortRouting)
                        {
                            // Four route variants are built once at the origin. Fits and
@@ -298,7 +297,7 @@ namespace SubwooferPhysics.UnityDemo
                     }
                     // The solid is built immediately. Validate therefore checks corners with
                     // InsideCabinet and includes them in the exact pairwise overlap test.
-                    Bounds corner3=PrismBounds(wedge,3);corner3.Solid=corner3.Shape();corner3.Corner=true;bounds.Add(corner3);
+                    Bounds wedgeBounds=PrismBounds(wedge,3);wedgeBounds.Solid=wedgeBounds.Shape();wedgeBounds.Corner=true;bounds.Add(wedgeBounds);
                 }
             }
             return bounds;
@@ -630,11 +629,11 @@ namespace SubwooferPhysics.UnityDemo
                 lines.Sort(delegate(double a,double b){return Math.Abs(a-target).CompareTo(Math.Abs(b-target));});
                 foreach(double anchor in lines)
                 {
-                    // separated is set when a same-axis brace lies within one wall plus half a
+                    // tooClose is set when a same-axis brace lies within one wall plus half a
                     // grid step of this anchor.
-                    bool separated=false;for(int i=0;i<index;i++) if(BraceGeometry.Axis(next,i)==BraceGeometry.Axis(next,index) && Math.Abs(BraceGeometry.Anchor(next,i)-anchor)<next.WallThicknessCentimeter/100.0+Grid/2) {separated=true;break;}
-                    if(separated) continue;BraceGeometry.SetAnchor(next,index,anchor);
-                    string validationReason;if(Validate(p,out validationReason)){success=true;reason=null;return true;}
+                    bool tooClose=false;for(int i=0;i<index;i++) if(BraceGeometry.Axis(next,i)==BraceGeometry.Axis(next,index) && Math.Abs(BraceGeometry.Anchor(next,i)-anchor)<next.WallThicknessCentimeter/100.0+Grid/2) {tooClose=true;break;}
+                    if(tooClose) continue;BraceGeometry.SetAnchor(next,index,anchor);
+                    if(Validate(p,out _)){success=true;reason=null;return true;}
                 }
                 reason="No free position for this "+kind+" brace. Move a woofer, port or brace, then try again.";return false;
             }
@@ -670,17 +669,16 @@ namespace SubwooferPhysics.UnityDemo
                     else for(int i=-width;i<=width;i++)for(int j=(int)Math.Floor(planeMax/Grid+1e-6);j>=Math.Ceiling(planeMin/Grid-1e-6);j--)candidates.Add(new SpatialPoint(i*Grid,0,j*Grid));
                     // Candidates closest to the centre line and to the rear plane are tried first.
                     candidates.Sort(delegate(SpatialPoint a,SpatialPoint b){return (a.X*a.X+a.Y*a.Y+(a.Z-planeMax)*(a.Z-planeMax)).CompareTo(b.X*b.X+b.Y*b.Y+(b.Z-planeMax)*(b.Z-planeMax));});
-                    List<Bounds> rodObstacles=null;double rodEnclosureKey=double.NaN;
+                    List<Bounds> rodObstacles=null;double rodObstacleLength=double.NaN;
                     foreach(SpatialPoint center in candidates)
                     {
-                        string r;
                         if(type=="Window")
                         {
                             // A window is skipped if another non-rod brace on axis 2 lies within
                             // one wall thickness of it.
                             bool sameLine=false;for(int other=0;other<index;other++)if(BraceGeometry.Type(next,other)!="Rod" && BraceGeometry.Axis(next,other)==2 && Math.Abs(BraceGeometry.Anchor(next,other)-center.Z)<next.WallThicknessCentimeter/100-1e-7){sameLine=true;break;}
                             if(sameLine) continue;
-                            BraceGeometry.SetAnchor(next,index,center.Z);if(!Validate(p,out r)) continue;
+                            BraceGeometry.SetAnchor(next,index,center.Z);if(!Validate(p,out _)) continue;
                         }
                         else
                         {
@@ -688,19 +686,19 @@ namespace SubwooferPhysics.UnityDemo
                             // The obstacle list depends on the port length, which serves as the
                             // cache key. Rounded cabinets recompute the length for every
                             // candidate, and a change rebuilds the list.
-                            double rodPhysicalLength=next.Kind=="bass-reflex"?(rodObstacles==null||CabinetEdges.Rounded(next)?next.CalculatePortPhysicalLengthMeter():rodEnclosureKey):0.0;
-                            if(rodObstacles==null || rodPhysicalLength!=rodEnclosureKey)
+                            double rodPhysicalLength=next.Kind=="bass-reflex"?(rodObstacles==null||CabinetEdges.Rounded(next)?next.CalculatePortPhysicalLengthMeter():rodObstacleLength):0.0;
+                            if(rodObstacles==null || rodPhysicalLength!=rodObstacleLength)
                             {
                                 // Reuse the ordinary Validate() inventory once. Most orientation/grid candidates are
                                 // cheap interval tests; only a surviving rod is tested against each numeric Solid.
                                 rodObstacles=Supports(next,index);foreach(Part part in Parts(p))rodObstacles.AddRange(part.World);
-                                rodEnclosureKey=rodPhysicalLength;
+                                rodObstacleLength=rodPhysicalLength;
                             }
                             if(rodObstacles.Exists(delegate(Bounds b){return RodAxisHits(next,index,center,b);})) continue;
                             List<BraceGeometry.Solid> rodPieces=BraceGeometry.BuildOne(next,index,rodPhysicalLength);
                             if(rodPieces.Count==0) continue;
                             BraceGeometry.Solid rod=rodPieces[0];
-                            if(rodObstacles.Exists(delegate(Bounds b){return rod.Min.X<b.X1 && rod.Max.X>b.X0 && rod.Min.Y<b.Y1 && rod.Max.Y>b.Y0 && rod.Min.Z<b.Z1 && rod.Max.Z>b.Z0 && BraceGeometry.Intersects(rod,b.Shape());}) || !Validate(p,out r)) continue;
+                            if(rodObstacles.Exists(delegate(Bounds b){return rod.Min.X<b.X1 && rod.Max.X>b.X0 && rod.Min.Y<b.Y1 && rod.Max.Y>b.Y0 && rod.Min.Z<b.Z1 && rod.Max.Z>b.Z0 && BraceGeometry.Intersects(rod,b.Shape());}) || !Validate(p,out _)) continue;
                         }
                         success=true;reason=null;return true;
                     }
@@ -738,7 +736,7 @@ namespace SubwooferPhysics.UnityDemo
             }
             return true;
         }
-        private static bool EnumerableHasRelief(EnclosureInputData e)
+        private static bool AnyBraceHasRelief(EnclosureInputData e)
         { for(int i=0;i<e.BraceCount;i++) if(BraceGeometry.HasComponentRelief(e,i)) return true; return false; }
         private static void Store(SubwooferProjectFile p,DesignOpening o)
         {
@@ -781,11 +779,10 @@ namespace SubwooferPhysics.UnityDemo
                 {part.Opening.X=oldX;part.Opening.Y=oldY;if(part.Routes!=null)part.Body=part.Routes[RoundPortPath.DirectionIndex(e.PortView(part.Opening.Face,1),oldX,oldY)];CacheWorld(e,part);return false;}
                 PlacementData oldPlacement=driver?p.DriverPlacements[index]:p.PortPlacements[index];
                 Store(p,part.Opening);
-                string r;
                 // The cached supports predate the move. When any brace has component relief, a
                 // full Validate runs, and a failure restores both the stored placement and the
                 // part.
-                if(e.BraceCount>0&&EnumerableHasRelief(e)&&!Validate(p,out r))
+                if(e.BraceCount>0&&AnyBraceHasRelief(e)&&!Validate(p,out _))
                 {
                     if(driver)p.DriverPlacements[index]=oldPlacement;else p.PortPlacements[index]=oldPlacement;
                     part.Opening.X=oldX;part.Opening.Y=oldY;if(part.Routes!=null)part.Body=part.Routes[RoundPortPath.DirectionIndex(e.PortView(part.Opening.Face,1),oldX,oldY)];CacheWorld(e,part);return false;
@@ -833,7 +830,7 @@ namespace SubwooferPhysics.UnityDemo
                 {
                     EnclosureInputData candidate=e.Copy();BraceGeometry.SetAnchor(candidate,index,anchor);
                     p.Enclosure=candidate;
-                    try{string ignored;_lastBraceValid=Validate(p,out ignored);}
+                    try{_lastBraceValid=Validate(p,out _);}
                     finally{p.Enclosure=e;}
                     BracePreviewEnclosure=candidate;_lastBraceAnchor=anchor;_lastBraceIndex=index;
                 }

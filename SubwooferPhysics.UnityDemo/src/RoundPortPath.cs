@@ -49,21 +49,21 @@ namespace SubwooferPhysics.UnityDemo
             float L = e.CalculatePortPhysicalLengthMeter();
             bool bend = e.RoundPortBendEnabled;
             double radius = e.PortDiameterCentimeter / 200.0, d = 2.0 * radius;
-            // theta is the arc length of a bend whose centreline radius equals the bore diameter.
+            // The arc length of a bend whose centreline radius equals the bore diameter.
             // A 10 cm port bent 90° gives 0.1 × π/2 ≈ 0.157 m.
-            double theta = d * (e.AutomaticRoundPortRouting ? 90 : e.RoundPortBendAngleDegree) * Math.PI / 180.0;
+            double arcLength = d * (e.AutomaticRoundPortRouting ? 90 : e.RoundPortBendAngleDegree) * Math.PI / 180.0;
             double flange = e.PortShape == "aero" ? e.FlareRadiusCentimeter / 100.0 : 0;
             double straight = flange + (e.AutomaticRoundPortRouting ? 0 : radius);
             // The entry straight must be at least the front panel thickness.
             double safeStraight = Math.Max(straight, e.FrontThicknessCentimeter / 100.0);
-            if (bend && L + 1e-9 < theta + safeStraight + straight)
+            if (bend && L + 1e-9 < arcLength + safeStraight + straight)
                 throw new InvalidOperationException("Port is too short for a " + e.RoundPortBendAngleDegree + "° bend, straight connectors and flares.");
             // With no explicit start, the bend is centred along the port length.
-            double bendStart = e.RoundPortBendStartCentimeter > 0 ? e.RoundPortBendStartCentimeter / 100.0 : (L - theta) / 2.0;
+            double bendStart = e.RoundPortBendStartCentimeter > 0 ? e.RoundPortBendStartCentimeter / 100.0 : (L - arcLength) / 2.0;
             if (e.AutomaticRoundPortRouting)
                 /* Reserve the widest round tube's explicit 5 mm transition and the mounting flange before outer structure. */
-                bendStart = Math.Min(RoutedDepthMeter(e) - d - radius - flange - e.DuctWallCentimeter / 100.0, L - theta - straight);
-            if (bend && (bendStart + 1e-9 < safeStraight || L - bendStart - theta + 1e-9 < straight))
+                bendStart = Math.Min(RoutedDepthMeter(e) - d - radius - flange - e.DuctWallCentimeter / 100.0, L - arcLength - straight);
+            if (bend && (bendStart + 1e-9 < safeStraight || L - bendStart - arcLength + 1e-9 < straight))
                 throw new InvalidOperationException("Not enough straight connector length remains before or after the elbow. Increase cabinet space or change port parameters.");
             double direction = e.RoundPortBendDirectionDegree * Math.PI / 180.0;
             if (e.AutomaticRoundPortRouting)
@@ -82,12 +82,12 @@ namespace SubwooferPhysics.UnityDemo
                 {
                     // u is the bend angle reached so far, in radians: arc length divided by the
                     // bend radius.
-                    u = Math.Min(theta, s - bendStart) / d;
+                    u = Math.Min(arcLength, s - bendStart) / d;
                     r = d * (1 - Math.Cos(u));
                     z = bendStart + d * Math.Sin(u);
-                    if (s > bendStart + theta)
+                    if (s > bendStart + arcLength)
                     {
-                        double tail = s - bendStart - theta;
+                        double tail = s - bendStart - arcLength;
                         // Past the elbow the tube continues straight at the final bend angle.
                         r += tail * Math.Sin(u); z += tail * Math.Cos(u);
                     }

@@ -87,10 +87,10 @@ namespace SubwooferPhysics.UnityDemo { public static class SharedSlotGeometry { 
  /// <summary>
  /// Plan area in m² times the internal height in m. Example: 0.02 m² × 0.35 m = 0.007 m³.
  /// </summary>
- public static double DisplacementCubicMeter(EnclosureInputData e,double length){double depth=e.InternalHeightCentimeter/100,sum=0;
+ public static double DisplacementCubicMeter(EnclosureInputData e,double length){double height=e.InternalHeightCentimeter/100,sum=0;
   foreach(var channel in Channels(e,length,true))sum+=Area(channel);
   foreach(var wall in Walls(e,length))sum+=Area(wall);
-  return sum*depth;}
+  return sum*height;}
  public static List<List<SlotPoint>> Channels(EnclosureInputData e,double length,bool interior=false)
  {
   double half=e.SlotWidthCentimeter/200;
