@@ -10,9 +10,8 @@ namespace SubwooferPhysics.UnityDemo
     {
         private void CreateFeet(float w, float h, float d)
         {
-            SpatialPoint[] locations; string error;
             // Feet are skipped when no layout is available.
-            if (!FootLayout.TryGet(_project.Enclosure, out locations, out error)) return;
+            if (!FootLayout.TryGet(_project.Enclosure, out var locations, out _)) return;
             foreach (var l in locations)
             {
                 // Any model other than "Rubber caps" gets the isolation foot. Each foot is dropped
@@ -55,10 +54,10 @@ namespace SubwooferPhysics.UnityDemo
             float motorScale=_project.Driver.MagnetLengthScale;motorGroup.localScale=new Vector3(1,1,motorScale);motorGroup.localPosition=new Vector3(0,0,depth*.68f*(1-motorScale));
             // Top plate in front of the magnet rings.
             Ring("Motor top plate",motorGroup,r*.075f,magnetOuter*.97f,depth*.68f,depth*.75f,_magnet);
-            int gaps=style=="umii12"?3:style=="rss315hf"?1:2;
+            int magnetRings=style=="umii12"?3:style=="rss315hf"?1:2;
             // Rings split depth .75–.94 evenly. Each ends .6 mm short of the next, leaving a
             // visible seam.
-            for(int i=0;i<gaps;i++){float z0=depth*(.75f+.19f*i/gaps),z1=depth*(.75f+.19f*(i+1)/gaps)-.0006f,ch=r*.008f;Lathe("Chamfered ferrite magnet ring "+(i+1),new[]{new Vector2(magnetOuter*.25f,z0),new Vector2(magnetOuter-ch,z0),new Vector2(magnetOuter,z0+ch),new Vector2(magnetOuter,z1-ch),new Vector2(magnetOuter-ch,z1),new Vector2(magnetOuter*.25f,z1),new Vector2(magnetOuter*.25f,z0)},_ferrite,motorGroup);}
+            for(int i=0;i<magnetRings;i++){float z0=depth*(.75f+.19f*i/magnetRings),z1=depth*(.75f+.19f*(i+1)/magnetRings)-.0006f,ch=r*.008f;Lathe("Chamfered ferrite magnet ring "+(i+1),new[]{new Vector2(magnetOuter*.25f,z0),new Vector2(magnetOuter-ch,z0),new Vector2(magnetOuter,z0+ch),new Vector2(magnetOuter,z1-ch),new Vector2(magnetOuter-ch,z1),new Vector2(magnetOuter*.25f,z1),new Vector2(magnetOuter*.25f,z0)},_ferrite,motorGroup);}
             Lathe("Vented T-yoke back plate",new[]{new Vector2(r*.075f,depth*.92f),new Vector2(magnetOuter*.93f,depth*.92f),new Vector2(magnetOuter*.93f,depth*.96f),new Vector2(magnetOuter*.83f,depth),new Vector2(r*.09f,depth),new Vector2(r*.075f,depth*.985f),new Vector2(r*.075f,depth*.92f)},_magnet,motorGroup);
             Ring("Recessed central pole vent",motorGroup,r*.065f,r*.075f,depth*.69f,depth*.985f,_metal);
             Ring("Pole vent shadow",motorGroup,0f,r*.065f,depth*.69f,depth*.695f,_rubber);
@@ -175,14 +174,14 @@ namespace SubwooferPhysics.UnityDemo
                 for(int wi=0;wi<walls.Count;wi++)for(int ci=0;ci<walls[wi].Count;ci++){var p=walls[wi][ci];int corner=SlotWallEdges.CornerId(walls[wi].Count,ci);if(SlotWallEdges.IsInlet(corner))continue;float radius=source.SlotWallRadiiMeter==null?0f:source.SlotWallRadiiMeter[wi*6+corner];if(radius>0){var prev=walls[wi][(ci+walls[wi].Count-1)%walls[wi].Count];var next=walls[wi][(ci+1)%walls[wi].Count];var u=new Vector2((float)(prev.X-p.X),(float)(prev.Z-p.Z)).normalized;var v=new Vector2((float)(next.X-p.X),(float)(next.Z-p.Z)).normalized;float angle=Mathf.Acos(Mathf.Clamp(Vector2.Dot(u,v),-1,1));var shift=(u+v).normalized*radius*(1/Mathf.Sin(angle/2)-1);p.X+=shift.x;p.Z+=shift.y;}double cross=source.ActualSlotHeightCentimeter/200d;_edgeHandles.Add(new Handle{Id=12+wi*6+corner,Name="Slot wall "+(wi+1)+" · "+SlotWallEdges.CornerNames[corner],A=Vector(frame.Point(p.X,-cross+.006,p.Z)),B=Vector(frame.Point(p.X,cross-.006,p.Z))});}
             }
             var line=new GameObject("Selected edge highlight");line.transform.SetParent(_design.transform,false);
-            _edgeLine=line.AddComponent<LineRenderer>();_edgeLine.sharedMaterial=_airMaterial;_edgeLine.useWorldSpace=false;_edgeLine.positionCount=2;
+            _edgeLine=line.AddComponent<LineRenderer>();_edgeLine.sharedMaterial=_highlightMaterial;_edgeLine.useWorldSpace=false;_edgeLine.positionCount=2;
             _edgeLine.startWidth=_edgeLine.endWidth=.0025f;_edgeLine.generateLightingData=true;
             _edgeLine.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off;_edgeLine.receiveShadows=false;
             _perimeterLines[0]=_edgeLine;
             for(int i=1;i<4;i++)
             {
                 var segment=new GameObject("Selected perimeter edge "+i);segment.transform.SetParent(_design.transform,false);
-                var renderer=segment.AddComponent<LineRenderer>();renderer.sharedMaterial=_airMaterial;renderer.useWorldSpace=false;renderer.positionCount=2;
+                var renderer=segment.AddComponent<LineRenderer>();renderer.sharedMaterial=_highlightMaterial;renderer.useWorldSpace=false;renderer.positionCount=2;
                 renderer.startWidth=renderer.endWidth=.0025f;renderer.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off;renderer.receiveShadows=false;
                 _perimeterLines[i]=renderer;
             }
@@ -198,7 +197,7 @@ namespace SubwooferPhysics.UnityDemo
             if(id<0)return;
             // Ids below 12 and id 24 expand through ControlEdges into several segments.
             // _perimeterLines has four, so no more than four ids can be shown.
-            var ids=id<12||id==24?CabinetEdges.ControlEdges(id):new[]{id};
+            var ids=id<12||id==CabinetEdges.TopPerimeterControl?CabinetEdges.ControlEdges(id):new[]{id};
             for(int i=0;i<ids.Length;i++)
             {
                 var h=_edgeHandles.Find(x=>x.Id==ids[i]);if(h==null)continue;

@@ -337,7 +337,7 @@ namespace SubwooferPhysics.UnityDemo
                 0,
                 end
             };
-            for (int branch = 0; branch < 2; branch++)
+            for (int branch = 0; branch < SlotMouthGeometry.SideCount; branch++)
                 for (int i = 1; i <= 24; i++)
                 {
                     double z = e.SlotMouthRadiusMeter(branch) * (1 - Math.Cos(i * Math.PI / 48));
@@ -349,7 +349,7 @@ namespace SubwooferPhysics.UnityDemo
             {
                 double z0 = levels[level], z1 = levels[level + 1];
                 List<CabinetEdges.Plane> planes = new List<CabinetEdges.Plane>();
-                for (int branch = 0; branch < 2; branch++)
+                for (int branch = 0; branch < SlotMouthGeometry.SideCount; branch++)
                 {
                     int sign = branch == 0 ? -1 : 1;
                     // Levels below zero use the expansion at the face.
@@ -358,8 +358,7 @@ namespace SubwooferPhysics.UnityDemo
                     double dr = (r1 - r0) / (z1 - z0);
                     SpatialPoint n = frame.U * sign + frame.N * -dr;
                     SpatialPoint point = frame.Point(o.X + sign * r0, o.Y, z0);
-                    double inverse = 1 / CabinetEdges.Length(n);
-                    n *= inverse;
+                    n *= 1 / CabinetEdges.Length(n);
                     CabinetEdges.Plane side = new CabinetEdges.Plane(n, SpatialPoint.Dot(n, point), -1, default(SpatialPoint));
                     planes.Add(side);
                     double radius = e.SlotMouthRadiusMeter(branch);

@@ -41,7 +41,7 @@ namespace SubwooferPhysics.UnityDemo
             _rubber = Material(new Color(0.045f, 0.05f, 0.06f));
             _cone = Material(new Color(0.055f, 0.06f, 0.065f)); _cone.SetFloat("_Metallic", 0.65f); _cone.SetFloat("_Smoothness", 0.45f);
             _magnet = Material(new Color(0.25f, 0.28f, 0.32f));
-            _airMaterial = Material(new Color(0.16f, 0.78f, 1f));
+            _highlightMaterial = Material(new Color(0.16f, 0.78f, 1f));
             _carbon = Material(new Color(0.12f, 0.14f, 0.16f));
             _carbon.SetFloat("_Finish", 2f);
             _carbon.SetFloat("_Smoothness", 0.42f);
@@ -295,11 +295,11 @@ namespace SubwooferPhysics.UnityDemo
                 parent.transform.localRotation = Rotation(frame);
                 if (opening.Driver)
                 {
-                    var magnet = new GameObject("Driver assembly").transform;
-                    magnet.SetParent(parent.transform, false);
+                    var driverAssembly = new GameObject("Driver assembly").transform;
+                    driverAssembly.SetParent(parent.transform, false);
                     // An inverted driver has its whole assembly turned 180° about local X.
-                    if (opening.Inverted) magnet.localRotation = Quaternion.Euler(180, 0, 0);
-                    Woofer(magnet, (float)opening.Width / 2f, (float)opening.Depth, false, opening.Inverted);
+                    if (opening.Inverted) driverAssembly.localRotation = Quaternion.Euler(180, 0, 0);
+                    Woofer(driverAssembly, (float)opening.Width / 2f, (float)opening.Depth, false, opening.Inverted);
                     VisibleDriverCount++;
                 }
                 else if (e.Kind == "passive-radiator")
@@ -327,7 +327,7 @@ namespace SubwooferPhysics.UnityDemo
                 if (opening.Driver == _selectionDriver && opening.Index == _selectionIndex)
                 {
                     // The round outline is a ring from 1 mm to 2.5 mm outside the opening radius.
-                    if (!opening.Rectangular) Lathe("Selection outline", new[] { new Vector2((float)opening.Width / 2f + .001f, -.008f), new Vector2((float)opening.Width / 2f + .0025f, -.008f) }, _airMaterial, parent.transform);
+                    if (!opening.Rectangular) Lathe("Selection outline", new[] { new Vector2((float)opening.Width / 2f + .001f, -.008f), new Vector2((float)opening.Width / 2f + .0025f, -.008f) }, _highlightMaterial, parent.transform);
                     else
                     {
                         // Encloses the cutout plus wall thickness plus 2 mm. A 30 × 10 cm slot
@@ -335,8 +335,8 @@ namespace SubwooferPhysics.UnityDemo
                         float ox = (float)opening.Width / 2f + th + 0.002f, oy = (float)opening.Height / 2f + th + 0.002f;
                         foreach (int sign in new[] { -1, 1 })
                         {
-                            Box("Selection outline", new Vector3(sign * ox, 0, -.008f), new Vector3(.0015f, 2 * oy, .001f), _airMaterial, parent.transform);
-                            Box("Selection outline", new Vector3(0, sign * oy, -.008f), new Vector3(2 * ox, .0015f, .001f), _airMaterial, parent.transform);
+                            Box("Selection outline", new Vector3(sign * ox, 0, -.008f), new Vector3(.0015f, 2 * oy, .001f), _highlightMaterial, parent.transform);
+                            Box("Selection outline", new Vector3(0, sign * oy, -.008f), new Vector3(2 * ox, .0015f, .001f), _highlightMaterial, parent.transform);
                         }
                     }
                 }
@@ -352,8 +352,8 @@ namespace SubwooferPhysics.UnityDemo
                     // The window is scaled by the square root in both directions, so its area is
                     // the requested percent. At 25 %, root is 0.5, each side and each rail take a
                     // quarter of the inner width or height, and the window is 0.5 × 0.5.
-                    float root = Mathf.Sqrt(e.BraceOpenAreaPercent / 100f), side = braceW * (1f - root) / 2f, bracket = braceH * (1f - root) / 2f;
-                    CreateBrace(i, axial, braceW, braceH, th, side, bracket, e);
+                    float root = Mathf.Sqrt(e.BraceOpenAreaPercent / 100f), sideWidth = braceW * (1f - root) / 2f, railHeight = braceH * (1f - root) / 2f;
+                    CreateBrace(i, axial, braceW, braceH, th, sideWidth, railHeight, e);
                 }
             }
             if (e.CornerInserts)

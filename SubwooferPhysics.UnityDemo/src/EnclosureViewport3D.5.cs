@@ -176,8 +176,7 @@ namespace SubwooferPhysics.UnityDemo
             // The bore radius is clamped to at least 0.1 mm, so the profile stays valid when the
             // wall is as thick as the radius.
             var innerRadius = Mathf.Max(0.0001f, outerRadius - wall);
-            var mouthMesh = Lathe("Rounded port mouth", RoundedRingProfile(innerRadius, outerRadius, -0.002f, 0.001f, 0.001f), _matteHardware, root);
-            mouthMesh.GetComponent<MeshFilter>().sharedMesh.name = "Default 1 mm round-component radius";
+            Lathe("Rounded port mouth", RoundedRingProfile(innerRadius, outerRadius, -0.002f, 0.001f, 0.001f), _matteHardware, root).GetComponent<MeshFilter>().sharedMesh.name = "Default 1 mm round-component radius";
         }
         void Slot(Transform root, float width, float height, float t, EnclosureInputData e)
         {
@@ -471,19 +470,19 @@ namespace SubwooferPhysics.UnityDemo
                             // Normals are set explicitly, four per quad to match AddOrientedQuad's
                             // four vertices, so the walls keep these facet normals.
                             for (var i = 0; i < 4; i++) normals.Add(normal);
-                            var outerMouth0 = halfWidth + (float)SlotMouthGeometry.Expansion(enclosure, o.SlotBranch, 0, z0, false) + bevel0;
-                            var innerMouth0 = halfWidth + (float)SlotMouthGeometry.Expansion(enclosure, o.SlotBranch, 1, z0, false) + bevel0;
-                            var outerMouth1 = halfWidth + (float)SlotMouthGeometry.Expansion(enclosure, o.SlotBranch, 0, z1, false) + bevel1;
-                            var innerMouth1 = halfWidth + (float)SlotMouthGeometry.Expansion(enclosure, o.SlotBranch, 1, z1, false) + bevel1;
+                            var leftMouth0 = halfWidth + (float)SlotMouthGeometry.Expansion(enclosure, o.SlotBranch, 0, z0, false) + bevel0;
+                            var rightMouth0 = halfWidth + (float)SlotMouthGeometry.Expansion(enclosure, o.SlotBranch, 1, z0, false) + bevel0;
+                            var leftMouth1 = halfWidth + (float)SlotMouthGeometry.Expansion(enclosure, o.SlotBranch, 0, z1, false) + bevel1;
+                            var rightMouth1 = halfWidth + (float)SlotMouthGeometry.Expansion(enclosure, o.SlotBranch, 1, z1, false) + bevel1;
                             // The top and bottom walls span from branch 0's mouth on -X to branch
                             // 1's mouth on +X, so they meet both side walls.
-                            var normal2 = new Vector3(0f, -side, (bevel1 - bevel0) / (z1 - z0)).normalized;
+                            var topBottomNormal = new Vector3(0f, -side, (bevel1 - bevel0) / (z1 - z0)).normalized;
                             AddOrientedQuad(innerVertices, innerTriangles,
-                                new Vector3(cx - outerMouth0, cy + side * (halfHeight + bevel0), -d / 2 + z0),
-                                new Vector3(cx + innerMouth0, cy + side * (halfHeight + bevel0), -d / 2 + z0),
-                                new Vector3(cx + innerMouth1, cy + side * (halfHeight + bevel1), -d / 2 + z1),
-                                new Vector3(cx - outerMouth1, cy + side * (halfHeight + bevel1), -d / 2 + z1), normal2);
-                            for (var i = 0; i < 4; i++) normals.Add(normal2);
+                                new Vector3(cx - leftMouth0, cy + side * (halfHeight + bevel0), -d / 2 + z0),
+                                new Vector3(cx + rightMouth0, cy + side * (halfHeight + bevel0), -d / 2 + z0),
+                                new Vector3(cx + rightMouth1, cy + side * (halfHeight + bevel1), -d / 2 + z1),
+                                new Vector3(cx - leftMouth1, cy + side * (halfHeight + bevel1), -d / 2 + z1), topBottomNormal);
+                            for (var i = 0; i < 4; i++) normals.Add(topBottomNormal);
                         }
                     }
                     var through = new Mesh { name = "Slot through front layers" };

@@ -212,7 +212,7 @@ namespace SubwooferPhysics.UnityDemo
             e.StopPropagation();
         }
 
-        bool FrontPoint(Vector2 local, out Vector2 point)
+        bool DragFacePoint(Vector2 local, out Vector2 point)
         {
             point = Vector2.zero;
             if (_project == null)
@@ -283,7 +283,7 @@ namespace SubwooferPhysics.UnityDemo
             }
             if (_partDrag)
             {
-                if (FrontPoint(local, out Vector2 point))
+                if (DragFacePoint(local, out Vector2 point))
                 {
                     PlaceAt(point);
                     _lastDragTime = Time.unscaledTime;
@@ -328,7 +328,7 @@ namespace SubwooferPhysics.UnityDemo
             var local = new Vector2(e.localPosition.x, e.localPosition.y);
             // The part is placed once more at the release point, so a final move without a
             // preceding move event still counts.
-            if (_partDrag && FrontPoint(local, out Vector2 point))
+            if (_partDrag && DragFacePoint(local, out Vector2 point))
                 PlaceAt(point);
             if (_braceDrag >= 0)
             {

@@ -78,14 +78,12 @@ public sealed partial class EnclosureViewport3D : MonoBehaviour
     {
         const float authoredStart = 32.8f;
         const float authoredEnd = 35.52f;
-        float innerSource = authoredStart;
-        float outerSource = authoredEnd;
         // 0.205 and 0.222 equal authoredStart/160 and authoredEnd/160 (32.8/160, 35.52/160), so
         // the former sits at the same cone radii that are sampled for its depth.
         float inner = radius * 0.205f;
         float outer = radius * 0.222f;
-        float innerDepth = (ConeUndersideAt(innerSource) + 0.02f) * radius / 160f;
-        float outerDepth = (ConeUndersideAt(outerSource) + 0.02f) * radius / 160f;
+        float innerDepth = (ConeUndersideAt(authoredStart) + 0.02f) * radius / 160f;
+        float outerDepth = (ConeUndersideAt(authoredEnd) + 0.02f) * radius / 160f;
         // The top stays at least 0.001 above the inner base, so the profile never collapses to
         // zero height on shallow drivers.
         float exposedTop = Mathf.Max(depth * 0.65f, innerDepth + 0.001f);
@@ -260,10 +258,10 @@ public sealed partial class EnclosureViewport3D : MonoBehaviour
         var enclosure = _newBraceProject.Enclosure;
         var normal = Vector3.zero;
         normal[BraceGeometry.Axis(enclosure, _newBraceIndex)] = 1;
-        bool rodOriginal = BraceGeometry.Type(enclosure, _newBraceIndex) == "Rod";
+        bool rod = BraceGeometry.Type(enclosure, _newBraceIndex) == "Rod";
         var dragDirection = _design.transform.InverseTransformDirection(_camera.transform.forward);
         // A rod drags on a plane perpendicular to its axis, through the rod centre.
-        if (rodOriginal) dragDirection = normal;
+        if (rod) dragDirection = normal;
         else
         {
             // For other braces the plane normal is the view direction with its component along the
@@ -274,7 +272,7 @@ public sealed partial class EnclosureViewport3D : MonoBehaviour
             // perpendicular to the brace is used instead.
             if (dragDirection.sqrMagnitude < .01f) dragDirection = normal.x > .5f ? Vector3.forward : Vector3.right;
         }
-        var anchor = rodOriginal ? Vector(BraceGeometry.RodCenter(enclosure, _newBraceIndex)) : normal * (float)BraceGeometry.Anchor(enclosure, _newBraceIndex);
+        var anchor = rod ? Vector(BraceGeometry.RodCenter(enclosure, _newBraceIndex)) : normal * (float)BraceGeometry.Anchor(enclosure, _newBraceIndex);
         // The plane is built in world space from design-local vectors, because pointer rays are in
         // world space.
         _newBraceDragPlane = new(_design.transform.TransformDirection(dragDirection.normalized), _design.transform.TransformPoint(anchor));
@@ -323,19 +321,19 @@ public sealed partial class EnclosureViewport3D : MonoBehaviour
         // Multiplying by the area sign keeps edge normals on the same side whichever way the
         // polygon winds.
         int winding = Math.Sign(SharedSlotGeometry.SignedArea(polygon)); int count = polygon.Count;
-        var vertexNormals = new Vector3[count];
+        var edgeNormals = new Vector3[count];
         for (int i = 0; i < count; i++)
-        { var a = polygon[i]; var b = polygon[(i + 1) % count]; var direction = new Vector3((float)(b.Z - a.Z), 0f, (float)(a.X - b.X)); vertexNormals[i] = direction.normalized * winding; }
+        { var a = polygon[i]; var b = polygon[(i + 1) % count]; var direction = new Vector3((float)(b.Z - a.Z), 0f, (float)(a.X - b.X)); edgeNormals[i] = direction.normalized * winding; }
         for (int i = 0; i < count; i++)
         {
-            var p = polygon[i]; var next = polygon[(i + 1) % count]; var normal = vertexNormals[i];
-            var outside = normal; var inside = normal;
+            var p = polygon[i]; var next = polygon[(i + 1) % count]; var normal = edgeNormals[i];
+            var startNormal = normal; var endNormal = normal;
             // Neighbouring edges within about 25.8° (cosine above 0.9) share an averaged normal
             // and shade smoothly. Sharper corners keep flat normals and show a hard edge.
-            if (Vector3.Dot(normal, vertexNormals[(i + count - 1) % count]) > .9f) outside = (normal + vertexNormals[(i + count - 1) % count]).normalized;
-            if (Vector3.Dot(normal, vertexNormals[(i + 1) % count]) > .9f) inside = (normal + vertexNormals[(i + 1) % count]).normalized;
+            if (Vector3.Dot(normal, edgeNormals[(i + count - 1) % count]) > .9f) startNormal = (normal + edgeNormals[(i + count - 1) % count]).normalized;
+            if (Vector3.Dot(normal, edgeNormals[(i + 1) % count]) > .9f) endNormal = (normal + edgeNormals[(i + 1) % count]).normalized;
             Vector3[] q = { new((float)p.X - mouth, -height / 2, (float)p.Z), new((float)next.X - mouth, -height / 2, (float)next.Z), new((float)next.X - mouth, height / 2, (float)next.Z), new((float)p.X - mouth, height / 2, (float)p.Z) };
-            Vector3[] wallNormals = { outside, inside, inside, outside };
+            Vector3[] wallNormals = { startNormal, endNormal, endNormal, startNormal };
             int[] pattern = Vector3.Dot(Vector3.Cross(q[1] - q[0], q[2] - q[0]), normal) > 0 ? new[] { 0, 1, 2, 0, 2, 3 } : new[] { 0, 2, 1, 0, 3, 2 };
             // Every wall quad gets its own vertices, so the normals of adjacent walls stay
             // independent.

@@ -104,9 +104,9 @@ namespace SubwooferPhysics.UnityDemo
             bool gloss = finish == "Piano Gloss Black";
             // A null map means no texture set is loaded and the fallback colour is used instead.
             string map = wood ? "oak_veneer_01" : blackOak ? "black_oak_veneer" : finish == "Walnut" ? "walnut_veneer" : finish == "Plywood" ? "plywood" : null;
-            var pigment=_project.Enclosure;
+            var enclosure=_project.Enclosure;
             // The user's hue, tint and brightness tuning multiplies the base colour.
-            Color tint=Color.Lerp(Color.white,Color.HSVToRGB(Mathf.Repeat(pigment.FinishHue,360)/360f,.75f,1),Mathf.Clamp01(pigment.FinishTint))*Mathf.Clamp(pigment.FinishBrightness,.25f,2);
+            Color tint=Color.Lerp(Color.white,Color.HSVToRGB(Mathf.Repeat(enclosure.FinishHue,360)/360f,.75f,1),Mathf.Clamp01(enclosure.FinishTint))*Mathf.Clamp(enclosure.FinishBrightness,.25f,2);
             // Tinted lacquer must visibly darken/shift the wood.
             if(finish=="Honey Oak") tint*=new Color(1,.78f,.48f);
             if(finish=="Smoked Oak") tint*=new Color(.42f,.34f,.29f);
@@ -252,7 +252,7 @@ namespace SubwooferPhysics.UnityDemo
                 double tw=rounding.enclosure.WallThicknessCentimeter/100, tf=rounding.enclosure.FrontThicknessCentimeter/100;
                 // With non-uniform rounding the largest per-edge radius is used, so the flat core
                 // stays clear of every rounded edge.
-                double cutRadius=rounding.radius; if(!rounding.uniform&&rounding.enclosure.EdgeRadiiMeter!=null) foreach(float restoredRadius in rounding.enclosure.EdgeRadiiMeter) cutRadius=Math.Max(cutRadius,restoredRadius);
+                double cutRadius=rounding.radius; if(!rounding.uniform&&rounding.enclosure.EdgeRadiiMeter!=null) foreach(float edgeRadius in rounding.enclosure.EdgeRadiiMeter) cutRadius=Math.Max(cutRadius,edgeRadius);
                 // Inner (reverse) surfaces are inset by the wall thickness, and by the front
                 // thickness on the low z side.
                 double[] min={-gx+(reverse?tw:0)+cutRadius,-gy+(reverse?tw:0)+cutRadius,-gz+(reverse?tf:0)+cutRadius};

@@ -23,12 +23,12 @@ namespace SubwooferPhysics.UnityDemo
             double anchor = preview ?? BraceGeometry.Anchor(enclosure, index);
             Vector3 offset = Vector3.zero;
             offset[BraceGeometry.Axis(enclosure, index)] = (float)anchor;
-            float coneLength = BraceGeometry.Type(enclosure, index) != "Rod" && enclosure.Kind == "bass-reflex" ? enclosure.CalculatePortPhysicalLengthMeter() : 0f;
+            float portLength = BraceGeometry.Type(enclosure, index) != "Rod" && enclosure.Kind == "bass-reflex" ? enclosure.CalculatePortPhysicalLengthMeter() : 0f;
             // A single brace is rebuilt only when the preview anchor really differs from the
             // stored one. Otherwise the full build is indexed, so the shape matches the committed
             // layout.
             List<BraceGeometry.Solid> solids = preview.HasValue && System.Math.Abs(anchor - BraceGeometry.Anchor(enclosure, index)) > 1e-7
-                ? BraceGeometry.BuildOne(enclosure, index, coneLength, anchor) : BraceGeometry.Build(enclosure, coneLength)[index];
+                ? BraceGeometry.BuildOne(enclosure, index, portLength, anchor) : BraceGeometry.Build(enclosure, portLength)[index];
             int pieceNumber = 0;
             if (BraceGeometry.Type(enclosure, index) == "Open window" && System.Math.Abs(enclosure.RearTopInsetCentimeter) < 1e-4f)
             {
@@ -138,7 +138,7 @@ namespace SubwooferPhysics.UnityDemo
         }
         float _phase;
         SubwooferPhysics.Contracts.ResultPointDto _point;
-        Material _wood, _edge, _metal, _rubber, _cone, _magnet, _airMaterial, _carbon, _paper, _floor;
+        Material _wood, _edge, _metal, _rubber, _cone, _magnet, _highlightMaterial, _carbon, _paper, _floor;
         string _geometryKey; Transform _feetRoot;
         float _explodeAmount; bool _explodeRequested, _explodeAnimating; float _explodeFrom, _explodeElapsed, _explodeDuration;
         float _explodeCameraFromDistance, _explodeCameraToDistance; Vector3 _explodeCameraFromTarget, _explodeCameraToTarget;
@@ -263,11 +263,10 @@ namespace SubwooferPhysics.UnityDemo
             if (BraceGeometry.Type(_project.Enclosure, _braceDrag) == "Rod")
             {
                 _rodOriginal = Vector(BraceGeometry.RodCenter(_project.Enclosure, _braceDrag)); _rodPreview = _rodOriginal; _rodPreviewValid = true;
-                Vector3 cameraForward = _camera.transform.forward;
                 // If the ray has a usable component along the rod axis (cosine above 0.15), the
                 // rod moves in its cross-section plane. Otherwise it moves in a camera-facing
                 // plane.
-                Vector3 rodPlaneNormal = Mathf.Abs(Vector3.Dot(ray.direction, axis)) > .15f ? axis : cameraForward;
+                Vector3 rodPlaneNormal = Mathf.Abs(Vector3.Dot(ray.direction, axis)) > .15f ? axis : _camera.transform.forward;
                 _bracePlane = new Plane(rodPlaneNormal, ray.GetPoint(nearest));
                 // The grab offset keeps the rod from jumping its centre to the cursor.
                 _rodPointerOffset = _design.transform.InverseTransformPoint(ray.GetPoint(nearest)) - _rodOriginal;

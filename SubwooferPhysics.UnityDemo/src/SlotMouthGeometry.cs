@@ -8,13 +8,13 @@ namespace SubwooferPhysics.UnityDemo {
         /// <summary>
         /// Allocates two zero radii only when none exist; existing values are left untouched.
         /// </summary>
-        public static void Enable(EnclosureInputData e){if(e.SlotMouthRadiiMeter==null)e.SlotMouthRadiiMeter=new float[2];}
+        public static void Enable(EnclosureInputData e){if(e.SlotMouthRadiiMeter==null)e.SlotMouthRadiiMeter=new float[SideCount];}
         public static void Validate(EnclosureInputData e){
             // Null means slot-mouth rounding is off and is accepted as valid.
-            if(e.SlotMouthRadiiMeter==null)return;if(e.SlotMouthRadiiMeter.Length!=2)throw new InvalidOperationException("Two slot-mouth side radii are required.");
+            if(e.SlotMouthRadiiMeter==null)return;if(e.SlotMouthRadiiMeter.Length!=SideCount)throw new InvalidOperationException("Two slot-mouth side radii are required.");
             // NaN fails every comparison, so it is rejected explicitly. The limit allows 1e-7 of
             // slack.
-            for(int i=0;i<2;i++){float radius=e.SlotMouthRadiiMeter[i];if(float.IsNaN(radius)||float.IsInfinity(radius)||radius<0||radius>Maximum(e,i)+1e-7)throw new InvalidOperationException("Slot mouth side "+(i==0?"A":"B")+": radius exceeds the available port or cabinet dimensions.");}
+            for(int i=0;i<SideCount;i++){float radius=e.SlotMouthRadiiMeter[i];if(float.IsNaN(radius)||float.IsInfinity(radius)||radius<0||radius>Maximum(e,i)+1e-7)throw new InvalidOperationException("Slot mouth side "+(i==0?"A":"B")+": radius exceeds the available port or cabinet dimensions.");}
         }
         public static double Maximum(EnclosureInputData e,int side){
             // The internal depth keeps 5 mm clear. The placement limit is half the width left
@@ -28,7 +28,7 @@ namespace SubwooferPhysics.UnityDemo {
         /// Clamps finite values down to 1 cm on wall sides and 20 cm elsewhere. Infinity is left
         /// for Validate to reject.
         /// </summary>
-        public static void LimitWallRadii(EnclosureInputData e){if(e.SlotMouthRadiiMeter==null||e.SlotMouthRadiiMeter.Length!=2)return;for(int i=0;i<2;i++){float limit=WallSide(e,i)?.01f:.2f;if(e.SlotMouthRadiiMeter[i]>limit&&!float.IsInfinity(e.SlotMouthRadiiMeter[i]))e.SlotMouthRadiiMeter[i]=limit;}}
+        public static void LimitWallRadii(EnclosureInputData e){if(e.SlotMouthRadiiMeter==null||e.SlotMouthRadiiMeter.Length!=SideCount)return;for(int i=0;i<SideCount;i++){float limit=WallSide(e,i)?.01f:.2f;if(e.SlotMouthRadiiMeter[i]>limit&&!float.IsInfinity(e.SlotMouthRadiiMeter[i]))e.SlotMouthRadiiMeter[i]=limit;}}
         public static bool CabinetSide(string layout,int side){return layout=="side-left"&&side==0||layout=="side-right"&&side==1;}
         public static double Expansion(EnclosureInputData e,string layout,int side,double depth,bool air){
             // Offset follows a quarter circle: r·(1-sqrt(1-(1-d/r)²)). With r=0.04 it is 0.04 at
@@ -46,7 +46,7 @@ namespace SubwooferPhysics.UnityDemo {
                 // Cut heights r(1-cos(jπ/48)) for j=1..24 sample a quarter circle, so the later
                 // offset traces the curve. SortedSet orders the cuts along the edge and drops
                 // duplicates.
-                for(int side=0;side<2;side++)for(int j=1;j<=24;j++){double radius=e.SlotMouthRadiusMeter(side),t=(radius*(1-Math.Cos(j*Math.PI/48))-a.Z)/(b.Z-a.Z);if(t>1e-9&&t<.999999999)cuts.Add(t);}
+                for(int side=0;side<SideCount;side++)for(int j=1;j<=24;j++){double radius=e.SlotMouthRadiusMeter(side),t=(radius*(1-Math.Cos(j*Math.PI/48))-a.Z)/(b.Z-a.Z);if(t>1e-9&&t<.999999999)cuts.Add(t);}
                 foreach(double t in cuts)result.Add(new SlotPoint(a.X+(b.X-a.X)*t,a.Z+(b.Z-a.Z)*t));
             }
             // Points left of the mouth move to -X (side 0); the rest move to +X.

@@ -73,25 +73,25 @@ namespace SubwooferPhysics.UnityDemo {
         /// </summary>
         public static List<int> Triangles(List<SlotPoint> p){
             double Cross(SlotPoint a,SlotPoint b,SlotPoint c)=>(b.X-a.X)*(c.Z-a.Z)-(b.Z-a.Z)*(c.X-a.X);
-            List<int> live=new();for(int i=0;i<p.Count;i++)live.Add(i);List<int> ok=new();double area=Math.Sign(SharedSlotGeometry.SignedArea(p));
+            List<int> live=new();for(int i=0;i<p.Count;i++)live.Add(i);List<int> triangles=new();double winding=Math.Sign(SharedSlotGeometry.SignedArea(p));
             int guard=0;
             // The guard bounds the loop at Count² passes.
             while(live.Count>2&&guard++<p.Count*p.Count){
                 bool changed=false;
                 for(int k=0;k<live.Count;k++){
                     int i=live[(k+live.Count-1)%live.Count],j=live[k],h=live[(k+1)%live.Count];SlotPoint a=p[i],c=p[j],b=p[h];
-                    if(area*Cross(a,c,b)<=1e-14)continue;
+                    if(winding*Cross(a,c,b)<=1e-14)continue;
                     // Points on an ear's boundary (down to -1e-13) also block it, so collinear
                     // vertices are not swallowed.
-                    bool empty=true;for(int u=0;u<live.Count;u++){int m=live[u];if(m==i||m==j||m==h)continue;SlotPoint q=p[m];if(area*Cross(a,c,q)>=-1e-13&&area*Cross(c,b,q)>=-1e-13&&area*Cross(b,a,q)>=-1e-13){empty=false;break;}}
+                    bool empty=true;for(int u=0;u<live.Count;u++){int m=live[u];if(m==i||m==j||m==h)continue;SlotPoint q=p[m];if(winding*Cross(a,c,q)>=-1e-13&&winding*Cross(c,b,q)>=-1e-13&&winding*Cross(b,a,q)>=-1e-13){empty=false;break;}}
                     // One ear is removed per pass and the scan restarts, because indices shift
                     // after RemoveAt.
-                    if(empty){ok.AddRange(new[]{i,j,h});live.RemoveAt(k);changed=true;break;}
+                    if(empty){triangles.AddRange(new[]{i,j,h});live.RemoveAt(k);changed=true;break;}
                 }
                 // Also reached when the signed area is zero, since then no corner passes the
                 // convexity test.
                 if(!changed)throw new InvalidOperationException("Slot wall triangulation failed; reduce intersecting edge radii.");
-            }return ok;
+            }return triangles;
         }
     }
 }

@@ -17,7 +17,7 @@ namespace SubwooferPhysics.UnityDemo {
         internal static List<CabinetEdges.Plane> Planes(Vector3 size, float requested = .002f) {
             // The radius is capped at 45% of the smallest side, e.g. a 4 mm panel limits a 2 mm
             // request to 1.8 mm. The six face planes always come first.
-            Vector3 e = size / 2; float r = Mathf.Min(requested, .45f * Mathf.Min(size.x, Mathf.Min(size.y, size.z))); var p = new List<CabinetEdges.Plane> { P(1,0,0,e.x),P(-1,0,0,e.x),P(0,1,0,e.y),P(0,-1,0,e.y),P(0,0,1,e.z),P(0,0,-1,e.z) };
+            Vector3 e = size / 2; float r = Mathf.Min(requested, .45f * Mathf.Min(size.x, Mathf.Min(size.y, size.z))); var p = new List<CabinetEdges.Plane> { FacePlane(1,0,0,e.x),FacePlane(-1,0,0,e.x),FacePlane(0,1,0,e.y),FacePlane(0,-1,0,e.y),FacePlane(0,0,1,e.z),FacePlane(0,0,-1,e.z) };
             // At a radius of 1e-6 or less only the six face planes remain, giving a sharp box.
             // Otherwise steps 1 to 11 (7.5° to 82.5°) per axis pair and sign pair add 132 edge
             // planes. 0° and 90° would repeat face planes.
@@ -33,12 +33,12 @@ namespace SubwooferPhysics.UnityDemo {
             var vertices = new List<Vector3>(); var normals = new List<Vector3>(); var triangles = new List<int>();
             // Keyed on the requested radius, not the capped one. The whole cache is emptied once
             // it reaches 64 entries.
-            var projected = new Vector4(size.x, size.y, size.z, requested);
+            var key = new Vector4(size.x, size.y, size.z, requested);
             List<CabinetEdges.Face> hull;
-            if (!HullCache.TryGetValue(projected, out hull)) {
+            if (!HullCache.TryGetValue(key, out hull)) {
                 hull = CabinetEdges.Hull(planes);
                 if (HullCache.Count >= 64) HullCache.Clear();
-                HullCache[projected] = hull;
+                HullCache[key] = hull;
             }
             // Each face polygon is fanned from its first point, and every triangle gets its own
             // three vertices, so normals are never shared across faces.
@@ -66,7 +66,7 @@ namespace SubwooferPhysics.UnityDemo {
             var mesh=new Mesh { name="Default 2 mm rounded hard-edge model", indexFormat=IndexFormat.UInt32 };
             mesh.SetVertices(vertices);mesh.SetTriangles(triangles,0);mesh.SetNormals(normals);mesh.RecalculateBounds();return mesh;
         }
-        private static CabinetEdges.Plane P(double x,double y,double z,double extent)=>new CabinetEdges.Plane(new SpatialPoint(x,y,z),extent,-1,default);
+        private static CabinetEdges.Plane FacePlane(double x,double y,double z,double extent)=>new CabinetEdges.Plane(new SpatialPoint(x,y,z),extent,-1,default);
         private static void Set(ref SpatialPoint p,int axis,double value){ if(axis==0)p.X=value;else if(axis==1)p.Y=value;else p.Z=value; }
     }
 }
