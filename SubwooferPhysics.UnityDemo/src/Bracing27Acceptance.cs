@@ -86,11 +86,11 @@ namespace SubwooferPhysics.UnityDemo
             // Requests +0.04 m in Y and -0.03 m in Z. The check after the drop needs only 0.025
             // and 0.015, which leaves room for the final position to differ from the request.
             Vector3 dragged = start + new Vector3(0, 0.04f, -0.03f);
-            int meshesBefore = view.GeometryBuildCount;
+            int buildsBefore = view.GeometryBuildCount;
             view.PreviewBraceForVerification(start, dragged);
             // The preview must start a drag and be valid without rebuilding geometry, so
             // GeometryBuildCount has to keep its earlier value.
-            if (!view.BraceDragActive || !view.BracePreviewValid || view.GeometryBuildCount != meshesBefore)
+            if (!view.BraceDragActive || !view.BracePreviewValid || view.GeometryBuildCount != buildsBefore)
                 throw new Exception("Rod pointer preview failed.");
             view.DropBraceForVerification(dragged);
             yield return null;

@@ -5,7 +5,7 @@ using UnityEngine;
 using SubwooferPhysics;
 
 namespace SubwooferPhysics.UnityDemo {
-// Starts from the exact flat slot-port project posted in Issue 26 and
+// Starts from the exact flat slot-port project a user reported (reported-project.json) and
 // observes geometry and slider state rather than emitting synthetic drags.
 public sealed class Interaction26Acceptance:MonoBehaviour{string directory;
 [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)] static void Bootstrap(){

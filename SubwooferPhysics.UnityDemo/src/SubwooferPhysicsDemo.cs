@@ -256,7 +256,7 @@ namespace SubwooferPhysics.UnityDemo
         private Label _maxSpl;
         private Label _maxImpedance;
         private Label _maxExcursion;
-        private Label _portVelocity;
+        private Label _maxSecondary;
         private Label _diagnosticBadge;
         private VisualElement _diagnosticList;
         private VisualElement _cutList;
@@ -282,7 +282,7 @@ namespace SubwooferPhysics.UnityDemo
         private Slider _peqQ;
         private Slider _peqGain;
         private Button _orbitButton;
-        private Button _animationButton;
+        private Button _viewportSizeButton;
         private string _lastRecalculationError;
         private VisualElement _upgradeDialog;
         private VisualElement _viewportHome;

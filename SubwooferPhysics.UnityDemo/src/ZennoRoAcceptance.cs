@@ -70,18 +70,18 @@ namespace SubwooferPhysics.UnityDemo {
                     Capture(layout + "-" + radius.ToString("F2"));
                 }
             }
-            SubwooferProjectFile sealed0 = SubwooferProjectFile.CreateDefault();
-            sealed0.Enclosure.Kind = "sealed";
-            sealed0.Enclosure.BraceCount = 0;
-            app.ApplyProjectForVerification(sealed0);
+            SubwooferProjectFile sealedProject = SubwooferProjectFile.CreateDefault();
+            sealedProject.Enclosure.Kind = "sealed";
+            sealedProject.Enclosure.BraceCount = 0;
+            app.ApplyProjectForVerification(sealedProject);
             yield return null;
             Bounds r = view.transform.Find("Parametric cabinet").Find("Back panel").GetComponent<Renderer>().bounds;
             // Centimetres divided by 200 give half the external depth in metres; the back panel's
             // outer face must sit there.
-            Require(Math.Abs(r.max.z - sealed0.Enclosure.ExternalDepthCentimeter / 200) < 1e-5, "Rear panel outside cabinet envelope.");
+            Require(Math.Abs(r.max.z - sealedProject.Enclosure.ExternalDepthCentimeter / 200) < 1e-5, "Rear panel outside cabinet envelope.");
 
             int builds = view.GeometryBuildCount;
-            float width = sealed0.Enclosure.ExternalWidthCentimeter;
+            float width = sealedProject.Enclosure.ExternalWidthCentimeter;
             // Four distinct widths 0.15 s apart; none may trigger a rebuild while input continues.
             for (int i = 0; i < 4; i++) {
                 app.SetWidthForZennoRoTest(width + i + 1);

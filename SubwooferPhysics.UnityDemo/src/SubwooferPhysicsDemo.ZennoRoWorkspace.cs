@@ -101,18 +101,17 @@ namespace SubwooferPhysics.UnityDemo
             reference.Dsp.HighPassEnabled = false; reference.Dsp.LowPassEnabled = false; reference.Dsp.PeakingEqEnabled = false;
             ApplyProjectForVerification(reference);
             yield return null;
-            double selectedPower; SourcePowerWatts(_project, out selectedPower);
+            double loadOhm; SourcePowerWatts(_project, out loadOhm);
             // The out value is used as the load in ohms: the source voltage is sqrt(P/R) × (R +
             // Rs). For one driver at 4 Ω with Rs = 0, that is sqrt(1500/4) × 4 ≈ 77.46 V.
-            double expectedVoltage = Math.Sqrt(1500.0 * _project.DriverCount / selectedPower) * (selectedPower + _project.Amplifier.SourceResistanceOhm);
+            double expectedVoltage = Math.Sqrt(1500.0 * _project.DriverCount / loadOhm) * (loadOhm + _project.Amplifier.SourceResistanceOhm);
             Require(Math.Abs(_voltage.highValue - expectedVoltage) < .001, "Voltage range must allow 1500 W per woofer at the reference load.");
             // Flushing pushes the slider value into the model before the power and voltage checks
             // read it.
             _powerPerWoofer.value = 1500f; FlushPendingSettings();
-            double maxPower;
-            Require(Math.Abs(SourcePowerWatts(_project, out maxPower) - 1500.0 * _project.DriverCount) < .05, "Maximum per-woofer power did not reach the model.");
+            Require(Math.Abs(SourcePowerWatts(_project, out _) - 1500.0 * _project.DriverCount) < .05, "Maximum per-woofer power did not reach the model.");
             Require(Math.Abs(_voltage.value - _project.Amplifier.VoltageRms) < .001, "Voltage control is stale at maximum power.");
-            Require(_sourcePower.text.Contains(SourcePowerWatts(_project, out maxPower).ToString("F1")), "Maximum power display is stale.");
+            Require(_sourcePower.text.Contains(SourcePowerWatts(_project, out _).ToString("F1")), "Maximum power display is stale.");
             // Index 120 is the fixed probe point for every comparison, so the result needs at
             // least 121 points.
             var baseline = _result.Points[120];
@@ -263,11 +262,11 @@ namespace SubwooferPhysics.UnityDemo
             _cornerSummary.style.display = DisplayStyle.None;
             var hint = viewportCard.Q(null, "viewport-hint"); if (hint != null) hint.style.display = DisplayStyle.None;
             // The text is cleared so only the painted icon shows.
-            _animationButton.text = ""; _animationButton.style.width = 30;
-            _animationButton.generateVisualContent += context =>
+            _viewportSizeButton.text = ""; _viewportSizeButton.style.width = 30;
+            _viewportSizeButton.generateVisualContent += context =>
             {
                 var painter = context.painter2D; painter.strokeColor = new Color(.65f, .85f, .95f); painter.lineWidth = 1.5f;
-                var center = _animationButton.contentRect.center + new Vector2(0, 1);
+                var center = _viewportSizeButton.contentRect.center + new Vector2(0, 1);
                 // Draws four corner brackets, each corner 6 px from the centre with 4 px arms. The
                 // centre is shifted 1 px down.
                 foreach (int x in new[] { -1, 1 }) foreach (int y in new[] { -1, 1 })

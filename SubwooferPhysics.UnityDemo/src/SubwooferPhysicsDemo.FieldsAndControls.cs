@@ -56,8 +56,8 @@ namespace SubwooferPhysics.UnityDemo
             _appRoot.EnableInClassList("max-3d", size == "Maximum" || size == "Full Screen" || size == "Viewport Only");
             // The tooltip describes what the next click of CycleViewportSize will do from the new
             // state.
-            if (_animationButton != null)
-                _animationButton.tooltip = ViewportOnly ? "Return to normal viewport (Escape)" :
+            if (_viewportSizeButton != null)
+                _viewportSizeButton.tooltip = ViewportOnly ? "Return to normal viewport (Escape)" :
                     _appRoot.ClassListContains("max-3d") ? "Show only the viewport fullscreen (Escape returns to normal)":
                     "Expand viewport; click again for viewport-only fullscreen";
             // The fit is deferred to the scheduler so it runs after the class changes above have

@@ -79,7 +79,7 @@ namespace SubwooferPhysics.UnityDemo
                 // Values above the woofer rating are clamped. For example, 1500 with a 1000 W
                 // maximum becomes 1000 and shows the notice. Setting the value without
                 // notification keeps the callback from re-entering.
-                float value = (float)Math.Min(evt.newValue, _autoSpec.MaximumWatts); _autoPower.SetValueWithoutNotify(value); Change(() => _project.AutoDesignWattsPerDriver = value);
+                float value = Math.Min(evt.newValue, _autoSpec.MaximumWatts); _autoPower.SetValueWithoutNotify(value); Change(() => _project.AutoDesignWattsPerDriver = value);
                 _autoMessage.text = evt.newValue > value ? "Limited to the woofer RMS rating." : ""; UpdateAutoPowerLabel();
             });
             entryRow.Add(_autoPower);
@@ -156,7 +156,7 @@ namespace SubwooferPhysics.UnityDemo
             float saved = _project.AutoDesignWattsPerDriver;
             // A saved power is kept, capped at the rating. With no valid saved value, half the
             // rating is used, for example 300 W of 600.
-            _autoPower.SetValueWithoutNotify(saved > 0 && float.IsFinite(saved) ? Math.Min(saved, (float)_autoSpec.MaximumWatts) : (float)_autoSpec.MaximumWatts * 0.5f);
+            _autoPower.SetValueWithoutNotify(saved > 0 && float.IsFinite(saved) ? Math.Min(saved, _autoSpec.MaximumWatts) : _autoSpec.MaximumWatts * 0.5f);
             UpdateAutoGoalButtons(); UpdateAutoPowerLabel();
         }
         private void UpdateAutoGoalButtons()
@@ -295,7 +295,7 @@ namespace SubwooferPhysics.UnityDemo
             {
                 SubwooferProjectFile candidate = AutoDesignEngine.Clone(_autoProposal.Project);
                 ValidateProjectAccess(candidate);
-                if (!PlacementRules.Validate(candidate, out string place)) throw new InvalidOperationException(place);
+                if (!PlacementRules.Validate(candidate, out string placementError)) throw new InvalidOperationException(placementError);
                 // The candidate is simulated again at 384 frequencies, apart from the search,
                 // before it may replace the project.
                 var dto = candidate.ToDto(384); dto.FrequenciesHz = AutoDesignEngine.Frequencies(384);

@@ -169,7 +169,7 @@ namespace SubwooferPhysics.UnityDemo
             _conceptStatus = new Label { name = "concept-live-status", pickingMode = PickingMode.Ignore };
             viewport.Add(_conceptStatus);
             var footer = new VisualElement { name = "concept-footer" };
-            footer.Add(new Label("ZennoRo Studio  ·  1.17.0")); footer.Add(new Label("Design. Simulate. Build.") { name = "concept-footer-tagline" });
+            footer.Add(new Label("ZennoRo Studio  ·  " + StudioVersion)); footer.Add(new Label("Design. Simulate. Build.") { name = "concept-footer-tagline" });
             _appRoot.Add(footer);
             BindConceptInterface();
             InitializeDesignImprovements();
@@ -350,11 +350,10 @@ namespace SubwooferPhysics.UnityDemo
                 scroll.contentContainer.style.width = new Length(100, LengthUnit.Percent);
                 foreach (var option in scroll.Query<Label>().ToList())
                 {
-                    var visual = (VisualElement)option;
-                    visual.style.whiteSpace = WhiteSpace.Normal;
+                    option.style.whiteSpace = WhiteSpace.Normal;
                     // A zero minimum width lets option labels wrap within the vertical-only list
                     // instead of widening it.
-                    visual.style.minWidth = 0;
+                    option.style.minWidth = 0;
                 }
             }
         }

@@ -23,7 +23,7 @@ namespace SubwooferPhysics.UnityDemo
                 name = "cabinet-radii-controls",
                 value = false
             };
-            int[] ids = { 0, 4, 24, 8, 9, 10, 11 };
+            int[] ids = { 0, 4, CabinetEdges.TopPerimeterControl, 8, 9, 10, 11 };
             var names = new List<string>();
             foreach (int id in ids) names.Add(CabinetEdges.ControlName(id));
             var choice = new DropdownField("Panel / corner", names, 0) { name = "cabinet-radius-selector" };
@@ -76,19 +76,19 @@ namespace SubwooferPhysics.UnityDemo
 
         float Radius(EnclosureInputData e, int id)
         {
-            if (id == 24) return e.EdgeRadiiMeter[2];
+            if (id == CabinetEdges.TopPerimeterControl) return e.EdgeRadiiMeter[2];
             if (id >= 12) return e.SlotWallRadiiMeter == null ? 0 : e.SlotWallRadiiMeter[id - 12];
             return e.EdgeRadiiMeter[id];
         }
         void StoreRadius(EnclosureInputData e, int id, float value)
         {
-            if (id < 12 || id == 24) { CabinetEdges.SetControlRadius(e, id, value); return; }
+            if (id < 12 || id == CabinetEdges.TopPerimeterControl) { CabinetEdges.SetControlRadius(e, id, value); return; }
             if (e.SlotWallRadiiMeter == null) e.SlotWallRadiiMeter = new float[12];
             e.SlotWallRadiiMeter[id - 12] = value;
         }
         double EdgeDimensionLimit(int id)
         {
-            var e = _project.Enclosure; if(id < 12 || id == 24) return CabinetEdges.ControlMaximum(e, id);
+            var e = _project.Enclosure; if(id < 12 || id == CabinetEdges.TopPerimeterControl) return CabinetEdges.ControlMaximum(e, id);
             if(!e.UsesSharedSlot) return 0;
             var raw = SharedSlotGeometry.RawWalls(e.PortView(e.SlotMountFace,e.CalculatePortPhysicalLengthMeter()), e.CalculatePortPhysicalLengthMeter());
             int wall = (id-12)/6, corner=(id-12)%6;
@@ -109,7 +109,7 @@ namespace SubwooferPhysics.UnityDemo
             OpenModelDrawer(false);
             if (_edgePending != null) _edgePending.Pause();
             _editingEdge = id; CabinetEdges.Enable(_project.Enclosure);
-            _edgeName.text = id < 12 || id == 24 ? CabinetEdges.ControlName(id) : name;
+            _edgeName.text = id < 12 || id == CabinetEdges.TopPerimeterControl ? CabinetEdges.ControlName(id) : name;
             _edgeEditor.style.display = DisplayStyle.Flex;
             _edgeEditor.parent.AddToClassList("edge-editing");
             OpenModelDrawer(true);
@@ -120,13 +120,12 @@ namespace SubwooferPhysics.UnityDemo
         {
             if (_editingEdge < 0 || _edgeSlider == null) return;
             float available=(float)EdgeDimensionLimit(_editingEdge), permitted=available;
-            string reason=null;
-            if(!RadiusFits(_editingEdge,available,out reason))
+            if(!RadiusFits(_editingEdge,available,out _))
             {
                 float low=0,high=available;
-                for(int i=0;i<13;i++){float mid=(low+high)/2;if(RadiusFits(_editingEdge,mid,out reason))low=mid;else high=mid;}
+                for(int i=0;i<13;i++){float mid=(low+high)/2;if(RadiusFits(_editingEdge,mid,out _))low=mid;else high=mid;}
                 permitted=Mathf.Floor(low*10000)/10000;
-                if((_editingEdge<12||_editingEdge==24)&&available>=.01f&&RadiusFits(_editingEdge,.01f,out reason))
+                if((_editingEdge<12||_editingEdge==CabinetEdges.TopPerimeterControl)&&available>=.01f&&RadiusFits(_editingEdge,.01f,out _))
                     permitted=Mathf.Max(permitted,.01f);
             }
             float scale = _project.DisplayUnits == "Imperial" ? 39.37008f : 1000f;
@@ -183,8 +182,7 @@ namespace SubwooferPhysics.UnityDemo
 
         public string MeasureInteraction26()
         {
-            string reason;
-            if (!PlacementRules.Validate(_project, out reason))
+            if (!PlacementRules.Validate(_project, out _))
             {
                 _project.Enclosure.TuningHz = 28f;
                 BindFromProject();
@@ -250,24 +248,24 @@ namespace SubwooferPhysics.UnityDemo
             void Require(bool condition,string message){if(!condition)throw new InvalidOperationException(message);}
             var baseline=SubwooferProjectFile.CreateDefault(); baseline.Enclosure.Kind="sealed"; ApplyProjectForVerification(baseline);
             if(_viewportNotice!=null)_viewportNotice.style.display=DisplayStyle.None;
-            string noticeTest=_project.ToJson();
-            float noticeWidth=_project.Enclosure.ExternalWidthCentimeter;
+            string snapshot=_project.ToJson();
+            float startWidth=_project.Enclosure.ExternalWidthCentimeter;
             Action<float> widthSetter=value=>_project.Enclosure.ExternalWidthCentimeter=value;
-            var noticeTimer=Stopwatch.StartNew();
-            float noticeLimit=FindSliderBoundary(noticeWidth,1,noticeTest,widthSetter);
-            Require(noticeLimit>1 && noticeLimit<noticeWidth,"Width did not stop at a geometry boundary.");
-            Require(SliderCandidateFits(noticeTest,widthSetter,noticeLimit),"Slider boundary is invalid.");
-            Require(!SliderCandidateFits(noticeTest,widthSetter,noticeLimit-.02f),"Width boundary is too conservative.");
-            Require(_project.ToJson()==noticeTest,"Slider probing changed the actual project.");
+            var boundaryTimer=Stopwatch.StartNew();
+            float widthLimit=FindSliderBoundary(startWidth,1,snapshot,widthSetter);
+            Require(widthLimit>1 && widthLimit<startWidth,"Width did not stop at a geometry boundary.");
+            Require(SliderCandidateFits(snapshot,widthSetter,widthLimit),"Slider boundary is invalid.");
+            Require(!SliderCandidateFits(snapshot,widthSetter,widthLimit-.02f),"Width boundary is too conservative.");
+            Require(_project.ToJson()==snapshot,"Slider probing changed the actual project.");
             _sliderBindingFrame=-1;
             _width.value=1; CommitChanges();
-            Require(_project.Enclosure.ExternalWidthCentimeter==noticeWidth,"Invalid slider edit did not restore the previous design.");
+            Require(_project.Enclosure.ExternalWidthCentimeter==startWidth,"Invalid slider edit did not restore the previous design.");
             _sliderBindingFrame=-1;
-            _width.value=noticeWidth-1f; CommitChanges();
-            Require(_project.Enclosure.ExternalWidthCentimeter<noticeWidth,"Valid slider edit was not committed.");
-            noticeTimer.Stop();
-            float noticeValue=_project.Enclosure.ExternalWidthCentimeter; string geometryReason;
-            Require(PlacementRules.Validate(_project,out geometryReason),"Committed slider produced invalid geometry.");
+            _width.value=startWidth-1f; CommitChanges();
+            Require(_project.Enclosure.ExternalWidthCentimeter<startWidth,"Valid slider edit was not committed.");
+            boundaryTimer.Stop();
+            float committedWidth=_project.Enclosure.ExternalWidthCentimeter;
+            Require(PlacementRules.Validate(_project,out _),"Committed slider produced invalid geometry.");
 
             string firstPath=Path.Combine(directory,"first-design.json");
             string secondPath=Path.Combine(directory,"second-design.json");
@@ -292,8 +290,8 @@ namespace SubwooferPhysics.UnityDemo
             _width.value=(metricWidth-1f)*LengthScale; CommitChanges();
             Require(Math.Abs(_project.Enclosure.ExternalWidthCentimeter-(metricWidth-1f))<.01f,
                 "Valid imperial width was not converted correctly.");
-            Require(PlacementRules.Validate(_project,out geometryReason),"Imperial slider produced invalid geometry.");
-            Require(_project.Enclosure.ExternalWidthCentimeter <= noticeValue + .01f,
+            Require(PlacementRules.Validate(_project,out _),"Imperial slider produced invalid geometry.");
+            Require(_project.Enclosure.ExternalWidthCentimeter <= committedWidth + .01f,
                 "Imperial slider changed scale incorrectly.");
             _project.DisplayUnits="Metric"; BindFromProject();
 
@@ -302,7 +300,7 @@ namespace SubwooferPhysics.UnityDemo
             if (!MobileExperience.Enabled)
                 foreach(var title in new[]{"Driver & T/S parameters","Driver count & wiring"})
                     Require(_appRoot.Query<Foldout>().ToList().Single(f=>f.text==title).Q(null,"section-heading-row")?.Q<Button>() != null,"Missing header help: "+title);
-            UnityEngine.Debug.Log("Interface workflow passed; boundary and interaction checks: "+noticeTimer.ElapsedMilliseconds+" ms.");
+            UnityEngine.Debug.Log("Interface workflow passed; boundary and interaction checks: "+boundaryTimer.ElapsedMilliseconds+" ms.");
         }
 
         string MobileFolder { get { return Path.Combine(ProjectStorage.DataDirectory, "MobileProjects"); } }

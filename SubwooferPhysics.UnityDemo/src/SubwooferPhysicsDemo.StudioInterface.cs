@@ -159,10 +159,10 @@ namespace SubwooferPhysics.UnityDemo
             // This inverts the power formula to get the voltage for 1500 W per woofer: V = sqrt(P
             // / RL) × (RL + Rs). Example: 2 woofers at 2 Ω with Rs 0 gives sqrt(3000 / 2) × 2 ≈
             // 77.5 V. A load that is not positive falls back to a 100 V ceiling.
-            var max1500 = loadOhm > 0 ? Math.Sqrt(1500.0 * woofers / loadOhm) * (loadOhm + source) : 100;
+            var voltageFor1500W = loadOhm > 0 ? Math.Sqrt(1500.0 * woofers / loadOhm) * (loadOhm + source) : 100;
             // The ceiling never drops below the current voltage, so an existing value is never
             // pushed out of the slider range.
-            _voltage.highValue = (float)Math.Max(max1500, _project.Amplifier.VoltageRms);
+            _voltage.highValue = (float)Math.Max(voltageFor1500W, _project.Amplifier.VoltageRms);
             _voltage.tooltip = "Range up to 1500 W per woofer at the Re reference load and current wiring. Actual AC power varies with frequency and DSP.";
             // Setting the value without notify keeps the power field's callback from recomputing
             // the voltage in a loop.
@@ -219,7 +219,7 @@ namespace SubwooferPhysics.UnityDemo
             camera.Insert(2, ActionButton("Fit", () => _viewport.FitView(), "tool-button"));
             // The cutaway toggle is gated by an edition check before it flips the top panel.
             camera.Insert(3, ActionButton("Cutaway", () => { if (!RequireEdition(ZennoRoEdition.Free)) return; _hideTop.value = !_hideTop.value; }, "tool-button"));
-            var air = viewportCard.Q<Label>(null, "viewport-hint"); air.text = "Click an edge or brace to edit  ·  Right-drag: orbit  ·  Middle-drag: pan"; air.style.display = DisplayStyle.Flex;
+            var hint = viewportCard.Q<Label>(null, "viewport-hint"); hint.text = "Click an edge or brace to edit  ·  Right-drag: orbit  ·  Middle-drag: pan"; hint.style.display = DisplayStyle.Flex;
             SetStudioAnalysis(false);
         }
     }

@@ -42,7 +42,7 @@ namespace SubwooferPhysics.UnityDemo
             _maxSpl = MetricCard(metrics, "MAX SPL", "— dB");
             _maxImpedance = MetricCard(metrics, "MAX |Z|", "— Ω");
             _maxExcursion = MetricCard(metrics, "MAX EXCURSION", "— mm");
-            _portVelocity = MetricCard(metrics, "SECONDARY", "—");
+            _maxSecondary = MetricCard(metrics, "SECONDARY", "—");
             results.Add(metrics);
             results.Add(BuildViewportCard());
             results.Add(BuildFrequencyInspector());
@@ -75,14 +75,14 @@ namespace SubwooferPhysics.UnityDemo
             }
             // This button cycles the viewport size rather than driving animation; Escape is
             // described as returning to normal size.
-            _animationButton = ActionButton(
+            _viewportSizeButton = ActionButton(
                 "⛶",
                 CycleViewportSize,
                 "tool-button");
-            _animationButton.name = "viewport-fullscreen";
-            _animationButton.tooltip =
+            _viewportSizeButton.name = "viewport-fullscreen";
+            _viewportSizeButton.tooltip =
                 "Expand viewport; click again for viewport-only fullscreen. Escape returns to normal.";
-            tools.Add(_animationButton);
+            tools.Add(_viewportSizeButton);
             header.Add(tools);
             card.Add(header);
 
@@ -335,8 +335,8 @@ namespace SubwooferPhysics.UnityDemo
             // index from this list. Both lists keep the same five positions, so a horizontal slot
             // stored as "side-right" shows as "Top".
             _slotLayout.choices = _project.Enclosure.HorizontalSlot
-                ? (List<string>)(new List<string> { "Bottom", "Top", "Center", "Top and bottom", "Free duct (legacy)" })
-                : (List<string>)(new List<string> { "Left side", "Right side", "Center", "Dual sides", "Free duct (legacy)" });
+                ? new List<string> { "Bottom", "Top", "Center", "Top and bottom", "Free duct (legacy)" }
+                : new List<string> { "Left side", "Right side", "Center", "Dual sides", "Free duct (legacy)" };
             // Any layout string not matched here, including an empty one, falls through to index
             // 4, the last entry.
             _slotLayout.SetValueWithoutNotify(_slotLayout.choices[

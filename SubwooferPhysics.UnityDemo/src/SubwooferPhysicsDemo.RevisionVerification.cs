@@ -58,24 +58,23 @@ namespace SubwooferPhysics.UnityDemo
             // setting.
             float originalVoltage = _project.Amplifier.VoltageRms;
             _voltage.value = 20; CommitChanges();
-            string oldPowerDisplay = _sourcePower.text;
             // The label is expected to show the computed watts to one decimal place.
-            Require(oldPowerDisplay.Contains(SourcePowerWatts(_project, out _).ToString("F1")), "Displayed watts must follow the voltage control.");
+            Require(_sourcePower.text.Contains(SourcePowerWatts(_project, out _).ToString("F1")), "Displayed watts must follow the voltage control.");
             _modelDrawer.ScrollTo(amplifierControls);
             yield return null; yield return null;
             StudioAcceptance.Capture(target, directory, "amplifier-power");
             _voltage.value = originalVoltage; CommitChanges(); amplifierControls.value = false; _modelDrawer.scrollOffset = Vector2.zero;
             yield return null;
 
-            var check2 = SubwooferProjectFile.CreateDefault();
-            check2.Enclosure.Kind = "sealed"; check2.Enclosure.ExternalDepthCentimeter = 65f;
-            ApplyProjectForVerification(check2);
+            var sealedDesign = SubwooferProjectFile.CreateDefault();
+            sealedDesign.Enclosure.Kind = "sealed"; sealedDesign.Enclosure.ExternalDepthCentimeter = 65f;
+            ApplyProjectForVerification(sealedDesign);
             yield return null;
             yield return null;
             // Animation is stopped so the SSAO-off and SSAO-on captures differ only by the
             // occlusion pass.
             _viewport.SetAnimationEnabled(false);
-            var ssaoData = Resources.Load<global::UnityEngine.Rendering.Universal.UniversalRendererData>("DesktopRenderer");
+            var ssaoData = Resources.Load<UniversalRendererData>("DesktopRenderer");
             var ssao = ssaoData.rendererFeatures
                 .OfType<ScreenSpaceAmbientOcclusion>()
                 .Single();

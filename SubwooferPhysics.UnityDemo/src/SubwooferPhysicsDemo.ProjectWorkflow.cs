@@ -106,7 +106,6 @@ namespace SubwooferPhysics.UnityDemo
                         message.text = "No project file with that name was found.";
                         return;
                     }
-                    Action afterPicker = afterSave;
                     if (save)
                         SaveCurrentProject(fullPath);
                     else
@@ -115,7 +114,7 @@ namespace SubwooferPhysics.UnityDemo
                     // SaveCurrentProject reports failure through _projectSaveError instead of
                     // throwing. The continuation runs only after a successful save.
                     if (save && string.IsNullOrWhiteSpace(_projectSaveError))
-                        afterPicker?.Invoke();
+                        afterSave?.Invoke();
                 }
                 catch (Exception ex)
                 {
@@ -134,8 +133,7 @@ namespace SubwooferPhysics.UnityDemo
                         list.Add(new Label("No subdirectories here."));
                     foreach (var item in found)
                     {
-                        string target = item;
-                        list.Add(new Button(() => directory.value = target) { text = "Folder: " + Path.GetFileName(target) });
+                        list.Add(new Button(() => directory.value = item) { text = "Folder: " + Path.GetFileName(item) });
                     }
                     // The folder's project files, each button named as its file, fill in the file name.
                     if (Directory.Exists(current))

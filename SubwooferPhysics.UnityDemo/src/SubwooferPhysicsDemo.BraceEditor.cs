@@ -303,7 +303,7 @@ AddBrace("Window");
             AddWindowBrace();
             // For this project the type list must leave out "Open window".
             if (_project.Enclosure.BraceCount != 1 ||
-                !((IEnumerable<string>)_braceTypeChoice.choices).SequenceEqual(new[] { "Window", "Cross Window" }))
+                !_braceTypeChoice.choices.SequenceEqual(new[] { "Window", "Cross Window" }))
                 throw new Exception("Window add/type controls failed.");
             _braceTypeChoice.value = "Cross Window"; CommitChanges();
             if (BraceGeometry.Type(_project.Enclosure, 0) != "Cross window") throw new Exception("Cross Window choice failed.");

@@ -112,12 +112,11 @@ static IEnumerable<DriverDatabaseRecord> ParseDatabaseCsv(string text)
  }
  static string DatabaseLabel(DriverDatabaseRecord r)
  {
-  string reasonModel,reasonMounting;
   return r.manufacturer+" · "+r.model+(string.IsNullOrWhiteSpace(r.sku)?"":" ("+r.sku+")")+
    " ["+(string.IsNullOrWhiteSpace(r.source_application)?"":r.source_application+" · ")+
    (string.IsNullOrWhiteSpace(r.source_grade)?"?":r.source_grade)+"]"+
-   (r.SimulationReady(out reasonModel)?" · acoustic data":" · incomplete T/S")+
-   (r.MountingReady(out reasonMounting)?"":" · needs dimensions")+
+   (r.SimulationReady(out _)?" · acoustic data":" · incomplete T/S")+
+   (r.MountingReady(out _)?"":" · needs dimensions")+
    (r.xmax_mm_one_way>0?"":" · Xmax unknown")+
    (r.CompleteForImport?" · complete":" · confirm missing inputs");
  }
@@ -208,9 +207,9 @@ static IEnumerable<DriverDatabaseRecord> ParseDatabaseCsv(string text)
    _databaseMessage.text="Applied "+candidate.Driver.Model+" · T/S parameters updated."+imperfectionNotice;_databaseMessage.tooltip=candidate.Driver.ImportNotes;
    // Reopens the inputs while displacement is still an estimate.
    if(candidate.Driver.ConfirmedCabinetDisplacementLiter<=0f)_importDetails.style.display=DisplayStyle.Flex;
-   string autoReason;AutoDesignSpec autoSpec;
+   string autoReason;
    // A failed preset only adds its reason; the driver stays applied.
-   if(!AutoDesignEngine.TryPreset(candidate,_databaseSelection,out autoSpec,out autoReason))_databaseMessage.text+=" Auto design unavailable: "+autoReason;
+   if(!AutoDesignEngine.TryPreset(candidate,_databaseSelection,out _,out autoReason))_databaseMessage.text+=" Auto design unavailable: "+autoReason;
    else if(candidate.Driver.ConfirmedCabinetDisplacementLiter<=0f)_databaseMessage.text+=" Auto design is available in the viewport: enter your best cabinet displacement estimate there; eyeballing is fine.";
   }
   catch(Exception ex)
@@ -224,15 +223,15 @@ static IEnumerable<DriverDatabaseRecord> ParseDatabaseCsv(string text)
   if(_databaseRecords.Select(r=>r.driver_id).Distinct().Count()!=_databaseRecords.Count)throw new InvalidOperationException("Duplicate driver identifiers.");
   var applicationImports=_databaseRecords.Where(r=>!string.IsNullOrWhiteSpace(r.source_application)).ToList();
   if(applicationImports.Count!=17||applicationImports.Any(r=>!r.AcousticAndMountingReady))throw new InvalidOperationException("Application import must contain only complete acoustic and mounting records.");
-  var ready=_databaseRecords.Where(r=>{string reasonModel;return r.SimulationReady(out reasonModel);}).ToList();
+  var ready=_databaseRecords.Where(r=>r.SimulationReady(out _)).ToList();
   if(ready.Count<8)throw new InvalidOperationException("Expected at least 8 records with acoustic data.");
   // First throws if every record is simulation-ready.
-  var incomplete=_databaseRecords.First(r=>{string reasonModel;return !r.SimulationReady(out reasonModel);});string selected=_project.Driver.Id;
-  string reason;if(incomplete.SimulationReady(out reason))throw new InvalidOperationException("Incomplete database guard failed.");
+  var incomplete=_databaseRecords.First(r=>!r.SimulationReady(out _));string selected=_project.Driver.Id;
+  if(incomplete.SimulationReady(out _))throw new InvalidOperationException("Incomplete database guard failed.");
   if(_project.Driver.Id!=selected)throw new InvalidOperationException("Inspecting an incomplete record changed the driver.");
   // This writes straight into the live project. First throws if no A+ mounting-ready record
   // exists.
-  var record=ready.First(r=>r.source_grade=="A+"&&r.MountingReady(out reason));record.ApplyTo(_project,Math.Max(1,(int)record.voice_coil_count),"series",record.overall_diameter_mm,record.cutout_diameter_mm,record.mounting_depth_mm,0);
+  var record=ready.First(r=>r.source_grade=="A+"&&r.MountingReady(out _));record.ApplyTo(_project,Math.Max(1,(int)record.voice_coil_count),"series",record.overall_diameter_mm,record.cutout_diameter_mm,record.mounting_depth_mm,0);
   if(_project.Driver.Id!=record.driver_id||_project.Driver.FsHz!=record.fs_hz||_project.Driver.SourceReference!=record.source_url)throw new InvalidOperationException("Database mapping failed.");
   // The result is unused; an exception here fails the check.
   _project.Driver.ToDto();

@@ -18,7 +18,7 @@ namespace SubwooferPhysics.UnityDemo
             if (args.Contains("-mobilePhone")) { Screen.SetResolution(390, 844, FullScreenMode.Windowed); }
             if (args.Contains("-mobileTablet")) { Screen.SetResolution(1280, 800, FullScreenMode.Windowed); }
             _appRoot.AddToClassList("mobile");
-            _animationButton.text = "Full view";
+            _viewportSizeButton.text = "Full view";
             _appRoot.Q(null, "header").style.display = DisplayStyle.None;
             _appRoot.Insert(0, new Label("ZENNORO · Mobile preview") { name = "mobile-title" });
             _mobileMessage = new Label("One finger: drag/orbit · two fingers: zoom/pan") { name = "mobile-message" };
@@ -31,14 +31,14 @@ namespace SubwooferPhysics.UnityDemo
             }
             viewButtons.Add(ActionButton("Toggle cone animation", ToggleAnimation, "tool-button"));
             _appRoot.Q(null, "viewport-card").Insert(1, viewButtons);
-            VisualElement insights = _appRoot.Q(null, "results-panel");
+            VisualElement resultsPanel = _appRoot.Q(null, "results-panel");
             _mobileAnalysis = new ScrollView();
             _mobileAnalysis.AddToClassList("mobile-analysis");
             foreach (string name in new[] { "metric-row", "analysis-strip", "graph-row", "comparison-controls" })
             {
-                _mobileAnalysis.Add(insights.Q(null, name));
+                _mobileAnalysis.Add(resultsPanel.Q(null, name));
             }
-            insights.Add(_mobileAnalysis);
+            resultsPanel.Add(_mobileAnalysis);
             _mobileFiles = new ScrollView();
             _mobileFiles.AddToClassList("mobile-files");
             _mobileFiles.Add(new Label("PROJECTS ON THIS DEVICE"));
@@ -68,8 +68,7 @@ namespace SubwooferPhysics.UnityDemo
             _mobileNav = new VisualElement { name = "mobile-nav" };
             foreach (string key in new[] { "3D", "Settings", "Results", "Checks", "Projects" })
             {
-                string target = key;
-                _mobileNav.Add(ActionButton(key, () => ShowMobilePage(target), "quiet-button"));
+                _mobileNav.Add(ActionButton(key, () => ShowMobilePage(key), "quiet-button"));
             }
             _appRoot.Add(_mobileNav);
             Application.targetFrameRate = 30;
@@ -370,7 +369,7 @@ namespace SubwooferPhysics.UnityDemo
             var candidates = new List<double>();
             // Candidates lie on a 1 cm grid inside the range. Ceiling and floor keep the ends
             // inside, e.g. 0.009..0.391 gives 0.01..0.39.
-            for (int step = (int)Math.Ceiling(minimum / .01); step <= Math.Floor(maximum / .01); step++) { candidates.Add(step * .01); }
+            for (int step = (int)Math.Ceiling(minimum / PlacementRules.Grid); step <= Math.Floor(maximum / PlacementRules.Grid); step++) { candidates.Add(step * PlacementRules.Grid); }
             // Nearest to the current position first, so the first valid spot needs the smallest
             // move. Ties keep the lower value because OrderBy is stable.
             foreach (double candidate in candidates.OrderBy(value => Math.Abs(value - original)))

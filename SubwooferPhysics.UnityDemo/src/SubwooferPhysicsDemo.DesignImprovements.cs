@@ -411,10 +411,6 @@ namespace SubwooferPhysics.UnityDemo
             _sliderBounds.Add(slider, Tuple.Create(minimum, maximum));
             // Length sliders show inches in imperial units; the setter stores centimetres.
             if (length) { var centimetres = setter; setter = value => centimetres(value / LengthScale); }
-            // Length sliders and these placement sliders change the geometry.
-            bool geometry = length || slider.label == "Tuning · Hz" ||
-                slider.label == "Open area · %" || slider.label ==
-                    "Depth position · %";
             // Re-entrancy guard: while the boundary search runs, value changes are treated as not
             // belonging to this edit.
             bool updating = false;
@@ -461,7 +457,7 @@ namespace SubwooferPhysics.UnityDemo
                 // When this edit is not a normalized motion, only an event aimed at the slider
                 // itself ends ownership and releases the schedule. Events bubbling up from child
                 // elements leave both alone.
-                if (updating || !TryGetNormalizedMotion(evt, out float kind))
+                if (updating || !TryGetNormalizedMotion(evt, out _))
                 {
                     if (evt.target == slider)
                     {
